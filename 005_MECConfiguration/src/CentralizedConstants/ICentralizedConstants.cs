@@ -1,0 +1,14 @@
+using ContentSecurity.ML.InfoStore;
+using ML.Remoting.Base;
+using ML.Remoting.Bridge;
+
+namespace CentralizedConstants
+{
+    public interface ICentralizedConstants
+    {
+        /// <summary>
+        /// Names are plain strings, so a misspelt name is not caught when compiling.
+        /// </summary>
+        string Get(string constantName);
+    }
+}

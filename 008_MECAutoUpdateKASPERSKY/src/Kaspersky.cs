@@ -1,0 +1,24 @@
+using System;
+
+namespace MEC.AutoUpdate.KASPERSKY
+{
+    /// <summary>
+    /// Cross-AppDomain callers reach this instance through a proxy, not a copy.
+    /// </summary>
+    public class Kaspersky : MarshalByRefObject
+    {
+        public Kaspersky()
+        {
+        }
+        public void DoWork(ref LANDETRO.Common.AutoUpdate.CONTEXT ctx)
+        {
+        }
+        public bool Init()
+        {
+            return true;
+        }
+        public void Uninit()
+        {
+        }
+    }
+}
