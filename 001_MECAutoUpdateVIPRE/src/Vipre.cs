@@ -17,6 +17,7 @@ using Microsoft.Win32; // Registry
 
 using System.Timers;
 using LANDETRO.Common.AutoUpdate;
+using MEC.AutoUpdate.MCAFEE;
 
 namespace MEC.AutoUpdate.VIPRE
 {

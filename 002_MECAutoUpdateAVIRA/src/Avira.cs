@@ -6,7 +6,7 @@ namespace MEC.AutoUpdate.AVIRA
     /// Deriving from MarshalByRefObject lets callers in another application domain use this
     /// instance through a proxy.
     /// </summary>
-    public class Avira : System.MarshalByRefObject
+    public class Avira : System.MarshalByRefObject, IVendorUpdater
     {
         public Avira()
         {

@@ -6,7 +6,7 @@ namespace MEC.AutoUpdate.BITDEFENDER
     /// <summary>
     /// MarshalByRefObject lets the host call this across application domains through a proxy.
     /// </summary>
-    public class Bitdefender : MarshalByRefObject
+    public class Bitdefender : MarshalByRefObject, IVendorUpdater
     {
         public void DoWork(ref CONTEXT ctx)
         {

@@ -5,7 +5,7 @@ namespace MEC.AutoUpdate.KASPERSKY
     /// <summary>
     /// Cross-AppDomain callers reach this instance through a proxy, not a copy.
     /// </summary>
-    public class Kaspersky : MarshalByRefObject
+    public class Kaspersky : MarshalByRefObject, LANDETRO.Common.AutoUpdate.IVendorUpdater
     {
         public Kaspersky()
         {

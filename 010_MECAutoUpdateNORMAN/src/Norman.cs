@@ -7,7 +7,7 @@ namespace MEC.AutoUpdate.NORMAN
   /// <summary>
   /// Cross-domain callers reach this through a proxy.
   /// </summary>
-  public class Norman : MarshalByRefObject
+  public class Norman : MarshalByRefObject, IVendorUpdater
   {
     public Norman()
     {
