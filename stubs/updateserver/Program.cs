@@ -1,0 +1,92 @@
+// Stands in for the engine update server (https://update.example/license/update.key): answers the form POST the
+// auto-update plug-ins and core send with the file that its "path" field names, read from a folder (404 if missing).
+// It checks no licence: the form's key is not looked at.
+// Usage: mono updateserver.exe <folder> <certificate.pfx> [port]   (listens on 127.0.0.1, port 443 by default)
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+
+static class UpdateServer
+{
+    static string root;
+    static X509Certificate2 cert;
+
+    static void Main(string[] args)
+    {
+        root = Path.GetFullPath(args[0]);
+        cert = new X509Certificate2(args[1], "");
+        var listener = new TcpListener(IPAddress.Loopback, args.Length > 2 ? int.Parse(args[2]) : 443);
+        listener.Start();
+        Console.WriteLine("serving " + root + " on " + listener.LocalEndpoint);
+        while (true)
+        {
+            TcpClient client = listener.AcceptTcpClient();
+            new Thread(() => Serve(client)) { IsBackground = true }.Start();
+        }
+    }
+
+    static void Serve(TcpClient client)
+    {
+        try
+        {
+            using (client)
+            using (var ssl = new SslStream(client.GetStream()))
+            {
+                ssl.AuthenticateAsServer(cert, false, SslProtocols.Tls12, false);
+                string[] request = ReadLine(ssl).Split(' ');
+                int length = 0;
+                bool expect = false;
+                for (string h; (h = ReadLine(ssl)).Length > 0;)
+                {
+                    if (h.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) length = int.Parse(h.Substring(15).Trim());
+                    if (h.StartsWith("Expect:", StringComparison.OrdinalIgnoreCase) && h.Contains("100")) expect = true;
+                }
+                if (expect) Write(ssl, "HTTP/1.1 100 Continue\r\n\r\n");
+                var body = new byte[length];
+                for (int n = 0; n < length;) n += ssl.Read(body, n, length - n);
+
+                string path = null;
+                foreach (string field in Encoding.ASCII.GetString(body).Split('&'))
+                    if (field.StartsWith("path=")) path = Uri.UnescapeDataString(field.Substring(5));
+                string file = path == null ? null : Path.GetFullPath(Path.Combine(root, path.TrimStart('/')));
+                if (request[0] != "POST" || request[1] != "/license/update.key" || file == null
+                    || !file.StartsWith(root + "/") || !File.Exists(file))
+                {
+                    Write(ssl, "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    Console.WriteLine(request[0] + " " + request[1] + " " + path + " 404");
+                    return;
+                }
+                byte[] data = File.ReadAllBytes(file);
+                Write(ssl, "HTTP/1.1 200 OK\r\nContent-Type: " + (file.EndsWith(".txt") ? "text/plain" : "application/zip")
+                    + "\r\nContent-Length: " + data.Length + "\r\nLast-Modified: " + File.GetLastWriteTimeUtc(file).ToString("R")
+                    + "\r\nConnection: close\r\n\r\n");
+                ssl.Write(data, 0, data.Length);
+                Console.WriteLine("POST " + path + " 200 " + data.Length);
+            }
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine("error: " + e.Message);
+        }
+    }
+
+    static string ReadLine(Stream s)
+    {
+        var line = new StringBuilder();
+        for (int c; (c = s.ReadByte()) >= 0 && c != '\n';)
+            if (c != '\r') line.Append((char)c);
+        return line.ToString();
+    }
+
+    static void Write(Stream s, string text)
+    {
+        byte[] b = Encoding.ASCII.GetBytes(text);
+        s.Write(b, 0, b.Length);
+    }
+}
