@@ -30,7 +30,9 @@ fi
 dotnet build -v q stubs/updateserver/updateserver.csproj >/dev/null
 dotnet build -v q stubs/updvipre/updvipre.csproj >/dev/null
 
-up() { (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; }
+# Answers when a server on 127.0.0.1:443 shows a valid certificate for update.example from this CA.
+up() { openssl s_client -connect 127.0.0.1:443 -servername update.example -verify_hostname update.example \
+    -verify_return_error -CAfile "$state/ca.crt" </dev/null >/dev/null 2>&1; }
 if ! up; then
     nohup mono build/updateserver.exe stubs/updateserver/files "$state/server.pfx" >"$state/server.log" 2>&1 &
     echo $! > "$state/server.pid"

@@ -40,6 +40,7 @@ static class UpdateServer
             {
                 ssl.AuthenticateAsServer(cert, false, SslProtocols.Tls12, false);
                 string[] request = ReadLine(ssl).Split(' ');
+                if (request.Length < 2) return;
                 int length = 0;
                 bool expect = false;
                 for (string h; (h = ReadLine(ssl)).Length > 0;)
