@@ -84,8 +84,8 @@ namespace MEC.Configuration
 
                 // cat.Tables is released before cat. An exception in this block goes to the catch,
                 // so on that path the COM objects are not released here.
-                Marshal.FinalReleaseComObject(cat.Tables);
-                Marshal.FinalReleaseComObject(cat);
+                if (Marshal.IsComObject(cat.Tables)) Marshal.FinalReleaseComObject(cat.Tables);
+                if (Marshal.IsComObject(cat)) Marshal.FinalReleaseComObject(cat);
 
                 using (var connection = new OleDbConnection(GetCustomConfigConnString(listServer.DBSetting.Path)))
                 {
