@@ -50,7 +50,8 @@ namespace Jet
 
         internal static SqliteConnection Open(string file)
         {
-            var connection = new SqliteConnection("Data Source=" + file + ";Version=3;BinaryGUID=False;Default Timeout=30");
+            // Jet lets one connection write while another reads: write-ahead logging does the same here.
+            var connection = new SqliteConnection("Data Source=" + file + ";Version=3;BinaryGUID=False;Default Timeout=30;Journal Mode=WAL");
             connection.Open();
             return connection;
         }
