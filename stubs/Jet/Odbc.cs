@@ -21,8 +21,7 @@ namespace System.Data.Odbc
 
     public sealed class OdbcCommand : JetCommand
     {
-        public OdbcCommand() : base(new OdbcParameterCollection()) { }
-        public OdbcCommand(string cmdText, OdbcConnection connection) : this() { CommandText = cmdText; Conn = connection; }
+        public OdbcCommand(string cmdText, OdbcConnection connection) : base(new OdbcParameterCollection()) { CommandText = cmdText; Conn = connection; }
 
         public new OdbcParameterCollection Parameters => (OdbcParameterCollection)Params;
         protected override DbParameter CreateDbParameter() => new OdbcParameter();

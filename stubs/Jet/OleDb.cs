@@ -11,7 +11,6 @@ namespace System.Data.OleDb
 {
     public sealed class OleDbConnection : JetConnection
     {
-        public OleDbConnection() { }
         public OleDbConnection(string connectionString) { ConnectionString = connectionString; }
 
         public new OleDbCommand CreateCommand() => new OleDbCommand(null, this);
@@ -25,17 +24,13 @@ namespace System.Data.OleDb
     public sealed class OleDbTransaction : JetTransaction
     {
         internal OleDbTransaction(OleDbConnection connection, SqliteTransaction inner) : base(connection, inner) { }
-        public new OleDbConnection Connection => (OleDbConnection)DbConnection;
     }
 
     public sealed class OleDbCommand : JetCommand
     {
-        public OleDbCommand() : base(new OleDbParameterCollection()) { }
-        public OleDbCommand(string cmdText) : this() { CommandText = cmdText; }
-        public OleDbCommand(string cmdText, OleDbConnection connection) : this(cmdText) { Conn = connection; }
+        public OleDbCommand(string cmdText, OleDbConnection connection) : base(new OleDbParameterCollection()) { CommandText = cmdText; Conn = connection; }
         public OleDbCommand(string cmdText, OleDbConnection connection, OleDbTransaction transaction) : this(cmdText, connection) { Tx = transaction; }
 
-        public new OleDbConnection Connection { get => (OleDbConnection)Conn; set => Conn = value; }
         public new OleDbTransaction Transaction { get => (OleDbTransaction)Tx; set => Tx = value; }
         public new OleDbParameterCollection Parameters => (OleDbParameterCollection)Params;
         public new OleDbParameter CreateParameter() => new OleDbParameter();
@@ -55,8 +50,6 @@ namespace System.Data.OleDb
     {
         public OleDbParameter Add(OleDbParameter value) { Items.Add(value); return value; }
         public OleDbParameter AddWithValue(string parameterName, object value) => Add(new OleDbParameter(parameterName, value));
-        public new OleDbParameter this[int index] { get => (OleDbParameter)Items[index]; set => Items[index] = value; }
-        public new OleDbParameter this[string parameterName] { get => (OleDbParameter)GetParameter(parameterName); set => SetParameter(parameterName, value); }
     }
 
     public sealed class OleDbDataReader : JetDataReader
