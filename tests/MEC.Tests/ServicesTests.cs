@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using MEC.ConfigurationServices;
+using Xunit;
+
+namespace MEC.Tests
+{
+    public class ServicesTests
+    {
+        internal static string NewFolder(string name)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        [Fact]
+        public void RuleStoreReadsRulesListsAndEnumerations()
+        {
+            ConfigurationService cs = ConfigurationService.CreateInstance();
+            cs.Init(NewFolder("rules"));
+
+            // Keys are matched as the code spells them (autoupdate/sophos and /Sophos both read).
+            IRule general = cs.Read("Rule://general/<General>");
+            Assert.Equal("administrator@localhost", general.GetValue("MANAGEREMAIL").ToString());
+            IRuleValueList domains = general.GetValueEx("LOCALDOMAIN");
+            Assert.Equal(1, domains.Count);
+            Assert.Equal("localhost", (string)domains.GetValue("LOCALDOMAIN", 0));
+            general.Close();
+            Assert.Equal(0, Convert.ToInt32(cs.Read("Rule://autoupdate/sophos").GetValue("FLAGS")));
+            Assert.Null(cs.Read("Rule://exchenv/missing"));
+
+            // The engine list names rules that read back by their RECORDID.
+            IRuleValueList plugins = cs.Read("Rule://vse_plugins/plugins").GetValueEx("VSE_PLUGIN");
+            IRule engine = cs.Read(plugins.GetValue("PLUGINRULEID", 0).ToString());
+            Assert.Equal(plugins.GetValue("PLUGINRULEID", 0), engine.GetValue("RECORDID"));
+            Assert.IsType<int>(cs.Read("Rule://scanplugins/plugins").GetValueEx("SCANPLUGIN").GetValue("PLUGIN_ID", 0));
+
+            var ids = new List<string>();
+            IEnumRules rules = cs.EnumRules(string.Empty, "deq");
+            while (rules.MoveNext())
+                ids.Add(rules.CurrentRule.GetValue("RECORDID").ToString());
+            rules.Close();
+            Assert.Equal(6, ids.Count);
+            Assert.True(Convert.ToBoolean(cs.Read(ids[0]).GetValue("ENABLERULE")));
+
+            int usn = (int)cs.GetDBValue(DbField.USN);
+            cs.TriggerUSNUpdate();
+            Assert.NotEqual(usn, (int)cs.GetDBValue(DbField.USN));
+        }
+    }
+}
