@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using MEC.Configuration;
+using MEC.Configuration.Base;
 using MEC.ConfigurationServices;
 using Xunit;
 
@@ -48,6 +52,26 @@ namespace MEC.Tests
             int usn = (int)cs.GetDBValue(DbField.USN);
             cs.TriggerUSNUpdate();
             Assert.NotEqual(usn, (int)cs.GetDBValue(DbField.USN));
+        }
+    
+        [Fact]
+        public void PasswordsRoundTripThroughTheCryptoWrappers()
+        {
+            // As RemotingHelper's EncryptMEPassword/DecryptMEPassword: each secret under its own key.
+            IGFICryptoWrapper crypto = new LANDETROCryptoWrapper();
+            string stored = crypto.SimpleEncrypt(MEEncryptKeys.RemoteAD, "p@ss w\u00f6rd");
+            Assert.NotEqual("p@ss w\u00f6rd", stored);
+            Assert.Equal("p@ss w\u00f6rd", crypto.SimpleDecrypt(MEEncryptKeys.RemoteAD, stored));
+            Assert.ThrowsAny<CryptographicException>(() => crypto.SimpleDecrypt(MEEncryptKeys.Updates, stored));
+            var buffer = new StringBuilder(256);
+            uint size;
+            Assert.Equal(0u, crypto.SimpleDecrypt64(MEEncryptKeys.RemoteAD, stored, buffer, out size));
+            Assert.Equal("p@ss w\u00f6rd", buffer.ToString());
+
+            // As EncryptMSECString/DecryptMSECString: the machine store, Base64 text.
+            IDataProtector protector = new DataProtectorFactory().buildDataProtector(Store.ComputerBased);
+            string text = Convert.ToBase64String(protector.Encrypt(Encoding.UTF8.GetBytes("ldap-user"), null));
+            Assert.Equal("ldap-user", Encoding.UTF8.GetString(protector.Decrypt(Convert.FromBase64String(text), null)));
         }
     }
 }
