@@ -26,7 +26,7 @@ using MEC.ExInfoStore.Scan;
 using LSOUT = ContentSecurity.ML.MECS.Outbound;
 using System.ServiceProcess;
 using LibSpamNET;
-using MailEssentials.ControlLists.Gbl;
+using MailEssentials.ControlLists.GBL;
 using MEC.NotificationServices;
 using MEC.NotificationServices.Base.Notifications;
 using MEC.AutoUpdate.Base;

@@ -6,6 +6,8 @@ using System.Text;
 using MEC.Configuration;
 using MEC.Configuration.Base;
 using MEC.ConfigurationServices;
+using MailEssentials.ControlLists;
+using MailEssentials.ControlLists.Personal.Whitelist;
 using Xunit;
 
 namespace MEC.Tests
@@ -72,6 +74,29 @@ namespace MEC.Tests
             IDataProtector protector = new DataProtectorFactory().buildDataProtector(Store.ComputerBased);
             string text = Convert.ToBase64String(protector.Encrypt(Encoding.UTF8.GetBytes("ldap-user"), null));
             Assert.Equal("ldap-user", Encoding.UTF8.GetString(protector.Decrypt(Convert.FromBase64String(text), null)));
+        }
+    
+        [Fact]
+        public void PersonalListPagesCountsAndDuplicates()
+        {
+            // As the quarantine site's personal list page: one user's list, in pages numbered from 1.
+            CPWL_DBHandler pwl = new CDBFactory(SetupType.PROVIDER_MEGUI).GetPersonalWhitelistDB();
+            pwl.Init(NewFolder("lists"));
+            for (int i = 0; i < 25; i++)
+                Assert.True(pwl.Add("S-1-5-21-1", string.Format("user{0:D2}@example.com", i)));
+            Assert.False(pwl.Add("S-1-5-21-1", "USER03@example.com"));
+            Assert.True(pwl.Add("S-1-5-21-2", "user03@example.com"));
+
+            Assert.Equal(25, pwl.GetNumberOfWhitelistedEmails("S-1-5-21-1"));
+            List<string> page3 = pwl.GetWhitelistedEmails("S-1-5-21-1", 3, 10);
+            Assert.Equal(new[] { "user20@example.com", "user21@example.com", "user22@example.com", "user23@example.com", "user24@example.com" }, page3);
+            foreach (string email in page3)
+                Assert.True(pwl.Delete("S-1-5-21-1", email));
+            Assert.Empty(pwl.GetWhitelistedEmails("S-1-5-21-1", 3, 10));
+            Assert.Equal(20, pwl.GetNumberOfWhitelistedEmails("S-1-5-21-1"));
+
+            Assert.True(pwl.IsEmailWhitelisted("S-1-5-21-1", "User01@Example.com", false));
+            Assert.False(pwl.IsEmailWhitelisted("S-1-5-21-1", "user24@example.com"));
         }
     }
 }

@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+
+namespace MailEssentials.ControlLists.Personal.Whitelist
+{
+    /// <summary>
+    /// The users' personal allow lists.
+    /// </summary>
+    public class CPWL_DBHandler : PersonalListDb
+    {
+        public CPWL_DBHandler(SetupType setupType) : base(setupType, "personal_whitelist", "pwl_enabled")
+        {
+        }
+
+        public List<string> GetWhitelistedEmails(string sid) { return List(sid); }
+
+        public List<string> GetWhitelistedEmails(string sid, int page, int pageSize) { return List(sid, page, pageSize); }
+
+        public int GetNumberOfWhitelistedEmails(string sid) { return Count(sid); }
+
+        public bool IsEmailWhitelisted(string sid, string email) { return Contains(sid, email, true); }
+
+        public bool IsEmailWhitelisted(string sid, string email, bool matchDomain) { return Contains(sid, email, matchDomain); }
+    }
+}
