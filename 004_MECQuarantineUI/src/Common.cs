@@ -7,7 +7,6 @@ using ContentSecurity.ML.QSS;
 using MEC.Configuration.Base;
 using MEC.RemotingActivator;
 using MEC.ConfigurationServices;
-using MEC.ConfigurationServices.Base;
 using System.Resources;
 using System.Web;
 using System.Web.UI;

@@ -10,7 +10,6 @@ using System.DirectoryServices;
 using MEC.NotificationServices;
 using MailEssentials.Logger;
 using MEC.ConfigurationServices;
-using MEC.ConfigurationServices.Base;
 
 using System.DirectoryServices.ActiveDirectory;
 

@@ -22,10 +22,8 @@ using guessit;
 using ML.Remoting.Base;
 using MailEssentials.MLLookups;
 using MailEssentials.ControlLists;
-using MailEssentials.ControlLists.Utilities;
 
 using MailEssentials.ControlLists.GWL;
-using MailEssentials.ControlLists.ASM;
 using MailEssentials.ControlLists.Personal.Blacklist;
 using MailEssentials.ControlLists.Personal.Whitelist;
 using MEC.Configuration.Base;

@@ -18,7 +18,6 @@ using System.DirectoryServices.AccountManagement;
 
 using LANDETRO.Common.AutoUpdate.AuBase;         // AutoUpdate Related
 using MEC.ConfigurationServices;            // Configuration Services
-using MEC.ConfigurationServices.Base;       // Configuration Services Base
 using MailEssentials.Configuration;
 
 using MEC.Configuration.Base;

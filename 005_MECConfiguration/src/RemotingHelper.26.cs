@@ -21,7 +21,6 @@ using System.Data;
 using ContentSecurity.As.Services.Base;
 using System.Xml;
 using System.Collections.Generic;
-using LANDETROCrypto;
 using System.Linq;
 using Microsoft.Win32;
 using LANDETRO.Licensing.LicenseCore.Utils;

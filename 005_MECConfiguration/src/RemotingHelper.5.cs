@@ -18,7 +18,6 @@ using System.ServiceProcess;
 using System.Net.NetworkInformation;
 using MailEssentials.Database;
 using MailEssentials.Utilities;
-using MEC.ConfigurationServices.Base;
 using MEC.Configuration;
 using MEC.ExInfoStore;
 using MEC.Sid;

@@ -12,7 +12,6 @@ namespace MEC.Configuration
     using global::MEC.AutoUpdate.AuBase;
     using global::MEC.Configuration.Base;
     using global::MEC.ConfigurationServices;
-    using global::MEC.ConfigurationServices.Base;
     using global::MEC.Sid;
     using global::ML.Remoting;
     using System.Net;

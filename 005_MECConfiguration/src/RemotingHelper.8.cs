@@ -11,7 +11,6 @@ using System.Data.SqlClient;
 using LANDETRO.Common.AutoUpdate.AuBase;
 
 using MEC.Configuration.Base;
-using MEC.ConfigurationServices.Base;
 using MEC.Exceptions;
 using MEC.AutoUpdate.AuBase;
 using MEC.Sid;

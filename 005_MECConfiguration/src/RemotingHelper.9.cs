@@ -21,7 +21,6 @@ using LDAPUserDBLib;
 using MEC.AutoUpdate.AuBase;
 using MEC.Configuration.Base;
 using MEC.Sid;
-using ML.Logger;
 using ML.Remoting;
 using ML.Remoting.Base;
 using MEC.ConfigurationServices;
