@@ -5,7 +5,6 @@ using System.Diagnostics;
 using ContentSecurity.ML.Quar;
 using ContentSecurity.ML.QSS;
 using MEC.Configuration.Base;
-using MEC.RemotingActivator;
 using MEC.ConfigurationServices;
 using MEC.ConfigurationServices.Base;
 using System.Resources;

@@ -16,7 +16,6 @@ using System.Threading;
 
 using System.Xml.Serialization;
 using MEC.Configuration.Base;
-using MEC.RemotingActivator;
 
 
 namespace MEC.Quarantine.UI

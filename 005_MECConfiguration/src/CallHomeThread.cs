@@ -2,12 +2,10 @@ using System;
 using System.ComponentModel;
 using System.Data;
 using System.Diagnostics;
-using System.Windows.Forms;
 using System.Threading;
 using System.Net;
 using MEC.ConfigurationServices;
 using MEC.AutoUpdate.AuBase;
-using LANDETRO.Common.AutoUpdate.AuBase;
 
 namespace MEC.Configuration
 {

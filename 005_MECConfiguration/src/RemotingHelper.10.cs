@@ -5,16 +5,10 @@ using System.Data.OleDb;
 using System.Data;
 using System.Linq;
 using ML.Remoting;
-using LANDETRO.IntraMailSecurity;
-using LANDETRO.Antispam;
 using System.Diagnostics;
 using ContentSecurity.ML.MECS;
 using MEC.NotificationServices;
-using MEC.ContentSecurity;
 using MEC.Configuration.Base;
-using ContentSecurity.RemotingObjects;
-using MEC.RemotingActivator;
-using LANDETRO.Common.Message.Local;
 #endregion
 namespace MEC.Configuration
 {

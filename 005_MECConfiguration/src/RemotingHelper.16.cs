@@ -3,11 +3,9 @@ using System.Diagnostics;
 using System.Data.OleDb;
 using ML.Remoting;
 using System.Collections.Generic;
-using ML.Common;
 using System.Data;
 using System.Configuration;
 using MEC.Configuration.Base;
-using ML.Common.Sid;
 
 namespace MEC.Configuration
 {

@@ -16,7 +16,6 @@ using System.DirectoryServices;
 using System.Xml.XPath;
 using System.DirectoryServices.AccountManagement;  
 
-using LANDETRO.Common.AutoUpdate.AuBase;         // AutoUpdate Related
 using MEC.ConfigurationServices;            // Configuration Services
 using MEC.ConfigurationServices.Base;       // Configuration Services Base
 using MailEssentials.Configuration;
@@ -25,7 +24,6 @@ using MEC.Configuration.Base;
 using MailEssentials.Logger;
 using MailEssentials.Utilities;
 
-using LDAPUserDBLib;
 using MailEssentials.ControlLists;
 
 namespace MEC.Configuration

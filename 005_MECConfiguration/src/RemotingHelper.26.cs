@@ -9,27 +9,19 @@ using ML.Remoting;
 using MailEssentials.Configuration;
 using MailEssentials.Utilities;
 using MEC.NotificationServices;
-using MEC.RemotingActivator;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using MailEssentials.ControlLists;
 using System.Text;
 using System.IO;
-using LDAPUserDBLib;
 using FirebirdSql.Data.FirebirdClient;
 using System.Data;
-using ContentSecurity.As.Services.Base;
 using System.Xml;
 using System.Collections.Generic;
-using LANDETROCrypto;
 using System.Linq;
 using Microsoft.Win32;
-using LANDETRO.Licensing.LicenseCore.Utils;
-using MEC.ExInfoStore;
 using LibSpamNET;
-using ML.Remoting.Client;
 using MEC.Configuration.Base;
-using MEC.COMClientLibrary;
 using System.Security.Principal;
 
 namespace MEC.Configuration

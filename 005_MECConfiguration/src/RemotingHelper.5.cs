@@ -16,11 +16,9 @@ using System.DirectoryServices;
 using System.Configuration;
 using System.ServiceProcess;
 using System.Net.NetworkInformation;
-using MailEssentials.Database;
 using MailEssentials.Utilities;
 using MEC.ConfigurationServices.Base;
 using MEC.Configuration;
-using MEC.ExInfoStore;
 using MEC.Sid;
 
 namespace MEC.Configuration

@@ -3,7 +3,6 @@ using System.ServiceProcess;
 using System.Security;
 using System.Data.OleDb;
 using System.IO;
-using System.Windows.Forms;
 using System.Diagnostics;
 using System.Data;
 using System.Data.Odbc;
@@ -13,13 +12,10 @@ using System.Text;
 using System.Timers;
 
 using MEC.Configuration.Base;
-using MEC.AntiSpam.Spamwall;
 using MEC.ConfigurationServices;
 using MailEssentials.Utilities;
 using ML.Remoting;
-using LANDETRO.Licensing;
 
-using LANDETRO.Common.Compatibility;
 
 namespace MEC.Configuration 
 {

@@ -20,7 +20,6 @@ namespace MEC.Configuration
     using System.Text;
     using System.IO.Compression;
     using System.ServiceModel;
-    using MEC.ExInfoStore.Scan;
     using MailEssentials.Logger;
     using MailEssentials.Utilities;
     using System.Runtime.Remoting;

@@ -8,17 +8,14 @@ using System.Data;
 using System.Data.OleDb;
 using System.Data.SqlClient;
 
-using LANDETRO.Common.AutoUpdate.AuBase;
 
 using MEC.Configuration.Base;
 using MEC.ConfigurationServices.Base;
-using MEC.Exceptions;
 using MEC.AutoUpdate.AuBase;
 using MEC.Sid;
 using MailEssentials.Logger;
 using MailEssentials.Utilities;
 using MEC.NotificationServices;
-using MEC.ExInfoStore;
 using MailEssentials.ControlLists;
 using FirebirdSql.Data.FirebirdClient;
 using MEC.Configuration;

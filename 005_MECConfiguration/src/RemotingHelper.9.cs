@@ -12,26 +12,17 @@ using System.Runtime.Remoting.Messaging;
 using System.ServiceModel;
 using System.ServiceProcess;
 using System.Xml.XPath;
-using com.microsoft.clusters.Client;
-using com.microsoft.clusters.interfaces;
-using ContentSecurity.ML.Exinfo;
-using edb2rdbnet;
 using LANDETRO.Common.AutoUpdate;
-using LDAPUserDBLib;
 using MEC.AutoUpdate.AuBase;
 using MEC.Configuration.Base;
 using MEC.Sid;
 using ML.Logger;
 using ML.Remoting;
-using ML.Remoting.Base;
 using MEC.ConfigurationServices;
 using MEC.NotificationServices;
 using FirebirdSql.Data.FirebirdClient;
-using MEC.Configuration.Antivirus;
-using ContentSecurity.MECS;
 
 using IConfiguration = ContentSecurity.ML.MECS.IConfiguration;
-using Constants = LANDETRO.Common.AutoUpdate.AuBase.Constants;
 
 
 namespace MEC.Configuration

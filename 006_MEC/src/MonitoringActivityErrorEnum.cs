@@ -1,5 +1,3 @@
-using LANDETRO.Common.LocalizedException;
-using MEC.MECException;
 
 namespace MEC
 {

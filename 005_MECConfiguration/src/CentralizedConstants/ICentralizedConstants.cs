@@ -1,6 +1,3 @@
-using ContentSecurity.ML.InfoStore;
-using ML.Remoting.Base;
-using ML.Remoting.Bridge;
 
 namespace CentralizedConstants
 {

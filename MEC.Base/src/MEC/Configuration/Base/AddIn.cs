@@ -6,7 +6,7 @@ namespace MEC.Configuration.Base
     [Serializable]
     public class OutlookPluginConfigurationSettings
     {
-        public string ContextValue { get; set; }
+        public int ContextValue { get; set; }
         public bool IsAddDomainToPBLEnabled { get; set; }
         public bool IsAddDomainToPWLEnabled { get; set; }
         public bool IsAddEmailToDiscussionEnabled { get; set; }

@@ -183,13 +183,13 @@ namespace MEC.Configuration.Base
         public bool IsEnabled { get; set; }
         public int Interval { get; set; }
         public PublicFolderPollingType PublicFolderPollingType { get; set; }
-        public PublicFolderIMAPObj PublicFolderIMAP { get; set; } = new PublicFolderIMAPObj();
-        public PublicFolderWebObj PublicFolderWebDAV { get; set; } = new PublicFolderWebObj();
-        public PublicFolderWebObj PublicFolderWebServices { get; set; } = new PublicFolderWebObj();
+        public PublicFolderIMAP PublicFolderIMAP { get; set; } = new PublicFolderIMAP();
+        public PublicFolderWebDAV PublicFolderWebDAV { get; set; } = new PublicFolderWebDAV();
+        public PublicFolderWebServices PublicFolderWebServices { get; set; } = new PublicFolderWebServices();
     }
 
     [Serializable]
-    public class PublicFolderIMAPObj
+    public class PublicFolderIMAP
     {
         public string Server { get; set; }
         public string Username { get; set; }
@@ -199,7 +199,7 @@ namespace MEC.Configuration.Base
     }
 
     [Serializable]
-    public class PublicFolderWebObj
+    public class PublicFolderWebDAV
     {
         public string Server { get; set; }
         public string Domain { get; set; }
@@ -207,6 +207,12 @@ namespace MEC.Configuration.Base
         public string Password { get; set; }
         public bool IsUseSSL { get; set; }
         public string URL { get; set; }
+    }
+
+    /// <summary>Public-folder access through Exchange Web Services; same settings as WebDAV.</summary>
+    [Serializable]
+    public class PublicFolderWebServices : PublicFolderWebDAV
+    {
     }
 
     [Serializable]
@@ -241,7 +247,7 @@ namespace MEC.Configuration.Base
         public int MaximumNumbersAllowedInFrom { get; set; }
         public LanguageListBlockingType LanguageListBlockingType { get; set; }
         public List<HeaderCheckingLangauage> Languages { get; set; } = new List<HeaderCheckingLangauage>();
-        public List<string> EmailExcludeList { get; set; } = new List<string>();
+        public Dictionary<int, string> EmailExcludeList { get; set; } = new Dictionary<int, string>();
         public GenericActionsObj Actions { get; set; }
     }
 
@@ -353,6 +359,7 @@ namespace MEC.Configuration.Base
         public bool IsEmailExlude { get; set; }
         public List<GreyListExclusion> IpExclusions { get; set; } = new List<GreyListExclusion>();
         public List<GreyListExclusion> EmailExclusions { get; set; } = new List<GreyListExclusion>();
+        public GenericActionsObj Actions { get; set; }
     }
 
     [Serializable]
@@ -367,8 +374,14 @@ namespace MEC.Configuration.Base
             Exclusion = exclusion;
         }
 
+        public GreyListExclusion(string exclusion, GreyListExclusionDirection direction)
+        {
+            Exclusion = exclusion;
+            GreyListExclusionDirection = direction;
+        }
+
         public string Exclusion { get; set; }
-        public GreyListExclusionDirection Direction { get; set; }
+        public GreyListExclusionDirection GreyListExclusionDirection { get; set; }
     }
 
     [Serializable]

@@ -37,8 +37,8 @@ namespace MEC.Configuration.Base
     public class CentralizationSettingsObj
     {
         public CentralizationStatus Status { get; set; }
-        public int LocalPort { get; set; }
-        public int RemotePort { get; set; }
+        public string LocalPort { get; set; }
+        public string RemotePort { get; set; }
         public string RemoteServer { get; set; }
         public string HostURL { get; set; }
     }
@@ -50,7 +50,7 @@ namespace MEC.Configuration.Base
         {
         }
 
-        public CentralizationHost(string url, int quarantinePort, int reportingPort, int configurationPort, CentralizedServerStatus status)
+        public CentralizationHost(string url, string quarantinePort, string reportingPort, string configurationPort, CentralizedServerStatus status)
         {
             URL = url;
             QuarantinePort = quarantinePort;
@@ -70,9 +70,9 @@ namespace MEC.Configuration.Base
                 return Uri.TryCreate(URL, UriKind.Absolute, out uri) ? uri.Host : URL;
             }
         }
-        public int QuarantinePort { get; set; }
-        public int ReportingPort { get; set; }
-        public int ConfigurationPort { get; set; }
+        public string QuarantinePort { get; set; }
+        public string ReportingPort { get; set; }
+        public string ConfigurationPort { get; set; }
         public bool IsConnectionAlive { get; set; }
     }
 
@@ -81,8 +81,8 @@ namespace MEC.Configuration.Base
     {
         public MultiNodeStatus Status { get; set; }
         public List<CentralizationHost> HostNames { get; set; } = new List<CentralizationHost>();
-        public int LocalPort { get; set; }
-        public int RemotePort { get; set; }
+        public string LocalPort { get; set; }
+        public string RemotePort { get; set; }
         public string MasterURL { get; set; }
         public string MasterServer { get; set; }
         public string Username { get; set; }

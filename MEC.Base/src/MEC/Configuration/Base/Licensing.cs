@@ -8,13 +8,13 @@ namespace MEC.Configuration.Base
     {
         public string LicenseKey { get; set; }
         public int EngineFlag { get; set; }
-        public int ComponentId { get; set; }
+        public string ComponentId { get; set; }
         public bool IsLicenseValidKey { get; set; }
         public bool IsLicenseEvaluation { get; set; }
         public bool IsLicenseEvaluationExpired { get; set; }
         public int EvaluationDaysLeft { get; set; }
         public bool IsAboutToExpire { get; set; }
-        public int UpdateDaysLeft { get; set; }
+        public double UpdateDaysLeft { get; set; }
     }
 
     [Serializable]

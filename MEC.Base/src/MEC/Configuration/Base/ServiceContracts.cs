@@ -37,10 +37,10 @@ namespace MEC.Configuration.Base
         Stream CheckForNewCertificates(List<string> serialNumbers);
 
         [OperationContract]
-        void RegisterAsQuarantineHostNode(string url, int port);
+        void RegisterAsQuarantineHostNode(string url, string port);
 
         [OperationContract]
-        void RegisterAsReportingHostNode(string url, int port);
+        void RegisterAsReportingHostNode(string url, string port);
     }
 
     [ServiceContract]

@@ -119,7 +119,7 @@ namespace MEC.Configuration.Base
         {
         }
 
-        public ContCheckSubBodyObj(string parentId, string word, int operand)
+        public ContCheckSubBodyObj(string parentId, string word, string operand)
         {
             ParentId = parentId;
             Word = word;
@@ -128,7 +128,7 @@ namespace MEC.Configuration.Base
 
         public string ParentId { get; set; }
         public string Word { get; set; }
-        public int Operand { get; set; }
+        public string Operand { get; set; }
     }
 
     [Serializable]
@@ -187,5 +187,25 @@ namespace MEC.Configuration.Base
     [Serializable]
     public class ThirdPartyLicenseListObj
     {
+    }
+
+    /// <summary>Keyword-filtering entries as the keyword list store takes them.</summary>
+    public static class ContentFilteringRules
+    {
+        [Serializable]
+        public class CCBody
+        {
+            public string Words { get; set; }
+            public int Operand { get; set; }
+            public string RuleDisplayName { get; set; }
+        }
+
+        [Serializable]
+        public class CCSubject
+        {
+            public string Words { get; set; }
+            public int Operand { get; set; }
+            public string RuleDisplayName { get; set; }
+        }
     }
 }
