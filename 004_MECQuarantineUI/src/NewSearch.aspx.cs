@@ -16,7 +16,6 @@ using System.Globalization;
 using System.Linq.Expressions;
 using System.Diagnostics;
 
-using HTMLScrubberNet20;
 
 using ContentSecurity.ML.Quar.Base;
 using ContentSecurity.ML.QSS;

@@ -10,7 +10,6 @@ using System.Text;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Threading;
-using ContentSecurity.ML.QuarFilterManager;
 using AjaxControlToolkit;
 using Telerik;
 using Telerik.Web;
@@ -24,7 +23,6 @@ using MailEssentials.ControlLists.Personal.Blacklist;
 using MEC.Configuration.Base;
 using MEC.Sid;
 
-using MEC.Item;
 
 
 namespace MEC.Quarantine.UI

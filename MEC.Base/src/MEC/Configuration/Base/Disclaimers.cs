@@ -26,7 +26,7 @@ namespace MEC.Configuration.Base
     {
         public int DisclaimerId { get; set; }
         public string Object { get; set; }
-        public int ObjectType { get; set; }
+        public MailMonitoringObjectType ObjectType { get; set; }
         public string ResolvedObject { get; set; }
 
         /// <summary>Equal when they name the same object of the same type (lists are compared with Except).</summary>
@@ -38,7 +38,7 @@ namespace MEC.Configuration.Base
 
         public override int GetHashCode()
         {
-            return (Object ?? string.Empty).ToLowerInvariant().GetHashCode() ^ ObjectType;
+            return (Object ?? string.Empty).ToLowerInvariant().GetHashCode() ^ (int)ObjectType;
         }
     }
 

@@ -224,4 +224,7 @@ namespace MEC.Configuration.Base
     public enum SCANACTIONCAT { NO_ACTION = 0, CLEAN = 1, QUARANTINE = 2, DELETE = 3 }
     /// <summary>Module that decided a message's result; -1 when none.</summary>
     public enum SCANMODULE { }
+
+    /// <summary>Plug-in groups the quarantine pages test for.</summary>
+    public enum GroupedPlugin { SpamSubject, Blacklist, WhiteList, Virus, Spam, AttachmentControl, ContentFilter, Extensions, AntiSpam, WhitelistIntegrationUtility }
 }

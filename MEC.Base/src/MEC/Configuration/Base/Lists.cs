@@ -117,4 +117,20 @@ namespace MEC.Configuration.Base
         public bool IsGenerateTrackingNumber { get; set; }
         public bool IsIncludeEmailSent { get; set; }
     }
+
+    /// <summary>A row of a user's personal whitelist grid.</summary>
+    [Serializable]
+    public class WhitelistPersonalObj
+    {
+        public string WhitelistedEmail { get; set; }
+        public string SID { get; set; }
+    }
+
+    /// <summary>A row of a user's personal blocklist grid.</summary>
+    [Serializable]
+    public class BlocklistPersonalObj
+    {
+        public string BlocklistedEmail { get; set; }
+        public string SID { get; set; }
+    }
 }

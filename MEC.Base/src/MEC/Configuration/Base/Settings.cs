@@ -71,7 +71,7 @@ namespace MEC.Configuration.Base
         public bool IsAllowAuthenticatedConnections { get; set; }
         public GenericActionsObj Actions { get; set; }
         public List<IpPermiterServer> Ips { get; set; } = new List<IpPermiterServer>();
-        public List<IpPermiterServer> DeletedIps { get; set; } = new List<IpPermiterServer>();
+        public List<int> DeletedIps { get; set; } = new List<int>();
     }
 
     [Serializable]
