@@ -16,7 +16,6 @@ using System.DirectoryServices;
 using System.Xml.XPath;
 using System.DirectoryServices.AccountManagement;  
 
-using LANDETRO.Common.AutoUpdate.AuBase;         // AutoUpdate Related
 using MEC.ConfigurationServices;            // Configuration Services
 using MailEssentials.Configuration;
 
@@ -24,7 +23,6 @@ using MEC.Configuration.Base;
 using MailEssentials.Logger;
 using MailEssentials.Utilities;
 
-using LDAPUserDBLib;
 using MailEssentials.ControlLists;
 
 namespace MEC.Configuration

@@ -16,10 +16,8 @@ using System.DirectoryServices;
 using System.Configuration;
 using System.ServiceProcess;
 using System.Net.NetworkInformation;
-using MailEssentials.Database;
 using MailEssentials.Utilities;
 using MEC.Configuration;
-using MEC.ExInfoStore;
 using MEC.Sid;
 
 namespace MEC.Configuration
