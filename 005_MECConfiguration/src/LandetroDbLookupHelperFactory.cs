@@ -16,7 +16,7 @@ namespace MEC.Configuration
         public ILandetroUserLookupHelper GetLandetroUserLookupHelper(string lookupGuid, InstallType installType)
         {
             // Get the lookup module of the name passed in and initialise the COM object.
-            Type installedType = System.Type.GetTypeFromCLSID(new Guid(lookupGuid));
+            Type installedType = LANDETRO.UserLookups.UserLocators.GetTypeFromCLSID(new Guid(lookupGuid));
             object installedComponent = Activator.CreateInstance(installedType);
 
             // Cast to lookup DB class.
@@ -51,7 +51,7 @@ namespace MEC.Configuration
             if (lookupGuid != null)
             {
                 // Get the lookup module of the name passed in and initialise the COM object.
-                Type installedType = System.Type.GetTypeFromCLSID(new Guid(lookupGuid));
+                Type installedType = LANDETRO.UserLookups.UserLocators.GetTypeFromCLSID(new Guid(lookupGuid));
                 object installedComponent = Activator.CreateInstance(installedType);
 
                 // Cast to lookup DB class.

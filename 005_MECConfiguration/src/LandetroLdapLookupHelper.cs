@@ -7,7 +7,7 @@ namespace MEC.Configuration
     /// <summary>
     /// Checks whether a user exists, either through the directory database or over LDAP.
     /// </summary>
-    public class LandetroLdapLookupHelper : ILandetroLdapLookupHelper
+    public partial class LandetroLdapLookupHelper : ILandetroLdapLookupHelper
     {
         private readonly LANDETROUserDB _landetroUserDb;
         private readonly LANDETRO.UserLookups.Ldap.IGFIDB _ldapLandetroDb;

@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace CentralizedConstants
+namespace MEC.Configuration.CentralizedConstants
 {
     public class CentralizedConstants : ICentralizedConstants
     {

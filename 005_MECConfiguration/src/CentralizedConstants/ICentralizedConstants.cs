@@ -1,8 +1,5 @@
-using ContentSecurity.ML.InfoStore;
-using ML.Remoting.Base;
-using ML.Remoting.Bridge;
 
-namespace CentralizedConstants
+namespace MEC.Configuration.CentralizedConstants
 {
     public interface ICentralizedConstants
     {

@@ -1,6 +1,5 @@
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using MailEssentials.Utilities;
 
 namespace MEC.IpRequest
 {
@@ -10,6 +9,7 @@ namespace MEC.IpRequest
     public enum ReturnCode
     {
         Success = 0,
+        NoError = 0,
         FormatError = 1, //Or in DNS Server implementation -> Unable to find in table 
         ServerFailure = 2,
         NameError = 3,
