@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ADODB;
-using MailEssentials.ControlLists;
 using LANDETRO.UserLookups;
 using MEC.Configuration.Model;
 

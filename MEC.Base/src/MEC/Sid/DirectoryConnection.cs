@@ -99,8 +99,7 @@ namespace MEC.Sid
         {
             if (account.Contains("=") && !account.Contains("@"))
                 return account;
-            var item = Search(DefaultNamingContext, AccountFilter(account), new[] { "cn" }, 1).FirstOrDefault();
-            return item?.Dn;
+            return NamingContexts().Select(nc => Search(nc, AccountFilter(account), new[] { "cn" }, 1).FirstOrDefault()?.Dn).FirstOrDefault(dn => dn != null);
         }
 
         /// <summary>Filter for one account named as "DOMAIN\name", "name@domain" (UPN or address) or "name".</summary>
@@ -160,7 +159,21 @@ namespace MEC.Sid
         public byte[] GetBytes(string name)
         {
             var v = _entry.getAttribute(name)?.ByteValue;
-            return v == null ? null : (byte[])(Array)v;
+            return v == null ? null : Bytes(v);
+        }
+
+        /// <summary>The names of the attributes read.</summary>
+        public IEnumerable<string> Names => _entry.getAttributeSet().Cast<LdapAttribute>().Select(a => a.Name);
+
+        /// <summary>Every value of the attribute as its bytes.</summary>
+        public byte[][] GetAllBytes(string name) =>
+            _entry.getAttribute(name)?.ByteValueArray.Select(Bytes).ToArray() ?? new byte[0][];
+
+        private static byte[] Bytes(sbyte[] value)
+        {
+            var bytes = new byte[value.Length];
+            Buffer.BlockCopy(value, 0, bytes, 0, value.Length);
+            return bytes;
         }
     }
 }
