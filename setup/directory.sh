@@ -41,7 +41,4 @@ ldapsearch -x -H ldap://127.0.0.1 -b dc=landetro,dc=local "(sAMAccountName=jsmit
 if ! pgrep -f "dnsmasq --conf-file=$PWD/dnsmasq.conf" >/dev/null; then
   dnsmasq --conf-file="$PWD/dnsmasq.conf"
 fi
-for i in $(seq 1 10); do
-  (exec 3<>/dev/udp/127.0.0.1/53) 2>/dev/null && break; sleep 1
-done
 echo "directory: slapd on 127.0.0.1:389, dnsmasq on 127.0.0.1:53"

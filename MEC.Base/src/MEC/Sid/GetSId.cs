@@ -185,7 +185,11 @@ namespace MEC.Sid
                 {
                     if (f.Key == ADFilters.Domain)
                     {
-                        baseDn = f.Value.Contains("=") ? f.Value : DirectoryConnection.DomainDn(f.Value);
+                        // A DN, a DNS name, or the short (NetBIOS) name of the machine's own domain.
+                        if (f.Value.Contains("=") || f.Value.Contains("."))
+                            baseDn = f.Value.Contains("=") ? f.Value : DirectoryConnection.DomainDn(f.Value);
+                        else if (!string.Equals(f.Value, DirectoryConnection.DnsName(baseDn).Split('.')[0], StringComparison.OrdinalIgnoreCase))
+                            baseDn = DirectoryConnection.DomainDn(f.Value);
                         continue;
                     }
                     terms.Add(Term(f.Key, f.Value));
