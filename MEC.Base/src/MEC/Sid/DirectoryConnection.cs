@@ -31,14 +31,19 @@ namespace MEC.Sid
             var parts = server.Split(':');
             if (parts.Length > 1 && int.TryParse(parts[1], out var p))
                 port = p;
-            dc._conn.SecureSocketLayer = ssl;
-            dc._conn.Connect(parts[0], port > 0 ? port : (ssl ? 636 : 389));
-            if (!string.IsNullOrEmpty(user))
+            try
             {
-                if (!dc.Bind(dc.FindDn(user) ?? user, password))
+                dc._conn.SecureSocketLayer = ssl;
+                dc._conn.Connect(parts[0], port > 0 ? port : (ssl ? 636 : 389));
+                if (!string.IsNullOrEmpty(user) && !dc.Bind(dc.FindDn(user) ?? user, password))
                     throw new UnauthorizedAccessException("Invalid credentials for " + user);
+                return dc;
             }
-            return dc;
+            catch
+            {
+                dc.Dispose();
+                throw;
+            }
         }
 
         /// <summary>Binds as dn; false when the directory refuses the credentials.</summary>
