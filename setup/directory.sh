@@ -38,7 +38,7 @@ ldapadd -c -x -H ldap://127.0.0.1 -D cn=admin,DC=LANDETRODomain -w $ADMINPW -f s
 ldapsearch -x -H ldap://127.0.0.1 -b dc=landetro,dc=local "(sAMAccountName=jsmith)" dn | grep -q "^dn:"
 
 # dnsmasq on 127.0.0.1:53 with the MX the DNS test asks for; no upstream servers
-if ! pgrep -f "dnsmasq --conf-file=$PWD/dnsmasq.conf" >/dev/null; then
+if ! pgrep -f "dnsmasq --conf-file=.*setup/directory/dnsmasq.conf" >/dev/null; then
   dnsmasq --conf-file="$PWD/dnsmasq.conf"
 fi
 echo "directory: slapd on 127.0.0.1:389, dnsmasq on 127.0.0.1:53"
