@@ -10,25 +10,20 @@ using MEC.Sid;
 
 namespace System.DirectoryServices.AccountManagement
 {
-    public enum ContextType { Machine, Domain, ApplicationDirectory }
+    public enum ContextType { Machine, Domain }
 
-    public enum IdentityType { SamAccountName, Name, UserPrincipalName, DistinguishedName, Sid, Guid }
+    public enum IdentityType { Name }
 
     public class PrincipalContext : IDisposable
     {
         internal DirectoryConnection Connection { get; }
         internal string BaseDn { get; }
 
-        public ContextType ContextType { get; }
-        public string Name { get; }
-
         public PrincipalContext(ContextType contextType) : this(contextType, null) { }
 
         /// <summary>A domain named by its DNS name (or none for the machine's own domain), or the machine.</summary>
         public PrincipalContext(ContextType contextType, string name)
         {
-            ContextType = contextType;
-            Name = name;
             Connection = DirectoryConnection.Open(null);
             BaseDn = contextType == ContextType.Domain && !string.IsNullOrEmpty(name)
                 ? (name.Contains("=") ? name : DirectoryConnection.DomainDn(name))
@@ -58,9 +53,6 @@ namespace System.DirectoryServices.AccountManagement
         }
 
         public SecurityIdentifier Sid => Entry.GetBytes("objectSid") is byte[] sid ? new SecurityIdentifier(sid, 0) : null;
-        public string Name => Entry.Get("cn");
-        public string SamAccountName => Entry.Get("sAMAccountName");
-        public string DistinguishedName => Entry.Dn;
 
         internal static readonly string[] Attributes = { "objectClass", "objectSid", "cn", "sAMAccountName", "member" };
 
@@ -81,27 +73,11 @@ namespace System.DirectoryServices.AccountManagement
     {
         internal GroupPrincipal(PrincipalContext context, DirectoryItem entry) : base(context, entry) { }
 
-        /// <summary>The group named ("DOMAIN\name" or "name"), with that SID, or that DN; null if none.</summary>
+        /// <summary>The group named ("DOMAIN\name" or "name"); null if none.</summary>
         public static GroupPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
         {
-            string filter;
-            switch (identityType)
-            {
-                case IdentityType.Sid:
-                    var sid = new SecurityIdentifier(identityValue);
-                    var bytes = new byte[sid.BinaryLength];
-                    sid.GetBinaryForm(bytes, 0);
-                    filter = $"(objectSid={DirectoryConnection.EscapeBytes(bytes)})";
-                    break;
-                case IdentityType.DistinguishedName:
-                    filter = $"(distinguishedName={DirectoryConnection.Escape(identityValue)})";
-                    break;
-                default:
-                    var name = DirectoryConnection.Escape(identityValue.Substring(identityValue.IndexOf('\\') + 1));
-                    filter = $"(|(sAMAccountName={name})(cn={name}))";
-                    break;
-            }
-            var entry = context.Connection.Search(context.BaseDn, $"(&(objectClass=group){filter})", Attributes, 1).FirstOrDefault();
+            var name = DirectoryConnection.Escape(identityValue.Substring(identityValue.IndexOf('\\') + 1));
+            var entry = context.Connection.Search(context.BaseDn, $"(&(objectClass=group)(|(sAMAccountName={name})(cn={name})))", Attributes, 1).FirstOrDefault();
             return entry == null ? null : new GroupPrincipal(context, entry);
         }
 
@@ -109,7 +85,7 @@ namespace System.DirectoryServices.AccountManagement
         public PrincipalSearchResult<Principal> GetMembers(bool recursive)
         {
             var members = new List<Principal>();
-            Collect(this, recursive, members, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { DistinguishedName });
+            Collect(this, recursive, members, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { Entry.Dn });
             return new PrincipalSearchResult<Principal>(members);
         }
 

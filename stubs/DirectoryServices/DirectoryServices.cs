@@ -83,7 +83,7 @@ namespace System.DirectoryServices
         public PropertyValueCollection this[string propertyName] => new PropertyValueCollection(Values.Of(_item, propertyName));
     }
 
-    public class PropertyValueCollection : IEnumerable
+    public class PropertyValueCollection
     {
         private readonly List<object> _values;
         internal PropertyValueCollection(List<object> values) { _values = values; }
@@ -91,21 +91,20 @@ namespace System.DirectoryServices
         public object this[int index] => _values[index];
         /// <summary>null with no value, the value with one, all values as an array with more.</summary>
         public object Value => _values.Count == 0 ? null : _values.Count == 1 ? _values[0] : _values.ToArray();
-        public IEnumerator GetEnumerator() => _values.GetEnumerator();
     }
 
     public class DirectorySearcher : IDisposable
     {
         public DirectorySearcher(DirectoryEntry searchRoot, string filter, string[] propertiesToLoad)
         {
-            SearchRoot = searchRoot;
-            Filter = filter;
-            PropertiesToLoad = propertiesToLoad;
+            _searchRoot = searchRoot;
+            _filter = filter;
+            _propertiesToLoad = propertiesToLoad;
         }
 
-        public DirectoryEntry SearchRoot { get; set; }
-        public string Filter { get; set; }
-        public string[] PropertiesToLoad { get; set; }
+        private readonly DirectoryEntry _searchRoot;
+        private readonly string _filter;
+        private readonly string[] _propertiesToLoad;
 
         public SearchResult FindOne() => Find(1).FirstOrDefault();
 
@@ -113,9 +112,9 @@ namespace System.DirectoryServices
 
         private List<SearchResult> Find(int max)
         {
-            SearchRoot.Ldap(out var server, out var baseDn);
-            using (var dc = DirectoryConnection.Open(server, SearchRoot.Username, SearchRoot.Password))
-                return dc.Search(baseDn, LdapFilter(Filter), PropertiesToLoad, max).Select(e => new SearchResult(e)).ToList();
+            _searchRoot.Ldap(out var server, out var baseDn);
+            using (var dc = DirectoryConnection.Open(server, _searchRoot.Username, _searchRoot.Password))
+                return dc.Search(baseDn, LdapFilter(_filter), _propertiesToLoad, max).Select(e => new SearchResult(e)).ToList();
         }
 
         /// <summary>
@@ -155,7 +154,6 @@ namespace System.DirectoryServices
     {
         private readonly DirectoryItem _item;
         internal SearchResult(DirectoryItem item) { _item = item; }
-        public string Path => "LDAP://" + _item.Dn;
         public ResultPropertyCollection Properties => new ResultPropertyCollection(_item);
     }
 
@@ -171,7 +169,6 @@ namespace System.DirectoryServices
     {
         private readonly List<object> _values;
         internal ResultPropertyValueCollection(List<object> values) { _values = values; }
-        public int Count => _values.Count;
         public object this[int index] => _values[index];
         public IEnumerator GetEnumerator() => _values.GetEnumerator();
     }
@@ -180,7 +177,6 @@ namespace System.DirectoryServices
     {
         private readonly List<SearchResult> _results;
         internal SearchResultCollection(List<SearchResult> results) { _results = results; }
-        public int Count => _results.Count;
         public IEnumerator GetEnumerator() => _results.GetEnumerator();
         public void Dispose() { }
     }

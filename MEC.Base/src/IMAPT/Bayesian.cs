@@ -9,7 +9,7 @@ namespace IMAPT
     /// </summary>
     public static class Bayesian
     {
-        public const uint DefaultThreshold = 500;
+        private const uint DefaultThreshold = 500;
         private const uint ErrorFileNotFound = 2;
         private const uint ErrorInvalidData = 13;
 

@@ -13,21 +13,19 @@ namespace IMAPT
     /// </summary>
     public class IMAPTTest
     {
-        public const uint Success = 0;
-        public const uint ConnectFailed = 1;
-        public const uint LoginFailed = 2;
-        public const uint FolderFailed = 3;
-        public const uint Cancelled = 4;
-        public const uint PathNotFound = 5;
+        private const uint Success = 0;
+        private const uint ConnectFailed = 1;
+        private const uint LoginFailed = 2;
+        private const uint FolderFailed = 3;
+        private const uint Cancelled = 4;
+        private const uint PathNotFound = 5;
 
         private CancellationTokenSource _cancel = new CancellationTokenSource();
         private string _lastError = string.Empty;
 
-        public string ProductFolder { get; private set; }
-
+        /// <summary>The product's folder; 0 when it exists.</summary>
         public uint SetProductFolder(string folder)
         {
-            ProductFolder = folder;
             if (Directory.Exists(folder))
                 return Success;
             _lastError = "Folder not found: " + folder;

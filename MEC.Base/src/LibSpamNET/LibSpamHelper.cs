@@ -39,7 +39,7 @@ namespace LibSpamNET
         /// Distinct tokens of one message: subject words ("subject:" prefix), body words, and each
         /// attachment's name and size class ("attach:", "attachsize:" with the size's power of two).
         /// </summary>
-        public static HashSet<string> Tokens(string subject, string body, List<string> attachmentNames, List<long> attachmentSizes)
+        private static HashSet<string> Tokens(string subject, string body, List<string> attachmentNames, List<long> attachmentSizes)
         {
             var tokens = new HashSet<string>(StringComparer.Ordinal);
             foreach (Match m in Word.Matches(subject ?? string.Empty))
@@ -54,7 +54,7 @@ namespace LibSpamNET
         }
 
         /// <summary>The tokens of a whole message (MIME): its subject, text (or HTML without tags) and attachments.</summary>
-        public static HashSet<string> Tokens(byte[] message)
+        private static HashSet<string> Tokens(byte[] message)
         {
             using (var stream = new MemoryStream(message))
             {

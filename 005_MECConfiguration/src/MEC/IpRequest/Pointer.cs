@@ -58,23 +58,20 @@ namespace MEC.IpRequest
         }
     }
 
-    /// <summary>A resource record: owner name, type, class, time to live and its data.</summary>
+    /// <summary>A resource record: owner name, type, class, time to live and its data (only type and A data are kept).</summary>
     [Serializable]
     public abstract class ResourceRecord
     {
-        public string Domain { get; }
         public DnsType Type { get; }
-        public DnsClass Class { get; }
-        public int Ttl { get; }
         /// <summary>The parsed data for A records; null for types this library does not read.</summary>
         public RecordBase Record { get; }
 
         protected ResourceRecord(Pointer pointer)
         {
-            Domain = pointer.ReadDomain();
+            pointer.ReadDomain();
             Type = (DnsType)pointer.ReadShort();
-            Class = (DnsClass)pointer.ReadShort();
-            Ttl = pointer.ReadInt();
+            pointer.ReadShort(); // class
+            pointer.ReadInt(); // time to live
             int length = pointer.ReadShort();
             if (Type == DnsType.ANAME && length == 4)
                 Record = new ANameRecord(pointer);

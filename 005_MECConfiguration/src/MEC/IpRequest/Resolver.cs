@@ -50,8 +50,6 @@ namespace MEC.IpRequest
     {
         private readonly List<Question> _questions = new List<Question>();
 
-        public bool RecursionDesired { get; set; } = true;
-
         public void AddQuestion(Question question)
         {
             _questions.Add(question ?? throw new ArgumentNullException(nameof(question)));
@@ -59,7 +57,7 @@ namespace MEC.IpRequest
 
         internal byte[] GetMessage(ushort id)
         {
-            var message = new List<byte> { (byte)(id >> 8), (byte)id, (byte)(RecursionDesired ? 1 : 0), 0, (byte)(_questions.Count >> 8), (byte)_questions.Count, 0, 0, 0, 0, 0, 0 };
+            var message = new List<byte> { (byte)(id >> 8), (byte)id, 1 /* recursion desired */, 0, (byte)(_questions.Count >> 8), (byte)_questions.Count, 0, 0, 0, 0, 0, 0 };
             foreach (var q in _questions)
                 q.Write(message);
             return message.ToArray();
@@ -71,8 +69,6 @@ namespace MEC.IpRequest
     public class Response
     {
         public ReturnCode ReturnCode { get; }
-        public bool AuthoritativeAnswer { get; }
-        public bool MessageTruncated { get; }
         public Answer[] Answers { get; }
         public NameServer[] NameServers { get; }
         public AdditionalRecord[] AdditionalRecords { get; }
@@ -81,8 +77,6 @@ namespace MEC.IpRequest
         {
             var pointer = new Pointer(message, 2);
             var flags = pointer.ReadShort();
-            AuthoritativeAnswer = (flags & 0x0400) != 0;
-            MessageTruncated = (flags & 0x0200) != 0;
             ReturnCode = (ReturnCode)Math.Min(flags & 0x000F, (int)ReturnCode.Other);
             int questions = pointer.ReadShort(), answers = pointer.ReadShort(), nameServers = pointer.ReadShort(), additional = pointer.ReadShort();
             for (var i = 0; i < questions; i++)

@@ -26,7 +26,6 @@ namespace LANDETRO.UserLookups.Ldap
     /// <summary>A user found over LDAP.</summary>
     public interface LDAPUser
     {
-        string DistinguishedName { get; }
     }
 
     /// <summary>
@@ -56,7 +55,7 @@ namespace LANDETRO.UserLookups.Ldap
             var filter = searchString.StartsWith("(") ? searchString
                 : $"(|(mail={DirectoryConnection.Escape(searchString, true)})(proxyAddresses=smtp:{DirectoryConnection.Escape(searchString, true)}))";
             var entry = Connection.Search(_baseDn, filter, new[] { "cn" }, 1).FirstOrDefault();
-            return entry == null ? null : new Found(entry.Dn);
+            return entry == null ? null : new Found();
         }
 
         /// <summary>The naming contexts (base DNs) the server holds.</summary>
@@ -66,8 +65,6 @@ namespace LANDETRO.UserLookups.Ldap
 
         private class Found : LDAPUser
         {
-            public Found(string dn) { DistinguishedName = dn; }
-            public string DistinguishedName { get; }
         }
     }
 }
