@@ -1,5 +1,5 @@
 
-namespace CentralizedConstants
+namespace MEC.Configuration.CentralizedConstants
 {
     public interface ICentralizedConstants
     {
