@@ -647,7 +647,7 @@ namespace MEC.Configuration
                             // Type 0 is stored for a valid mail address and 1 for anything else.
                             // On read the type is taken from the presence of '@' instead, so the
                             // two tests can disagree.
-                            if (!this.IsEmailValid(exclusion.Object, true))
+                            if (!IsEmailValid(exclusion.Object, true))
                             {
                                 type = 1;
                             }

@@ -11,7 +11,6 @@ using MEC.NotificationServices;
 using MailEssentials.Logger;
 using MEC.ConfigurationServices;
 
-using System.DirectoryServices.ActiveDirectory;
 
 using MailEssentials.Utilities;
 

@@ -642,7 +642,7 @@ namespace MEC.Configuration
         /// block reason, 2048 delete.
         /// </summary>
         private void SaveActions(MEC.Configuration.Base.GenericActionsObj actions, string stringId,
-            System.Data.OleDb.OleDbConnection connection, bool isLogOnly, System.Data.OleDb.OleDbTransaction transaction = null)
+            System.Data.OleDb.OleDbConnection connection, bool isLogOnly = false, System.Data.OleDb.OleDbTransaction transaction = null)
         {
             if (connection != null)
             {

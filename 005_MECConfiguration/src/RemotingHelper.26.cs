@@ -33,29 +33,22 @@ namespace MEC.Configuration
         #endregion
 
         #region Private Fields
-        private readonly IRegistryServices _registryServices;
-        private object clientConfigurationStatsLock;
+        private readonly IRegistryServices _registryServices = new RegistryServices();
+        private object clientConfigurationStatsLock = new object();
         private readonly ILicensingServiceFactory _licensingServiceFactory;
         #endregion
 
         #region Private Properties
-        private string EmailSecurityRegistryPath { get; }
-        private string SuiteRegistryPath { get; }
         #endregion
 
         #region Public Properties
-        public string SuitePath { get; }
 
-        private string InstanceId { get; }
-        private string MajorVers { get; }
         private OutlookPluginStats OutlookPluginStats { get; set; }
         public int GlobalLegitCount { get; set; }
         public int GlobalMalwareCount { get; set; }
         public int GlobalContentCount { get; set; }
         public int GlobalSpamCount { get; set; }
         public int GlobalFailedCount { get; set; }
-        public bool GlobalIsNewVersion { get; set; }
-        public Release GlobalLatestVersion { get; set; }
         #endregion
 
         #region Private Methods

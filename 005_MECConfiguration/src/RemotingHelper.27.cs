@@ -8,7 +8,6 @@ using System.Data;
 using System.Text;
 using System.Threading;
 using System.DirectoryServices;
-using System.DirectoryServices.ActiveDirectory;
 using System.Xml.Serialization;
 using System.Diagnostics;
 using System.ServiceModel;

@@ -42,6 +42,16 @@ namespace MEC.ConfigurationServices
         }
 
         /// <summary>
+        /// Takes the rule database access of a caller that brings its own (before Init).
+        /// </summary>
+        public void PreInit(MEC.Configuration.Base.IGfidbWrapper wrapper)
+        {
+            GfidbWrapper = wrapper;
+        }
+
+        public MEC.Configuration.Base.IGfidbWrapper GfidbWrapper { get; private set; }
+
+        /// <summary>
         /// Opens the rules database under folder (null: the ProductPath setting, else the
         /// program's folder), creating it from the schema when missing.
         /// </summary>

@@ -7,6 +7,7 @@ using MailEssentials.ControlLists.GWL;
 using MailEssentials.ControlLists.PerimeterSmtp;
 using MailEssentials.ControlLists.Personal.Blacklist;
 using MailEssentials.ControlLists.Personal.Whitelist;
+using MEC.Configuration.Base;
 
 namespace MailEssentials.ControlLists
 {
@@ -64,6 +65,9 @@ namespace MailEssentials.ControlLists
         public CAWL_DBHandler GetAutoWhitelistDB() { return new CAWL_DBHandler(setupType); }
         public CPerSmtp_DBHandler GetPerimeterSmtpServerDB() { return new CPerSmtp_DBHandler(setupType); }
         public CContCheck_DBHandler GetKeywordFilteringDB() { return new CContCheck_DBHandler(setupType); }
+        public SmtpUser.CSmtpUser_DBHandler GetSmtpUserDB() { return new SmtpUser.CSmtpUser_DBHandler(setupType); }
+        public AntiVirus.CVirusScan_DBHandler<AntiVirusRules.VirusScan> GetVirusScanDB() { return new AntiVirus.CVirusScan_DBHandler<AntiVirusRules.VirusScan>(setupType); }
+        public AntiVirus.CVirusScan_DBHandler<AntiVirusRules.VirusScanList> GetVirusScanListDB() { return new AntiVirus.CVirusScan_DBHandler<AntiVirusRules.VirusScanList>(setupType); }
     }
 
     /// <summary>

@@ -73,6 +73,24 @@ namespace MailEssentials.ControlLists
                 return cmd.ExecuteNonQuery();
         }
 
+        /// <summary>
+        /// Runs the statement once per row of values, all in one transaction.
+        /// </summary>
+        protected void ExecuteAll(string sql, System.Collections.Generic.IEnumerable<object[]> rows)
+        {
+            using (var conn = Open())
+            using (var tx = conn.BeginTransaction())
+            {
+                foreach (object[] values in rows)
+                    using (var cmd = Command(conn, sql, values))
+                    {
+                        cmd.Transaction = tx;
+                        cmd.ExecuteNonQuery();
+                    }
+                tx.Commit();
+            }
+        }
+
         protected object Scalar(string sql, params object[] values)
         {
             using (var conn = Open())

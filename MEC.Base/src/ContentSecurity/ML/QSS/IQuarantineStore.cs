@@ -30,6 +30,8 @@ namespace ContentSecurity.ML.QSS
     {
         string FilterDisplayName { get; set; }
         string SpamFilterDefString { get; set; }
+        /// <summary>The item filter (a QuarComplexFilter as XML).</summary>
+        string FilterDefString { get; set; }
         bool AutoPurgeEnabled { get; set; }
         int AutoPurgeInterval { get; set; }
         bool RssFeedEnabled { get; set; }
@@ -45,6 +47,7 @@ namespace ContentSecurity.ML.QSS
     {
         public string FilterDisplayName { get; set; }
         public string SpamFilterDefString { get; set; }
+        public string FilterDefString { get; set; }
         public bool AutoPurgeEnabled { get; set; }
         public int AutoPurgeInterval { get; set; }
         public bool RssFeedEnabled { get; set; }

@@ -66,4 +66,11 @@ namespace MEC.Configuration.Base
         {
         }
     }
+
+    /// <summary>An address of the SMTP user list.</summary>
+    [Serializable]
+    public class SmtpUser
+    {
+        public string Mail { get; set; }
+    }
 }

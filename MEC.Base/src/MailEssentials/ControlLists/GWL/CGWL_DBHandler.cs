@@ -1,3 +1,8 @@
+using System.Collections.Generic;
+using System.Linq;
+using MEC.Configuration.Base.ControlLists;
+using Mono.Data.Sqlite;
+
 namespace MailEssentials.ControlLists.GWL
 {
     /// <summary>
@@ -25,6 +30,24 @@ namespace MailEssentials.ControlLists.GWL
             if (string.IsNullOrWhiteSpace(email))
                 return false;
             return Execute("INSERT OR REPLACE INTO global_whitelist (email, type, description) VALUES (@p0, @p1, @p2)", email.Trim(), type, description ?? string.Empty) == 1;
+        }
+
+        public bool AddOrUpdate(List<GlobalWhitelist> entries)
+        {
+            ExecuteAll("INSERT OR REPLACE INTO global_whitelist (email, type, description) VALUES (@p0, @p1, @p2)",
+                entries.Select(e => new object[] { e.Email.Trim(), (int)e.Type, e.Description ?? string.Empty }));
+            return true;
+        }
+
+        public List<GlobalWhitelist> GetAllGlobalWhitelist()
+        {
+            var result = new List<GlobalWhitelist>();
+            using (SqliteConnection conn = Open())
+            using (SqliteCommand cmd = new SqliteCommand("SELECT email, type, description FROM global_whitelist ORDER BY email", conn))
+            using (SqliteDataReader reader = cmd.ExecuteReader())
+                while (reader.Read())
+                    result.Add(new GlobalWhitelist(reader.GetString(0), (EmailType)reader.GetInt32(1), reader.IsDBNull(2) ? string.Empty : reader.GetString(2)));
+            return result;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using MEC.Configuration.Base.ControlLists;
 
 namespace MailEssentials.ControlLists.Personal.Blacklist
 {
@@ -12,6 +13,8 @@ namespace MailEssentials.ControlLists.Personal.Blacklist
         }
 
         public bool GetIsPersonalBlocklistEnabled() { return IsEnabled(); }
+
+        public bool AddOrUpdate(List<PersonalBlacklist> entries) { return AddOrUpdate((IEnumerable<PersonalListEntry>)entries); }
 
         public List<string> GetBlacklistedEmails(string sid) { return List(sid); }
 

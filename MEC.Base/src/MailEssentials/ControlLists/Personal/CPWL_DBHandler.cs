@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using MEC.Configuration.Base.ControlLists;
 
 namespace MailEssentials.ControlLists.Personal.Whitelist
 {
@@ -10,6 +11,8 @@ namespace MailEssentials.ControlLists.Personal.Whitelist
         public CPWL_DBHandler(SetupType setupType) : base(setupType, "personal_whitelist", "pwl_enabled")
         {
         }
+
+        public bool AddOrUpdate(List<PersonalWhitelist> entries) { return AddOrUpdate((IEnumerable<PersonalListEntry>)entries); }
 
         public List<string> GetWhitelistedEmails(string sid) { return List(sid); }
 

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using MEC.Configuration.Base.ControlLists;
 using Mono.Data.Sqlite;
 
 namespace MailEssentials.ControlLists.Personal
@@ -37,6 +39,16 @@ namespace MailEssentials.ControlLists.Personal
             if (string.IsNullOrWhiteSpace(sid) || string.IsNullOrWhiteSpace(email))
                 return false;
             return Execute("INSERT OR IGNORE INTO " + table + " (sid, email) VALUES (@p0, @p1)", sid, email.Trim()) == 1;
+        }
+
+        /// <summary>
+        /// Adds each user's address not yet listed.
+        /// </summary>
+        protected bool AddOrUpdate(IEnumerable<PersonalListEntry> entries)
+        {
+            ExecuteAll("INSERT OR IGNORE INTO " + table + " (sid, email) VALUES (@p0, @p1)",
+                entries.Select(e => new object[] { e.SID, e.Email.Trim() }));
+            return true;
         }
 
         /// <summary>
