@@ -320,8 +320,8 @@ namespace MEC.Configuration
         }
 
         /// <summary>
-        /// Keeps the size of the malware quarantine at hand; with true, again every hour until
-        /// UnInit.
+        /// Keeps the size of the malware quarantine at hand; with true, again every hour while
+        /// stopEvent is not set.
         /// </summary>
         private void GetMalwareQuarantineStoreSizeThread(object repeat)
         {
@@ -396,7 +396,16 @@ namespace MEC.Configuration
                     WriteToLogFile("error: UploadUsageInfoInit: " + ex.Message);
                 }
             }
-            while (!stopEvent.WaitOne(TimeSpan.FromDays(30)));
+            while (!WaitDays(30));
+        }
+
+        /// <summary>Waits the days (one at a time: a wait is at most 24 days); true when stopEvent was set first.</summary>
+        private bool WaitDays(int days)
+        {
+            for (int day = 0; day < days; day++)
+                if (stopEvent.WaitOne(TimeSpan.FromDays(1)))
+                    return true;
+            return false;
         }
 
         /// <summary>Rebuilds the dashboard file now and then every hour.</summary>

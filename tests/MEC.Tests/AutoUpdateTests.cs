@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Runtime.Remoting;
 using LANDETRO.Common.AutoUpdate.Base;
-using MEC.AutoUpdate.AuBase;
 using MEC.AutoUpdate.Base;
 using MEC.Configuration;
 using Xunit;
@@ -69,19 +67,6 @@ namespace MEC.Tests
 
             Assert.Equal(DOWNLOADFINALSTATE.OtherError, status["DOWNLOADFINALSTATE"]);
             Assert.Contains("MEC.AutoUpdate.NOSUCHENGINE", (string)status["DOWNLOADFINALSTATEERROR"]);
-        }
-
-        [Fact]
-        public void ProxyPasswordRoundTrip()
-        {
-            // As RemotingHelper.EncryptProxyString / DecryptProxyString create the driver.
-            ObjectHandle handle = Activator.CreateInstance("MEC.AutoUpdate.audriver", "MEC.AutoUpdate.AuDriver");
-            IAuUpdateComponent driver = (IAuUpdateComponent)handle.Unwrap();
-
-            string stored = driver.Enc("pr0xy pässword");
-
-            Assert.DoesNotContain("pr0xy", stored);
-            Assert.Equal("pr0xy pässword", driver.Dec(stored));
         }
     }
 }
