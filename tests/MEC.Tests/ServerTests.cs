@@ -47,7 +47,11 @@ namespace MEC.Tests
         }
     }
 
-    /// <summary>The jobs of the configuration server, called through RemotingActivator as the web site does.</summary>
+    /// <summary>
+    /// The jobs of the configuration server, called through RemotingActivator as the web site
+    /// does. The server's setup writes the registry, so the setup tests do not run meanwhile.
+    /// </summary>
+    [Collection("Registry")]
     public class ServerTests : IClassFixture<ServerFixture>
     {
         private readonly ServerFixture server;

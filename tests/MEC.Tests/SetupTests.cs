@@ -9,6 +9,7 @@ using Xunit;
 
 namespace MEC.Tests
 {
+    [Collection("Registry")]
     public class SetupTests
     {
         [Fact]
