@@ -10,6 +10,8 @@ using MEC.Configuration;
 using MEC.Configuration.Base;
 using MEC.ConfigurationServices;
 using MEC.NotificationServices;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace MEC.Server
 {
@@ -64,7 +66,9 @@ namespace MEC.Server
             Console.WriteLine("listening on tcp://127.0.0.1:" + port + " (" + string.Join(", ", served.Keys) + ")");
 
             var stop = new ManualResetEvent(false);
-            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
+            // Ctrl+C: SIGINT, whether or not the console is a terminal.
+            var interrupt = new UnixSignal(Signum.SIGINT);
+            new Thread(() => { interrupt.WaitOne(); stop.Set(); }) { IsBackground = true }.Start();
             new Thread(() => { while (Console.In.ReadLine() != null) { } stop.Set(); }) { IsBackground = true }.Start();
             stop.WaitOne();
 

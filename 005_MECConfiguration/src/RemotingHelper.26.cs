@@ -43,7 +43,7 @@ namespace MEC.Configuration
 
         #region Public Properties
 
-        private OutlookPluginStats OutlookPluginStats { get; set; }
+        private OutlookPluginStats OutlookPluginStats { get => _OutlookPluginStats; set => _OutlookPluginStats = value; }
         public int GlobalLegitCount { get; set; }
         public int GlobalMalwareCount { get; set; }
         public int GlobalContentCount { get; set; }
