@@ -430,26 +430,51 @@ namespace MEC.Configuration
         #endregion
 
         #region Dashboard log
+        private readonly DkimLogStatusTracker dkimLogStatus = new DkimLogStatusTracker();
+        private readonly Stopwatch dkimClock = Stopwatch.StartNew();
+
         /// <summary>
-        /// Stores a dashboard event in Data/emaillog.db (SQLite, standing in for the dashboard's
-        /// Firebird database) and sets its Id.
+        /// The dashboard events: Data/emaillog.db (SQLite, standing in for the dashboard's
+        /// Firebird database), its table created when missing.
         /// </summary>
-        private void InsertLogItem(EmailLog item)
+        private SqliteConnection OpenEmailLog()
         {
-            string file = Path.Combine(EmailSecurityDataFolder, "emaillog.db");
-            using (var conn = new SqliteConnection("Data Source=" + file + ";Version=3;"))
+            var conn = new SqliteConnection("Data Source=" + Path.Combine(EmailSecurityDataFolder, "emaillog.db") + ";Version=3;");
+            conn.Open();
+            using (var cmd = new SqliteCommand("CREATE TABLE IF NOT EXISTS email_log (id INTEGER PRIMARY KEY AUTOINCREMENT, message_id TEXT, scan_time TEXT, received_time TEXT, sender TEXT, recipient TEXT, subject TEXT, scan_result INTEGER, scan_direction INTEGER, scan_action INTEGER, scan_action_cat INTEGER, scan_module INTEGER, guid TEXT, dkim_signed INTEGER)", conn))
+                cmd.ExecuteNonQuery();
+            return conn;
+        }
+
+        /// <summary>Stores a dashboard event and sets its Id.</summary>
+        public void InsertLogItem(EmailLog item)
+        {
+            using (SqliteConnection conn = OpenEmailLog())
+            using (var cmd = new SqliteCommand("INSERT INTO email_log (message_id, scan_time, received_time, sender, recipient, subject, scan_result, scan_direction, scan_action, scan_action_cat, scan_module, guid, dkim_signed) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11, @p12); SELECT last_insert_rowid();", conn))
             {
-                conn.Open();
-                using (var cmd = new SqliteCommand("CREATE TABLE IF NOT EXISTS email_log (id INTEGER PRIMARY KEY AUTOINCREMENT, message_id TEXT, scan_time TEXT, received_time TEXT, sender TEXT, recipient TEXT, subject TEXT, scan_result INTEGER, scan_direction INTEGER, scan_action INTEGER, scan_action_cat INTEGER, scan_module INTEGER, guid TEXT, dkim_signed INTEGER)", conn))
-                    cmd.ExecuteNonQuery();
-                using (var cmd = new SqliteCommand("INSERT INTO email_log (message_id, scan_time, received_time, sender, recipient, subject, scan_result, scan_direction, scan_action, scan_action_cat, scan_module, guid, dkim_signed) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11, @p12); SELECT last_insert_rowid();", conn))
-                {
-                    object[] values = { item.MessageId, item.ScanDateTime.ToString("o"), item.ReceivedDateTime.ToString("o"), item.Sender, item.Recipient, item.Subject,
-                        (int)item.ScanResult, (int)item.ScanDirection, item.ScanAction, (int)item.ScanActionCat, (int)item.ScanModule, item.Guid, item.IsDkimSigned ? 1 : 0 };
-                    for (int i = 0; i < values.Length; i++)
-                        cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
-                    item.Id = Convert.ToInt32(cmd.ExecuteScalar());
-                }
+                object[] values = { item.MessageId, item.ScanDateTime.ToString("o"), item.ReceivedDateTime.ToString("o"), item.Sender, item.Recipient, item.Subject,
+                    (int)item.ScanResult, (int)item.ScanDirection, item.ScanAction, (int)item.ScanActionCat, (int)item.ScanModule, item.Guid, item.IsDkimSigned ? 1 : 0 };
+                for (int i = 0; i < values.Length; i++)
+                    cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+                item.Id = Convert.ToInt32(cmd.ExecuteScalar());
+            }
+        }
+
+        /// <summary>
+        /// Stores the event of an outgoing message; when the message is already reported as
+        /// DKIM-signed the entry says so, else it waits for that report (one hour at most).
+        /// </summary>
+        public void InsertLogItem(EmailLog item, string uniqueEmailId)
+        {
+            InsertLogItem(item);
+            if (!dkimLogStatus.RegisterLog(uniqueEmailId, item, dkimClock.Elapsed))
+                return;
+            item.IsDkimSigned = true;
+            using (SqliteConnection conn = OpenEmailLog())
+            using (var cmd = new SqliteCommand("UPDATE email_log SET dkim_signed = 1 WHERE id = @p0", conn))
+            {
+                cmd.Parameters.AddWithValue("@p0", item.Id);
+                cmd.ExecuteNonQuery();
             }
         }
         #endregion
