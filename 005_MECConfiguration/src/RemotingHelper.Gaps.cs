@@ -10,7 +10,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Text;
 using System.Threading;
 using System.Xml.Serialization;
 using LANDETRO.Common.AutoUpdate.Base;
