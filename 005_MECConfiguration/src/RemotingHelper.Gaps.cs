@@ -122,6 +122,8 @@ namespace MEC.Configuration
             return EmailSecurityRegistryPath;
         }
 
+        private static readonly object logFileLock = new object();
+
         private void WriteToLogFile(string message)
         {
             WriteToLogFile(message, logCategory);
@@ -138,8 +140,9 @@ namespace MEC.Configuration
             {
                 string folder = Path.Combine(EmailSecurityFolder, "Logs");
                 Directory.CreateDirectory(folder);
-                File.AppendAllText(Path.Combine(folder, category + ".log"),
-                    DateTime.Now.ToString(DateFormat, CultureInfo.InvariantCulture) + " " + message + Environment.NewLine);
+                lock (logFileLock)
+                    File.AppendAllText(Path.Combine(folder, category + ".log"),
+                        DateTime.Now.ToString(DateFormat, CultureInfo.InvariantCulture) + " " + message + Environment.NewLine);
             }
             catch (Exception ex)
             {

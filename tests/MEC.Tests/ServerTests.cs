@@ -95,7 +95,7 @@ namespace MEC.Tests
         [Fact]
         public void BlockListImportRunsToItsEnd()
         {
-            byte[] list = Encoding.UTF8.GetBytes("spam@bad.example\nbulk@bad.example\nspam@bad.example\n");
+            byte[] list = Encoding.UTF8.GetBytes("spam@bad.example\nbulk@bad.example\nspam@bad.example\nno address\n");
 
             Assert.True(helper.ImportBlockList(list, "txt"));
             ImportStatusObj status = helper.GetImportStatus(ItemInProgress.BlockList);
