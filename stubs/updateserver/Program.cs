@@ -1,6 +1,7 @@
 // Stands in for the engine update server (https://update.example/license/update.key): answers the form POST the
 // auto-update plug-ins and core send with the file that its "path" field names, read from a folder (404 if missing).
-// It checks no licence: the form's key is not looked at.
+// It checks no licence: the form's key is not looked at. A GET is answered with the file at its path under the
+// folder (the new-build check's release.xml).
 // Usage: mono updateserver.exe <folder> <certificate.pfx> [port]   (listens on 127.0.0.1, port 443 by default)
 using System;
 using System.IO;
@@ -55,8 +56,9 @@ static class UpdateServer
                 string path = null;
                 foreach (string field in Encoding.ASCII.GetString(body).Split('&'))
                     if (field.StartsWith("path=")) path = Uri.UnescapeDataString(field.Substring(5));
+                if (request[0] == "GET") path = request[1];
                 string file = path == null ? null : Path.GetFullPath(Path.Combine(root, path.TrimStart('/')));
-                if (request[0] != "POST" || request[1] != "/license/update.key" || file == null
+                if (!(request[0] == "GET" || (request[0] == "POST" && request[1] == "/license/update.key")) || file == null
                     || !file.StartsWith(root + "/") || !File.Exists(file))
                 {
                     Write(ssl, "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
@@ -64,11 +66,11 @@ static class UpdateServer
                     return;
                 }
                 byte[] data = File.ReadAllBytes(file);
-                Write(ssl, "HTTP/1.1 200 OK\r\nContent-Type: " + (file.EndsWith(".txt") ? "text/plain" : "application/zip")
+                Write(ssl, "HTTP/1.1 200 OK\r\nContent-Type: " + (file.EndsWith(".txt") ? "text/plain" : file.EndsWith(".xml") ? "text/xml" : "application/zip")
                     + "\r\nContent-Length: " + data.Length + "\r\nLast-Modified: " + File.GetLastWriteTimeUtc(file).ToString("R")
                     + "\r\nConnection: close\r\n\r\n");
                 ssl.Write(data, 0, data.Length);
-                Console.WriteLine("POST " + path + " 200 " + data.Length);
+                Console.WriteLine(request[0] + " " + path + " 200 " + data.Length);
             }
         }
         catch (Exception e)

@@ -120,6 +120,13 @@ namespace MEC.Tests
         }
 
         [Fact]
+        public void NewBuildFoundOnTheUpdateServer()
+        {
+            // The update server's release.xml names build 101; this installation is build 100.
+            Assert.Equal(1, helper.CheckNewBuild());
+        }
+
+        [Fact]
         public void ProxyPasswordRoundTrip()
         {
             string stored = helper.EncryptProxyString("pr0xy pässword");
