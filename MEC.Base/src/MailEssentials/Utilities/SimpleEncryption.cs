@@ -1,26 +1,19 @@
-using System;
-using System.Security.Cryptography;
-using System.Text;
-
 namespace MailEssentials.Utilities
 {
     /// <summary>
     /// Reversible encryption of stored settings (such as the reporting database password) with
-    /// the machine's data-protection key, written as Base64.
+    /// the machine's data-protection key, written as Base64: the password encryption with no key.
     /// </summary>
     public static class SimpleEncryption
     {
         public static string SimpleEncrypt(string data)
         {
-            byte[] protectedData = ProtectedData.Protect(Encoding.UTF8.GetBytes(data ?? string.Empty), null, DataProtectionScope.LocalMachine);
-            return Convert.ToBase64String(protectedData);
+            return LANDETROCryptoStub.LANDETROCrypto.SimpleEncrypt(null, data);
         }
 
         public static string SimpleDecrypt(string data)
         {
-            if (string.IsNullOrEmpty(data))
-                return string.Empty;
-            return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(data), null, DataProtectionScope.LocalMachine));
+            return LANDETROCryptoStub.LANDETROCrypto.SimpleDecrypt(null, data);
         }
     }
 }
