@@ -4,16 +4,19 @@ namespace MailEssentials.Utilities
 {
     /// <summary>
     /// Stand-in for the maker's licence check: it has no means to verify a key, so it never
-    /// finds a valid licence. A key given to Execute is refused with LicenseKeyServiceException;
-    /// with no key the product reads as an expired evaluation with every part unlicensed.
+    /// finds a valid licence and names no edition. A key given to Execute is refused with
+    /// LicenseKeyServiceException, and so is any key, empty or not, that a second Execute asks it
+    /// to check; set up with no key, the product reads as an expired evaluation with every part
+    /// unlicensed.
     /// </summary>
     public class LicensingService : ILicensingService
     {
         public void Execute(int productId, string licenseKey)
         {
+            bool check = ProductKey != null;
             ProductId = productId;
             ProductKey = licenseKey ?? string.Empty;
-            if (ProductKey.Length > 0)
+            if (check || ProductKey.Length > 0)
                 throw new LicenseKeyServiceException("The licence key cannot be verified on this installation");
         }
 
@@ -57,6 +60,6 @@ namespace MailEssentials.Utilities
         public DateTime PurchasedDate { get { return DateTime.MinValue; } }
         public int ProductId { get; private set; }
         public string ProductKey { get; private set; }
-        public ProductEdition ProductEdition { get { return ProductEdition.Both; } }
+        public ProductEdition ProductEdition { get { return (ProductEdition)(-1); } }
     }
 }
