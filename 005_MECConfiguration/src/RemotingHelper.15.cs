@@ -176,7 +176,7 @@ namespace MEC.Configuration
                                     obj.PublicFolderIMAP = new PublicFolderIMAP();
                                     obj.PublicFolderIMAP.Server = Convert.ToString(reader["server"]);
                                     obj.PublicFolderIMAP.Username = Convert.ToString(reader["username"]);
-                                    obj.PublicFolderIMAP.Password = Convert.ToString(reader["password"]);
+                                    obj.PublicFolderIMAP.Password = DecryptMEPassword(MEEncryptKeys.PublicFolders, Convert.ToString(reader["password"]));
                                     obj.PublicFolderIMAP.Port = Convert.ToInt32(reader["port"]);
                                     obj.PublicFolderIMAP.IsUseSSL = GetBooleanDBValue(Convert.ToInt32(reader["usessl"]));
                                 }
@@ -206,8 +206,8 @@ namespace MEC.Configuration
                                     obj.PublicFolderWebDAV.Username = Convert.ToString(reader["username"]);
                                     obj.PublicFolderWebServices.Username = Convert.ToString(reader["username"]);
 
-                                    obj.PublicFolderWebDAV.Password = Convert.ToString(reader["password"]);
-                                    obj.PublicFolderWebServices.Password = Convert.ToString(reader["password"]);
+                                    obj.PublicFolderWebDAV.Password = DecryptMEPassword(MEEncryptKeys.PublicFolders, Convert.ToString(reader["password"]));
+                                    obj.PublicFolderWebServices.Password = DecryptMEPassword(MEEncryptKeys.PublicFolders, Convert.ToString(reader["password"]));
 
                                     obj.PublicFolderWebDAV.IsUseSSL = GetBooleanDBValue(Convert.ToInt32(reader["usessl"]));
                                     obj.PublicFolderWebServices.IsUseSSL = GetBooleanDBValue(Convert.ToInt32(reader["usessl"]));
@@ -327,8 +327,6 @@ namespace MEC.Configuration
                                 passwordParam.DbType = DbType.String;
                                 passwordParam.ParameterName = "@Password";
                                 // The password is encrypted before storage.
-                                // GetPublicFolderScanningInfo returns the stored column value as
-                                // read, without decrypting it here.
                                 passwordParam.Value = EncryptMEPassword(MEEncryptKeys.PublicFolders, publicFolderScanning.PublicFolderIMAP.Password);
                                 com.CommandText = "UPDATE [imap_settings] SET [server] = ?, [username] = ?, [password] = ?, [port] = ?, [usessl] = ?";
                                 com.Parameters.Add(serverParam);

@@ -1070,7 +1070,7 @@ namespace MEC.Configuration
                                     directoryHarvestingObj.BaseDN = Convert.ToString(records["basedn"]);
                                     
                                     directoryHarvestingObj.UserName = Convert.ToString(records["user"]);
-                                    directoryHarvestingObj.Password = Convert.ToString(records["password"]);
+                                    directoryHarvestingObj.Password = DecryptMEPassword(MEEncryptKeys.LDAPLookups, Convert.ToString(records["password"]));
                                 }
                             }
                         }

@@ -67,10 +67,10 @@ namespace MEC.Configuration
 					#endregion
 
 					#region Update LDAP Settings
-					// The lookup type is stored in the [enabled] column. AD becomes 1 and any
+					// The lookup type is stored in the [enabled] column. LDAP becomes 1 and any
 					// other lookup type becomes 0.
 					var adaptertype = 0;
-					if(directoryHarvesting.DirectoryHarvestingLookupType == DirectoryHarvestingLookupType.AD)
+					if(directoryHarvesting.DirectoryHarvestingLookupType == DirectoryHarvestingLookupType.ldap)
 					{
 						adaptertype = 1;
 					}
@@ -760,8 +760,6 @@ namespace MEC.Configuration
 							}
 						}
 					}
-
-					sharedSettings.LocalDomains.AddRange(GetSharedSettingsDomainList());
 					#endregion
 				}
 				catch (Exception error)
