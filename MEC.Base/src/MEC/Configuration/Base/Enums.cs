@@ -201,7 +201,11 @@ namespace MEC.Configuration.Base
     public enum ActionDeliveryType { ExchangeMailbox, IMAPv4Folder, MSPublicFolder }
     /// <summary>dledb.dbbackend.</summary>
     public enum ReportingDatabaseType { SQLServer = 1, Firebird = 2 }
-    public enum Ms365QuarantineMode { }
+    /// <summary>
+    /// Where mail the gateway quarantines ends up: in its own quarantine (0), or passed through
+    /// to Microsoft 365's quarantine (SCANACTION.MS365_PASSTHROUGH_QUARANTINE).
+    /// </summary>
+    public enum Ms365QuarantineMode { Gateway = 0, PassThrough = 1 }
     public enum ClientAccessResult { Success, Failure }
     public enum ClientAccessCountIncrementer { Whitelist, Blocklist, Spam, Ham }
 

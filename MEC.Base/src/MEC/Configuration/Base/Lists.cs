@@ -61,7 +61,7 @@ namespace MEC.Configuration.Base
         public string Name { get; set; }
         public bool IsEnabled { get; set; }
         public MailMonitoringDirection Direction { get; set; }
-        public MailMonitoringUserObj User { get; set; }
+        public MailMonitoringUserObj User { get; set; } = new MailMonitoringUserObj();
         public List<MailMonitoringRule> Rules { get; set; } = new List<MailMonitoringRule>();
         public List<MailMonitoringUserObj> SenderExceptions { get; set; } = new List<MailMonitoringUserObj>();
         public List<MailMonitoringUserObj> RecipientExceptions { get; set; } = new List<MailMonitoringUserObj>();
@@ -71,8 +71,8 @@ namespace MEC.Configuration.Base
     public class MailMonitoringRule
     {
         public int Id { get; set; }
-        public MailMonitoringUserObj Sender { get; set; }
-        public MailMonitoringUserObj Recipient { get; set; }
+        public MailMonitoringUserObj Sender { get; set; } = new MailMonitoringUserObj();
+        public MailMonitoringUserObj Recipient { get; set; } = new MailMonitoringUserObj();
     }
 
     [Serializable]
