@@ -16,7 +16,7 @@ namespace MailEssentials.Configuration.Sections
         [NonSerialized]
         private OleDbConnection connection;
         private readonly string connectionString;
-        private Hashtable loaded = new Hashtable(StringComparer.OrdinalIgnoreCase);
+        private Hashtable loaded = new Hashtable(KeyComparer.Instance);
 
         public SmtpServerSettings(OleDbConnection connection)
         {
@@ -24,7 +24,7 @@ namespace MailEssentials.Configuration.Sections
                 throw new ArgumentNullException("connection");
             this.connection = connection;
             connectionString = connection.ConnectionString;
-            Values = new Hashtable(StringComparer.OrdinalIgnoreCase);
+            Values = new Hashtable(KeyComparer.Instance);
         }
 
         /// <summary>The settings, key to value.</summary>
@@ -33,8 +33,8 @@ namespace MailEssentials.Configuration.Sections
         public void LoadFromDatabase()
         {
             Dictionary<string, string> config = new SmtpConfigRepository(connection).GetAllConfig();
-            loaded = new Hashtable(StringComparer.OrdinalIgnoreCase);
-            Values = new Hashtable(StringComparer.OrdinalIgnoreCase);
+            loaded = new Hashtable(KeyComparer.Instance);
+            Values = new Hashtable(KeyComparer.Instance);
             foreach (KeyValuePair<string, string> entry in config)
             {
                 loaded[entry.Key] = entry.Value;
@@ -55,7 +55,27 @@ namespace MailEssentials.Configuration.Sections
                         repository.SetConfig(entry.Key.ToString(), value, "string", user);
                 }
             }
-            loaded = new Hashtable(Values, StringComparer.OrdinalIgnoreCase);
+            loaded = new Hashtable(Values, KeyComparer.Instance);
+        }
+
+        /// <summary>
+        /// Keys compared without regard to case; a type of this namespace, so that the settings
+        /// pass the server's allow-list when a client sends them back.
+        /// </summary>
+        [Serializable]
+        private sealed class KeyComparer : IEqualityComparer
+        {
+            public static readonly KeyComparer Instance = new KeyComparer();
+
+            public new bool Equals(object x, object y)
+            {
+                return StringComparer.OrdinalIgnoreCase.Equals(x, y);
+            }
+
+            public int GetHashCode(object obj)
+            {
+                return StringComparer.OrdinalIgnoreCase.GetHashCode(obj);
+            }
         }
     }
 }
