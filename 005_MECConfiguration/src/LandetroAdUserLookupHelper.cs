@@ -97,10 +97,9 @@ namespace MEC.Configuration
                         entry.ObjectClass = LandetroUserLookupHelperObjectClass.PublicFolder;
                         object emailaliases = aUser.GetProp("proxyAddresses");
 
-                        // This result is discarded, so public folders always keep ProxyAddresses
-                        // empty. If proxyAddresses is absent, the ToString call throws and the
-                        // outer catch drops the folder.
-                        GetEmailAliases(emailaliases.ToString());
+                        // If proxyAddresses is absent, this throws and the outer catch drops the
+                        // folder.
+                        entry.ProxyAddresses = emailaliases is string ? GetEmailAliases(emailaliases.ToString()) : GetEmailAliases(((System.Array)emailaliases).Cast<string>().ToList());
 
                         try
                         {
