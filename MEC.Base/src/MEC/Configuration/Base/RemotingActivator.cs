@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Remoting;
+using System.Runtime.Serialization;
 
 namespace MEC.Configuration.Base
 {
@@ -22,12 +24,48 @@ namespace MEC.Configuration.Base
             if (!ReadSettings().TryGetValue(type.FullName, out url))
                 throw new InvalidOperationException(string.Format("No remoting URL for {0} in {1}", type.FullName, SettingsPath));
 
-            return Activator.GetObject(type, url);
+            return RemotingServices.Unmarshal(ServiceReference.Create(type, url));
         }
 
         public T GetObject<T>()
         {
             return (T)GetObject(typeof(T));
+        }
+
+        /// <summary>
+        /// Reference to a served object by its URL. Unlike the well-known reference of
+        /// Activator.GetObject, whose proxy Mono takes for any interface, it does not take its
+        /// proxy for an IObjectReference: Mono's deserializer would call that on the server
+        /// wherever the proxy is passed or returned (the allow-list sink's check, the formatter,
+        /// a client reading a returned object), and the served object has no such method.
+        /// </summary>
+        [Serializable]
+        private sealed class ServiceReference : ObjRef
+        {
+            private ServiceReference(SerializationInfo info, StreamingContext context) : base(info, context)
+            {
+            }
+
+            public static ServiceReference Create(Type type, string url)
+            {
+                var info = new SerializationInfo(typeof(ServiceReference), new FormatterConverter());
+                info.AddValue("uri", url);
+                info.AddValue("typeInfo", new ServiceType { TypeName = type.AssemblyQualifiedName });
+                info.AddValue("objrefFlags", 0);
+                return new ServiceReference(info, new StreamingContext(StreamingContextStates.Remoting));
+            }
+        }
+
+        /// <summary>The requested type; the served object's own types are known to the server only.</summary>
+        [Serializable]
+        private sealed class ServiceType : IRemotingTypeInfo
+        {
+            public string TypeName { get; set; }
+
+            public bool CanCastTo(Type fromType, object o)
+            {
+                return fromType != typeof(IObjectReference);
+            }
         }
 
         public static string SettingsPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SettingsFileName);
