@@ -1,8 +1,12 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
+using MailEssentials.Utilities;
 using MEC.Configuration;
 using MEC.Configuration.Base;
 using MEC.ConfigurationServices;
@@ -76,6 +80,16 @@ namespace MEC.Tests
 
             Assert.Equal(EngineLicenseStatus.not_licensed, page.AntiSpamStatus);
             Assert.Equal(EngineLicenseStatus.not_licensed, page.EmailSecurityStatus);
+            Assert.Equal(LicenseType.Invalid, page.LicenseType);
+        }
+
+        [Fact]
+        public void LicenceKeysRefusedEmptyOrNot()
+        {
+            Assert.False(helper.ValidateKey(""));
+            Assert.False(helper.ValidateKey(null));
+            Assert.False(helper.ValidateKey("ABCD-1234"));
+            Assert.Throws<LicenseKeyServiceException>(() => helper.GetLicenseType(""));
         }
 
         [Fact]
@@ -90,6 +104,92 @@ namespace MEC.Tests
 
             Assert.Equal(settings.IsGeneralWhitelistEnabled, read.IsGeneralWhitelistEnabled);
             Assert.Equal(250, read.AutoWhitelistLimit);
+        }
+
+        [Fact]
+        public void LocalDomainsStoredOnceAndChangeable()
+        {
+            SharedSettingsObj settings = helper.GetSharedSettingsInfo();
+            settings.LocalDomains = new List<SharedSettingsDomainsObj>
+            {
+                new SharedSettingsDomainsObj { Domain = "landetro.local" },
+                new SharedSettingsDomainsObj { Domain = "sales.example" }
+            };
+            helper.SetSharedSettingsInfo(settings);
+            helper.SetSharedSettingsInfo(helper.GetSharedSettingsInfo());
+
+            settings = helper.GetSharedSettingsInfo();
+            Assert.Equal(new[] { "landetro.local", "sales.example" }, settings.LocalDomains.Select(d => d.Domain));
+            settings.LocalDomains.RemoveAt(1);
+            helper.SetSharedSettingsInfo(settings);
+            Assert.Equal(new[] { "landetro.local" }, helper.GetSharedSettingsInfo().LocalDomains.Select(d => d.Domain));
+        }
+
+        [Fact]
+        public void DirectoryHarvestingLookupTypeKept()
+        {
+            DirectoryHarvestingObj settings = helper.GetDirectoryHarvestingInfo();
+            settings.DirectoryHarvestingLookupType = DirectoryHarvestingLookupType.ldap;
+
+            helper.SetDirectoryHarvestingInfo(settings);
+
+            Assert.Equal(DirectoryHarvestingLookupType.ldap, helper.GetDirectoryHarvestingInfo().DirectoryHarvestingLookupType);
+        }
+
+        [Fact]
+        public void PasswordsKeptOnAnUnchangedSave()
+        {
+            DirectoryHarvestingObj harvesting = helper.GetDirectoryHarvestingInfo();
+            harvesting.Password = "ldap secret";
+            helper.SetDirectoryHarvestingInfo(harvesting);
+            helper.SetDirectoryHarvestingInfo(helper.GetDirectoryHarvestingInfo());
+
+            PublicFolderScanningObj folders = helper.GetPublicFolderScanningInfo();
+            folders.PublicFolderPollingType = PublicFolderPollingType.IMAP;
+            folders.PublicFolderIMAP.Password = "imap secret";
+            helper.SetPublicFolderScanningInfo(folders);
+            helper.SetPublicFolderScanningInfo(helper.GetPublicFolderScanningInfo());
+
+            Assert.Equal("ldap secret", helper.GetDirectoryHarvestingInfo().Password);
+            Assert.Equal("imap secret", helper.GetPublicFolderScanningInfo().PublicFolderIMAP.Password);
+        }
+
+        [Fact]
+        public void MailMonitoringProfilesListedResavedAndDeleted()
+        {
+            var profile = new MailMonitoringObj { Name = "Audit", User = new MailMonitoringUserObj { Object = "audit@landetro.local" } };
+            profile.Rules.Add(new MailMonitoringRule { Sender = new MailMonitoringUserObj { Object = "*@landetro.local" }, Recipient = new MailMonitoringUserObj { Object = "*" } });
+            int id = helper.SetMailMonitoringInfo(profile, true);
+            helper.SetMailMonitoringInfo(profile, true);
+            helper.SetMailMonitoringInfo(helper.GetMailMonitoringInfo(id), false);
+
+            Assert.Equal(new[] { "Audit", "Audit (1)" }, helper.GetMailMonitoringList().Select(p => p.Name));
+            Assert.Single(helper.GetMailMonitoringInfo(id).Rules);
+            helper.SetMailMonitoringList(new List<MailMonitoringObj>());
+            Assert.Empty(helper.GetMailMonitoringList());
+        }
+
+        [Fact]
+        public void Ms365GraphSettingsSavedAndReadBack()
+        {
+            helper.SetMs365GraphSettings(new Ms365GraphSettings { TenantId = "tenant", ClientSecret = "graph secret", QuarantineMode = Ms365QuarantineMode.PassThrough });
+
+            Ms365GraphSettings read = helper.GetMs365GraphSettings();
+
+            Assert.Equal("tenant", read.TenantId);
+            Assert.Equal("graph secret", read.ClientSecret);
+            Assert.Equal(Ms365QuarantineMode.PassThrough, read.QuarantineMode);
+        }
+
+        [Fact]
+        public void SmtpServerSettingsSavedFromAClient()
+        {
+            var settings = helper.GetSmtpServerSettings();
+            settings.Values["MaxMessageSize"] = "2048";
+
+            helper.SaveSmtpServerSettings(settings, "admin");
+
+            Assert.Equal("2048", helper.GetSmtpServerSettings().Values["maxmessagesize"]);
         }
 
         [Fact]
@@ -117,6 +217,41 @@ namespace MEC.Tests
             IRule general = rules.Read("Rule://general/<General>");
 
             Assert.Equal("administrator@localhost", general.GetValue("MANAGEREMAIL"));
+        }
+
+        [Fact]
+        public void RemoteObjectsAsArgumentAndResult()
+        {
+            string info = Path.Combine(server.Root, "Engines", "avira", "EngineInfo.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(info));
+            File.WriteAllText(info, "<engine>AVIRA 8.3</engine>");
+            object rules = new RemotingActivator().GetObject(typeof(ConfigurationService));
+
+            Assert.Equal("<engine>AVIRA 8.3</engine>", helper.GetEngineInfo("AVIRA", rules));
+            Assert.Equal("administrator@localhost", helper.RuleDB.Read("Rule://general/<General>").GetValue("MANAGEREMAIL"));
+        }
+
+        [Fact]
+        public void PublicFolderFoundWithItsAliases()
+        {
+            // The directory's user locator, as the README names it.
+            const string config = @"SOFTWARE\LANDETRO\MEC\emailsecurity\Config", source = @"SOFTWARE\LANDETRO\MEC\emailsecurity\Sources\51";
+            var registry = new RegistryServices();
+            string mode = registry.GetValue<string>(Microsoft.Win32.RegistryHive.LocalMachine, config, "usermode");
+            string locator = registry.GetValue<string>(Microsoft.Win32.RegistryHive.LocalMachine, source, "ul");
+            registry.SetValues(Microsoft.Win32.RegistryHive.LocalMachine, config, new Dictionary<string, object> { ["usermode"] = "gfiadcache" });
+            registry.SetValues(Microsoft.Win32.RegistryHive.LocalMachine, source, new Dictionary<string, object> { ["ul"] = "{6b1f0b7e-3c55-4f0e-9a63-2d7f2c1e5a01}" });
+            try
+            {
+                string[] folder = helper.FindUser("Sales", 0).Cast<string[]>().Single(e => e[0] == "PublicFolder");
+
+                Assert.Equal("orders@landetro.local;", folder[3]);
+            }
+            finally
+            {
+                registry.SetValues(Microsoft.Win32.RegistryHive.LocalMachine, config, new Dictionary<string, object> { ["usermode"] = mode });
+                registry.SetValues(Microsoft.Win32.RegistryHive.LocalMachine, source, new Dictionary<string, object> { ["ul"] = locator });
+            }
         }
 
         [Fact]
