@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -10,6 +9,7 @@ using MailEssentials.Utilities;
 using MEC.Configuration;
 using MEC.Configuration.Base;
 using MEC.ConfigurationServices;
+using Microsoft.Win32;
 using Xunit;
 
 namespace MEC.Tests
@@ -237,10 +237,10 @@ namespace MEC.Tests
             // The directory's user locator, as the README names it.
             const string config = @"SOFTWARE\LANDETRO\MEC\emailsecurity\Config", source = @"SOFTWARE\LANDETRO\MEC\emailsecurity\Sources\51";
             var registry = new RegistryServices();
-            string mode = registry.GetValue<string>(Microsoft.Win32.RegistryHive.LocalMachine, config, "usermode");
-            string locator = registry.GetValue<string>(Microsoft.Win32.RegistryHive.LocalMachine, source, "ul");
-            registry.SetValues(Microsoft.Win32.RegistryHive.LocalMachine, config, new Dictionary<string, object> { ["usermode"] = "gfiadcache" });
-            registry.SetValues(Microsoft.Win32.RegistryHive.LocalMachine, source, new Dictionary<string, object> { ["ul"] = "{6b1f0b7e-3c55-4f0e-9a63-2d7f2c1e5a01}" });
+            string mode = registry.GetValue<string>(RegistryHive.LocalMachine, config, "usermode");
+            string locator = registry.GetValue<string>(RegistryHive.LocalMachine, source, "ul");
+            registry.SetValues(RegistryHive.LocalMachine, config, new Dictionary<string, object> { ["usermode"] = "gfiadcache" });
+            registry.SetValues(RegistryHive.LocalMachine, source, new Dictionary<string, object> { ["ul"] = "{6b1f0b7e-3c55-4f0e-9a63-2d7f2c1e5a01}" });
             try
             {
                 string[] folder = helper.FindUser("Sales", 0).Cast<string[]>().Single(e => e[0] == "PublicFolder");
@@ -249,8 +249,8 @@ namespace MEC.Tests
             }
             finally
             {
-                registry.SetValues(Microsoft.Win32.RegistryHive.LocalMachine, config, new Dictionary<string, object> { ["usermode"] = mode });
-                registry.SetValues(Microsoft.Win32.RegistryHive.LocalMachine, source, new Dictionary<string, object> { ["ul"] = locator });
+                registry.SetValues(RegistryHive.LocalMachine, config, new Dictionary<string, object> { ["usermode"] = mode });
+                registry.SetValues(RegistryHive.LocalMachine, source, new Dictionary<string, object> { ["ul"] = locator });
             }
         }
 
