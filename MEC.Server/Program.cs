@@ -28,6 +28,7 @@ namespace MEC.Server
             string root = Setup.Run(args.Length > 0 ? args[0] : Setup.Root);
 
             var helper = new RemotingHelper();
+            var auCore = new LANDETRO.Common.AutoUpdate.AuCore();
             ConfigurationService rules = ConfigurationService.CreateInstance();
             var components = new Dictionary<string, MarshalByRefObject>
             {
@@ -36,6 +37,8 @@ namespace MEC.Server
                 { typeof(ConfigurationService).FullName, rules },
                 { typeof(IRuleDb).FullName, rules },
                 { typeof(INotificationServices).FullName, new NotificationServices.NotificationServices() },
+                { typeof(LANDETRO.Common.AutoUpdate.AuCore).FullName, auCore },
+                { typeof(LANDETRO.Common.AutoUpdate.Base.IAUCore).FullName, auCore },
             };
 
             int port = 0;
@@ -45,6 +48,9 @@ namespace MEC.Server
                 MarshalByRefObject component;
                 if (!components.TryGetValue(entry.Key, out component))
                     continue;
+                // AuCoreHelper's new core is the served one: the updates run and their status stay with it.
+                if (entry.Key == typeof(LANDETRO.Common.AutoUpdate.AuCore).FullName)
+                    RemotingConfiguration.RegisterWellKnownClientType(auCore.GetType(), entry.Value);
                 var url = new Uri(entry.Value);
                 port = url.Port;
                 served[url.AbsolutePath.TrimStart('/')] = component;

@@ -262,31 +262,73 @@ namespace MEC.Configuration
         }
 
         /// <summary>
-        /// Starts an update of the engine through the auto-update core, unless one is running.
+        /// Starts the anti-spam engine's own update, unless one is running: its definitions file
+        /// and version are downloaded from the update server (registry value UpdateUrl of the
+        /// anti-spam key, asked as the auto-update plug-ins ask: licence key and path
+        /// /antispam/&lt;engine&gt;/&lt;file&gt;) into the anti-spam folder, and the attempt's result
+        /// (with the time and version of a download) is recorded in the engine's au_profiles row.
         /// </summary>
-        private void TriggerEngineUpdate(string engine)
+        private void TriggerEngineUpdate(string engine, string profile, string file)
         {
             lock (engineUpdates)
             {
                 if (IsEngineUpdateInProgress(engine))
                     return;
-                var thread = new Thread(() =>
-                {
-                    try
-                    {
-                        IAUCore core = _auCoreHelper.GetAuCore();
-                        core.Init();
-                        Hashtable parm = new Hashtable { ["ENGINE"] = engine };
-                        core.DoUpdate(ref parm);
-                        core.Uninit();
-                    }
-                    catch (Exception ex)
-                    {
-                        WriteToLogFile("Update of " + engine + " failed: " + ex.Message);
-                    }
-                }) { IsBackground = true };
+                var thread = new Thread(() => RunEngineUpdate(engine, profile, file)) { IsBackground = true };
                 engineUpdates[engine] = thread;
                 thread.Start();
+            }
+        }
+
+        private void RunEngineUpdate(string engine, string profile, string file)
+        {
+            AttempResult result = AttempResult.Success;
+            string version = null;
+            try
+            {
+                version = System.Text.Encoding.UTF8.GetString(DownloadDefinitions(engine, "version.txt")).Trim();
+                File.WriteAllBytes(Path.Combine(GetAntispamRootPath(), "Antispam", file), DownloadDefinitions(engine, file));
+                WriteToLogFile("Update of " + engine + ": version " + version);
+            }
+            catch (Exception ex)
+            {
+                var web = ex as WebException;
+                result = web != null && web.Status != WebExceptionStatus.ProtocolError ? AttempResult.NoConnection : AttempResult.Failed;
+                WriteToLogFile("Update of " + engine + " failed: " + ex.Message);
+            }
+            try
+            {
+                using (OleDbConnection connection = new OleDbConnection(GetMEConfigConnString()))
+                using (OleDbCommand command = connection.CreateCommand())
+                {
+                    connection.Open();
+                    command.CommandText = result == AttempResult.Success
+                        ? "UPDATE [au_profiles] SET [lastattemptresult] = ?, [lastSuccessfulDownload] = ?, [currentVersion] = ? WHERE [id] = ?"
+                        : "UPDATE [au_profiles] SET [lastattemptresult] = ? WHERE [id] = ?";
+                    command.Parameters.Add(new OleDbParameter("result", (int)result));
+                    if (result == AttempResult.Success)
+                    {
+                        command.Parameters.Add(new OleDbParameter("time", DateTime.Now.ToFileTime()));
+                        command.Parameters.Add(new OleDbParameter("version", version));
+                    }
+                    command.Parameters.Add(new OleDbParameter("id", profile));
+                    command.ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                WriteToLogFile("Update of " + engine + ": result not recorded: " + ex.Message);
+            }
+        }
+
+        private byte[] DownloadDefinitions(string engine, string file)
+        {
+            string url = _registryServices.GetValue<string>(Microsoft.Win32.RegistryHive.LocalMachine, AntiSpamRegistryPath, "UpdateUrl", Microsoft.Win32.RegistryView.Default);
+            using (WebClient client = new WebClient())
+            {
+                client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                return client.UploadData(url, System.Text.Encoding.ASCII.GetBytes("license=" + Uri.EscapeDataString(GetLicenseKey() ?? "")
+                    + "&path=" + Uri.EscapeDataString("/antispam/" + engine + "/" + file)));
             }
         }
 
@@ -299,12 +341,12 @@ namespace MEC.Configuration
             }
         }
 
-        private void TriggerUpdate() { TriggerEngineUpdate("SPAMRAZER"); }
-        private bool IsUpdateInProgress() { return IsEngineUpdateInProgress("SPAMRAZER"); }
-        private void APUPDHLP_TriggerUpdate() { TriggerEngineUpdate("ANTIPHISHING"); }
-        private bool APUPDHLP_IsUpdateInProgress() { return IsEngineUpdateInProgress("ANTIPHISHING"); }
-        private void BAYUPDHLP_TriggerUpdate() { TriggerEngineUpdate("BAYESIAN"); }
-        private bool BAYUPDHLP_IsUpdateInProgress() { return IsEngineUpdateInProgress("BAYESIAN"); }
+        private void TriggerUpdate() { TriggerEngineUpdate("spamrazer", "spamscore", "spamrazer.def"); }
+        private bool IsUpdateInProgress() { return IsEngineUpdateInProgress("spamrazer"); }
+        private void APUPDHLP_TriggerUpdate() { TriggerEngineUpdate("antiphishing", "auantiphish2", "antiphishing.def"); }
+        private bool APUPDHLP_IsUpdateInProgress() { return IsEngineUpdateInProgress("antiphishing"); }
+        private void BAYUPDHLP_TriggerUpdate() { TriggerEngineUpdate("bayesian", "bayesian", "bayesian.wts"); }
+        private bool BAYUPDHLP_IsUpdateInProgress() { return IsEngineUpdateInProgress("bayesian"); }
         #endregion
 
         #region Background work started by Init

@@ -46,8 +46,9 @@ CREATE TABLE antispam2_charsets (id INTEGER PRIMARY KEY, grpid INT);
 CREATE TABLE antispam2_recinsubjex (id INTEGER PRIMARY KEY, mime_email TEXT);
 CREATE TABLE antispam2_openrelay (id INTEGER PRIMARY KEY, entry TEXT, enabled INT, priority INT);
 CREATE TABLE surbl (id INTEGER PRIMARY KEY, entry TEXT, enabled INT, priority INT);
+-- The Bayesian filter's weights file (its update downloads it) and the token files its training writes, in the anti-spam folder.
 CREATE TABLE antispam2_spamfilter (weights_file TEXT, enable INT, autogen INT, ham_tok_file TEXT, spam_tok_file TEXT);
-INSERT INTO antispam2_spamfilter VALUES ('', 0, 0, '', '');
+INSERT INTO antispam2_spamfilter VALUES (@root || '/Antispam/bayesian.wts', 0, 0, @root || '/Antispam/ham.tok', @root || '/Antispam/spam.tok');
 
 CREATE TABLE tb_personal_wlbl (pwl_enabled INT, pbl_enabled INT);
 INSERT INTO tb_personal_wlbl VALUES (0, 0);
@@ -134,10 +135,11 @@ CREATE INDEX IX_smtp_config_history_date ON smtp_config_history (changed_date);
 -- Auto-update profiles: lastSuccessfulDownload is a Windows file time.
 CREATE TABLE au_profiles (id TEXT, enabled INT, interval INT, enablenotifyonsuccess INT, enablenotifyonfail INT,
   lastSuccessfulDownload BIGINT, lastattemptresult INT, currentVersion TEXT);
-INSERT INTO au_profiles VALUES ('spamscore', 0, 0, 0, 0, NULL, 0, '');
-INSERT INTO au_profiles VALUES ('spamscoresettings', 0, 0, 0, 0, NULL, 0, '');
-INSERT INTO au_profiles VALUES ('auantiphish2', 0, 0, 0, 0, NULL, 0, '');
-INSERT INTO au_profiles VALUES ('bayesian', 0, 0, 0, 0, NULL, 0, '');
+-- lastattemptresult 3 (Undetermined): no update attempted yet.
+INSERT INTO au_profiles VALUES ('spamscore', 0, 0, 0, 0, NULL, 3, '');
+INSERT INTO au_profiles VALUES ('spamscoresettings', 0, 0, 0, 0, NULL, 3, '');
+INSERT INTO au_profiles VALUES ('auantiphish2', 0, 0, 0, 0, NULL, 3, '');
+INSERT INTO au_profiles VALUES ('bayesian', 0, 0, 0, 0, NULL, 3, '');
 
 -- Filter actions, one row per filter (actionsflag 0: no action).
 CREATE TABLE actions (stringid TEXT, log BIT, logfile TEXT, movetofolder TEXT, forwardtoemail TEXT, tagtext TEXT,

@@ -1,9 +1,12 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using LANDETRO.Common.AutoUpdate.Base;
 using MEC.AutoUpdate.Base;
 using MEC.Configuration;
+using MEC.Configuration.Base;
 using Xunit;
 
 namespace MEC.Tests
@@ -12,7 +15,7 @@ namespace MEC.Tests
     // stubs/updateserver/files: VIPRE revision 6, files for revisions 5 and 6).
     public class AutoUpdateTests
     {
-        private static string EngineDir(int localRevision)
+        internal static string EngineDir(int localRevision)
         {
             string dir = Path.Combine(Path.GetTempPath(), "au-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -27,9 +30,8 @@ namespace MEC.Tests
             Assert.True(core.Init());
             Hashtable parm = new Hashtable { ["ENGINE"] = engine, ["ENGINEDIR"] = dir, ["LICENSEKEY"] = "KEY" };
             core.DoUpdate(ref parm);
-            Hashtable status = core.GetStatus();
             core.Uninit();
-            return status;
+            return parm;
         }
 
         [Fact]
@@ -67,6 +69,48 @@ namespace MEC.Tests
 
             Assert.Equal(DOWNLOADFINALSTATE.OtherError, status["DOWNLOADFINALSTATE"]);
             Assert.Contains("MEC.AutoUpdate.NOSUCHENGINE", (string)status["DOWNLOADFINALSTATEERROR"]);
+        }
+    }
+
+    /// <summary>Engine updates run through the configuration server and the cards that show them.</summary>
+    [Collection("Registry")]
+    public class EngineUpdateServerTests : IClassFixture<ServerFixture>
+    {
+        private readonly ServerFixture server;
+        private readonly RemotingHelper helper = (RemotingHelper)new RemotingActivator().GetObject(typeof(RemotingHelper));
+
+        public EngineUpdateServerTests(ServerFixture server)
+        {
+            this.server = server;
+        }
+
+        [Fact]
+        public void AvUpdateStatusKeptByTheServersCore()
+        {
+            var core = (IAUCore)new RemotingActivator().GetObject(typeof(IAUCore));
+            Hashtable parm = new Hashtable { ["ENGINE"] = "VIPRE", ["ENGINEDIR"] = AutoUpdateTests.EngineDir(4), ["LICENSEKEY"] = "KEY" };
+
+            core.DoUpdate(ref parm);
+
+            Assert.Equal(UpdateStatusMessage.No_updates_currently_in_progress_last_update_succeeded, helper.GetVSEngineUpdates("vipre"));
+        }
+
+        [Fact]
+        public void AntiSpamEngineUpdatesRecordTheirResult()
+        {
+            Assert.All(helper.GetASEngineUpdates(), card => Assert.Equal(UpdateStatusMessage.UnLicensed, card.Status));
+
+            helper.UpdateSpamRazer();
+            helper.UpdatePhishing();
+            helper.UpdateBayesian();
+            var cards = helper.GetASEngineUpdates();
+            for (int i = 0; i < 100 && cards.Any(card => card.Status == UpdateStatusMessage.Updating); i++, Thread.Sleep(100))
+                cards = helper.GetASEngineUpdates();
+
+            Assert.All(cards, card => Assert.Equal(UpdateStatusMessage.LastAttempt_Valid, card.Status));
+            Assert.All(cards, card => Assert.NotNull(card.LastUpdate));
+            Assert.True(File.Exists(Path.Combine(server.Root, "Antispam", "spamrazer.def")));
+            Assert.Equal(1200, helper.GetBayesianInfo().HAMCount);
         }
     }
 }

@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using MEC.Configuration;
+using MEC.Configuration.Base;
+using MEC.NotificationServices;
 using MEC.Server;
 using Microsoft.Win32;
 using Mono.Data.Sqlite;
@@ -77,6 +81,92 @@ namespace MEC.Tests
                 foreach (string sub in key.GetSubKeyNames())
                     AddValues(path + @"\" + sub, state);
             }
+        }
+    }
+
+    /// <summary>
+    /// What the server's setup lays out, used through the running server as its clients use it.
+    /// </summary>
+    [Collection("Registry")]
+    public class ServerSetupTests : IClassFixture<ServerFixture>
+    {
+        private readonly ServerFixture server;
+        private readonly RemotingHelper helper = (RemotingHelper)new RemotingActivator().GetObject(typeof(RemotingHelper));
+
+        public ServerSetupTests(ServerFixture server)
+        {
+            this.server = server;
+        }
+
+        [Fact]
+        public void DirectoryUsersFoundLookedUpAndResolved()
+        {
+            string[] user = helper.FindUser("jsmith", 0).Cast<string[]>().Single();
+
+            Assert.Equal("jsmith@landetro.local", user[2]);
+            Assert.True(helper.LookupEmail("jsmith@landetro.local", false));
+            Assert.Equal("John Smith (jsmith@landetro.local)", helper.ResolveUserObject(user[4]));
+            Assert.True(helper.GetUserManagementObject().UsingActiveDirectory);
+        }
+
+        [Fact]
+        public void StoredLdapSettingsAreUsed()
+        {
+            // A base DN that holds no users: read, it hides the user the default settings find.
+            using (var connection = new SqliteConnection("Data Source=" + Path.Combine(server.Root, "rules.db") + ";Version=3"))
+            {
+                connection.Open();
+                new SqliteCommand("UPDATE rule_values SET value = 'CN=LANDETROPartition,DC=LANDETRODomain' WHERE tbl = 'ldapsettings' AND name = 'BASEDN'", connection).ExecuteNonQuery();
+            }
+
+            Assert.False(helper.LookupEmail("jsmith@landetro.local", true));
+        }
+
+        [Fact]
+        public void BayesianTrainingWritesItsTokenFile()
+        {
+            helper.ExtractHAMTokens("Quarterly meeting", "Agenda attached", new List<string>(), new List<long>());
+
+            string tokens = helper.GetBayesianInfo().HAMTokenPath;
+            Assert.Equal(Path.Combine(server.Root, "Antispam", "ham.tok"), tokens);
+            Assert.StartsWith("#messages 1", File.ReadAllText(tokens));
+        }
+
+        [Fact]
+        public void NotificationArrivesAtTheSmtpSink()
+        {
+            string recipient = Guid.NewGuid().ToString("N") + "@localhost";
+            NotificationSubsystem notifications = ((INotificationServices)new RemotingActivator().GetObject(typeof(INotificationServices))).GetNotifications();
+            int id = notifications.CreateNotification("MEComplete.en.ConfigHostFailure");
+            var envelope = new MessageEnvelope { Sender = "administrator@localhost" };
+            envelope.AddRecipient(recipient);
+
+            notifications.Submit(id, envelope);
+
+            string message = null;
+            for (int i = 0; i < 50 && message == null; i++, Thread.Sleep(100))
+                message = Directory.GetFiles("/var/spool/mec-smtpsink", "*.eml").Select(File.ReadAllText).FirstOrDefault(m => m.Contains(recipient));
+            Assert.Contains("Subject: Multi-node: configuration host unreachable", message);
+        }
+
+        [Fact]
+        public void PathsGivenToClientsAreUnderTheRoot()
+        {
+            Assert.Equal(Path.Combine(server.Root, "Data\\dkim"), helper.GetDKIMKeysFolder());
+        }
+
+        [Fact]
+        public void TemplatesListedReadAndSaved()
+        {
+            const string name = "MEComplete.en.ReportingHostRestored";
+            Assert.Contains(name, helper.GetTemplates());
+            TemplateObj template = helper.GetTemplate(name);
+            Assert.StartsWith("Multi-node:", template.Subject);
+
+            template.Subject = "Reporting host back";
+            helper.SaveTemplate(template, false);
+
+            Assert.Equal("Reporting host back", helper.GetTemplate(name).Subject);
         }
     }
 }

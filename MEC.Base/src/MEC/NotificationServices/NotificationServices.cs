@@ -5,7 +5,7 @@ using System.Configuration;
 using System.IO;
 using System.Net.Mail;
 using System.Text;
-using LANDETRO.Common.Win.Localization;
+using MEC.Configuration.Base;
 
 namespace MEC.NotificationServices
 {
@@ -55,9 +55,8 @@ namespace MEC.NotificationServices
 
     /// <summary>
     /// Builds notifications from templates and sends them by SMTP (settings SmtpServer and
-    /// SmtpPort, default 127.0.0.1:25). A template "&lt;name&gt;.txt" in the notifications folder
-    /// holds the subject on its first line and the body after it; %NAME% placeholders are
-    /// replaced by ResolveTemplates.
+    /// SmtpPort, default 127.0.0.1:25). A template is a folder of Data/Templates (TemplateObj):
+    /// its subject and text body; %NAME% placeholders are replaced by ResolveTemplates.
     /// </summary>
     public class NotificationSubsystem : MarshalByRefObject
     {
@@ -80,13 +79,10 @@ namespace MEC.NotificationServices
         /// </summary>
         public int CreateNotification(string templateName)
         {
-            string file = Path.Combine(LocalizationProvider.TemplatesFolder, templateName + ".txt");
-            string[] lines = File.ReadAllLines(file, Encoding.UTF8);
-            var notification = new Notification
-            {
-                Subject = lines.Length > 0 ? lines[0] : string.Empty,
-                Body = string.Join(Environment.NewLine, lines, Math.Min(1, lines.Length), Math.Max(0, lines.Length - 1))
-            };
+            var template = new TemplateObj(templateName);
+            if (template.Subject == null)
+                throw new FileNotFoundException("No such template", template.SubjectFilePath);
+            var notification = new Notification { Subject = template.Subject, Body = template.Text ?? string.Empty };
             lock (notifications)
             {
                 notifications[++lastId] = notification;

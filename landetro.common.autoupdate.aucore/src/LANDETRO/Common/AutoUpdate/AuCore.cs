@@ -16,19 +16,19 @@ namespace LANDETRO.Common.AutoUpdate
     /// server's &lt;remotepath&gt;/&lt;engine&gt;_current_revision.txt. LICENSEKEY, ADMINISTRATOREMAIL, PRODCODE, PRODVER,
     /// BUILD, INSTALLID, USER, PASSWORD and the proxy values of Rule://autoupdate/&lt;global&gt; (PROXYENABLED,
     /// PROXYSERVER, PROXYPORT, PROXYAUTHENABLED, PROXYUSER, PROXYPW, decrypted) are handed on as they are.
-    /// The plug-in writes its result into parm; GetStatus reports the last update.
+    /// The plug-in writes its result into parm (DOWNLOADFINALSTATE, DOWNLOADFINALSTATEERROR), the core the
+    /// revisions (LOCALVERSION, REMOTEVERSION); GetStatus gives each engine's ENGINESTATE, kept from run to run.
     /// </summary>
     public class AuCore : MarshalByRefObject, IAUCore
     {
         private const string UpdateUrl = "https://update.example/license/update.key";
 
         private readonly ManualResetEvent _stop = new ManualResetEvent(false);
-        private Hashtable _status = new Hashtable();
+        private readonly Hashtable _status = new Hashtable();
 
         public bool Init()
         {
             _stop.Reset();
-            _status = new Hashtable();
             return true;
         }
 
@@ -41,16 +41,15 @@ namespace LANDETRO.Common.AutoUpdate
         public void DoUpdate(ref Hashtable parm)
         {
             string engine = Convert.ToString(parm["ENGINE"]).ToUpperInvariant();
-            Hashtable status = new Hashtable();
-            status["ENGINE"] = engine;
+            SetState(engine, UPDATESTATE.Updating);
             parm.Remove("DOWNLOADFINALSTATE");
             parm.Remove("DOWNLOADFINALSTATEERROR");
             try
             {
                 IVendorUpdater updater = LoadUpdater(engine);
                 CONTEXT ctx = NewContext(engine, parm);
-                status["LOCALVERSION"] = ctx.local_version.c3version;
-                status["REMOTEVERSION"] = ctx.remote_version.c3version = RemoteVersion(ref ctx, engine);
+                parm["LOCALVERSION"] = ctx.local_version.c3version;
+                parm["REMOTEVERSION"] = ctx.remote_version.c3version = RemoteVersion(ref ctx, engine);
 
                 if (!updater.Init())
                 {
@@ -80,14 +79,30 @@ namespace LANDETRO.Common.AutoUpdate
                 parm["DOWNLOADFINALSTATE"] = DOWNLOADFINALSTATE.OtherError;
                 parm["DOWNLOADFINALSTATEERROR"] = e.Message;
             }
-            status["DOWNLOADFINALSTATE"] = parm["DOWNLOADFINALSTATE"];
-            status["DOWNLOADFINALSTATEERROR"] = parm["DOWNLOADFINALSTATEERROR"];
-            _status = status;
+            SetState(engine, Equals(parm["DOWNLOADFINALSTATE"], DOWNLOADFINALSTATE.Merged) ? UPDATESTATE.Success
+                : Equals(parm["DOWNLOADFINALSTATE"], DOWNLOADFINALSTATE.WebRequestError) ? UPDATESTATE.ServerNotResponding : UPDATESTATE.Failed);
         }
 
+        /// <summary>Each engine that ran an update, with the ENGINESTATE of its last or running update.</summary>
         public Hashtable GetStatus()
         {
-            return (Hashtable)_status.Clone();
+            lock (_status)
+            {
+                return (Hashtable)_status.Clone();
+            }
+        }
+
+        private void SetState(string engine, UPDATESTATE state)
+        {
+            lock (_status)
+            {
+                _status[engine] = new ENGINESTATE { updatestate = state };
+            }
+        }
+
+        public override object InitializeLifetimeService()
+        {
+            return null;
         }
 
         private CONTEXT NewContext(string engine, Hashtable parm)

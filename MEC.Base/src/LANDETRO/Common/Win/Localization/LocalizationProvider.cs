@@ -12,11 +12,11 @@ namespace LANDETRO.Common.Win.Localization
         public const string DefaultLanguage = "en";
 
         /// <summary>
-        /// The folder holding the notification templates: "notifications" beside this assembly.
+        /// The folder holding the notification templates, one folder each: Data/Templates.
         /// </summary>
         public static string TemplatesFolder
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(LocalizationProvider).Assembly.Location), "notifications"); }
+            get { return MEC.Configuration.Base.TemplateObj.TemplatesFolder; }
         }
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace LANDETRO.Common.Win.Localization
             string language = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
             string prefix = templateSet + "." + language + ".";
             if (language != DefaultLanguage &&
-                (!Directory.Exists(TemplatesFolder) || Directory.GetFiles(TemplatesFolder, prefix + "*").Length == 0))
+                (!Directory.Exists(TemplatesFolder) || Directory.GetDirectories(TemplatesFolder, prefix + "*").Length == 0))
                 prefix = templateSet + "." + DefaultLanguage + ".";
             return prefix;
         }
