@@ -232,8 +232,13 @@ namespace MEC.Configuration
 
         #region Engine updates
         private readonly Dictionary<string, Thread> engineUpdates = new Dictionary<string, Thread>();
+        /// <summary>One anti-spam engine update runs at a time; the others wait (and show Updating).</summary>
+        private readonly object engineUpdateRun = new object();
 
-        /// <summary>The update state of each engine, as the auto-update core reports it.</summary>
+        /// <summary>
+        /// The update state of each engine (ENGINESTATE by engine), as the auto-update core reports
+        /// it: in the server, the core it serves, which ran the updates.
+        /// </summary>
         private Hashtable GetHashTablePollComponentsStatus()
         {
             return _auCoreHelper.GetAuCore().GetStatus();
@@ -274,7 +279,7 @@ namespace MEC.Configuration
             {
                 if (IsEngineUpdateInProgress(engine))
                     return;
-                var thread = new Thread(() => RunEngineUpdate(engine, profile, file)) { IsBackground = true };
+                var thread = new Thread(() => { lock (engineUpdateRun) RunEngineUpdate(engine, profile, file); }) { IsBackground = true };
                 engineUpdates[engine] = thread;
                 thread.Start();
             }
