@@ -479,6 +479,21 @@ namespace MEC.Configuration
                 cmd.ExecuteNonQuery();
             }
         }
+
+        /// <summary>
+        /// The DKIM signer's report that the outgoing message with this unique e-mail id was
+        /// signed: the events waiting for it are marked signed, and so is a later insert of it.
+        /// </summary>
+        public void ReportDkimSigned(string uniqueEmailId)
+        {
+            using (SqliteConnection conn = OpenEmailLog())
+                foreach (DkimLogStatusTracker.WaitingLog log in dkimLogStatus.ReportSigned(uniqueEmailId, dkimClock.Elapsed))
+                    using (var cmd = new SqliteCommand("UPDATE email_log SET dkim_signed = 1 WHERE id = @p0", conn))
+                    {
+                        cmd.Parameters.AddWithValue("@p0", log.Id);
+                        cmd.ExecuteNonQuery();
+                    }
+        }
         #endregion
 
         #region Lists read for the saves

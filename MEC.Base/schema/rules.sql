@@ -50,6 +50,10 @@ INSERT INTO rule_list_values VALUES ('scanplugins', 'plugins', 'SCANPLUGIN', 1, 
 INSERT INTO rule_list_values VALUES ('scanplugins', 'plugins', 'SCANPLUGIN', 2, 'PLUGIN_ID', 'i', '13');
 INSERT INTO rule_list_values VALUES ('scanplugins', 'plugins', 'SCANPLUGIN', 2, 'PLUGIN_PARENT_ID', 'i', '0');
 INSERT INTO rule_list_values VALUES ('scanplugins', 'plugins', 'SCANPLUGIN', 2, 'PLUGIN_USE_PARENT_ID', 'b', '0');
+-- the threat priority of each (the dashboard logs a message under its highest-priority threat)
+INSERT INTO rule_list_values VALUES ('scanplugins', 'plugins', 'SCANPLUGIN', 0, 'PLUGIN_THREAT_PRIORITY', 'i', '3');
+INSERT INTO rule_list_values VALUES ('scanplugins', 'plugins', 'SCANPLUGIN', 1, 'PLUGIN_THREAT_PRIORITY', 'i', '2');
+INSERT INTO rule_list_values VALUES ('scanplugins', 'plugins', 'SCANPLUGIN', 2, 'PLUGIN_THREAT_PRIORITY', 'i', '1');
 
 -- engine updates (LASTUPDATE as M/d/yyyy H:m:s once an update ran)
 INSERT INTO rules VALUES ('autoupdate', '<global>');
@@ -148,3 +152,9 @@ INSERT INTO rule_values VALUES ('contentchecking', '<1>', 'DISPLAYNAME', 's', 'B
 INSERT INTO rules VALUES ('advancedfiltering', '<1>');
 INSERT INTO rule_values VALUES ('advancedfiltering', '<1>', 'PRIORITY', 'i', '1');
 INSERT INTO rule_values VALUES ('advancedfiltering', '<1>', 'ENABLERULE', 'b', '0');
+
+-- the action of each malware rule a threat can infringe (SCANACTION bits: 1 block, 2 quarantine, 4 encrypt)
+INSERT INTO rules VALUES ('malwarerules', '<1>');
+INSERT INTO rule_values VALUES ('malwarerules', '<1>', 'ACTION', 'i', '2');
+INSERT INTO rules VALUES ('malwarerules', '<2>');
+INSERT INTO rule_values VALUES ('malwarerules', '<2>', 'ACTION', 'i', '1');
