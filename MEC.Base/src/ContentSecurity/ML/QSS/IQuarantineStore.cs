@@ -45,6 +45,8 @@ namespace ContentSecurity.ML.QSS
     [Serializable]
     public class QuarFilterDef : IQuarFilterDef
     {
+        /// <summary>The id the store keeps the definition under.</summary>
+        public string FilterId { get; set; }
         public string FilterDisplayName { get; set; }
         public string SpamFilterDefString { get; set; }
         public string FilterDefString { get; set; }
