@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Web.Mail;
 using ContentSecurity.ML.Quar.Base;
 using System.Web;
+using System.Web.UI;
 using ContentSecurity.ML.QSS;
 using MEC.Configuration.Base;
 

@@ -458,7 +458,7 @@ namespace MEC.Quarantine.UI
 
         private void FileLog(string sMessage)
         {
-            Trace.WriteLine(sMessage, CATEGORY);
+            System.Diagnostics.Trace.WriteLine(sMessage, CATEGORY);
         }
 
         private bool LoadQuarObject()

@@ -121,7 +121,7 @@ namespace MEC.Quarantine.UI
         // WRite message to log file
         private void FileLog(string sMessage)
         {
-            Trace.WriteLine(sMessage, CATEGORY);    
+            System.Diagnostics.Trace.WriteLine(sMessage, CATEGORY);    
         }
 
         //Write Error to log file

@@ -39,7 +39,7 @@ namespace MEC.Quarantine.UI
         //Write Message To Log File
         private void FileLog(string sMessage)
         {
-            Trace.WriteLine(sMessage,CATEGORY);
+            System.Diagnostics.Trace.WriteLine(sMessage,CATEGORY);
         }
 
 		

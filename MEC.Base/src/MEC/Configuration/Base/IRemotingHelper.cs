@@ -8,12 +8,14 @@ namespace MEC.Configuration.Base
         string MEProductFolder { get; }
         bool IsQuarAndReportingConnectionAlive { get; }
 
+        void AddOrUpdateSpecificCache(string key, object value);
         string DecryptProxyString(string strDec);
         string GetBuyWebAddress();
         CentralizationObj GetCentralizationSettings();
         ExchangeInfoObj GetExchangeInfo();
         ImportStatusObj GetImportStatus(ItemInProgress type, string ruleid);
         InstallType GetInstallTypeEnum();
+        Roles GetUserRoles(string sid);
         string GetLicenseKey();
         LicensingPageObj GetLicensePageInfo();
         string GetProductFolder();
@@ -26,6 +28,7 @@ namespace MEC.Configuration.Base
         WhitelistObj GetWhiteListInfo();
         bool ImportPersonalBlocklist(byte[] streamArray, string SID);
         bool ImportPersonalWhitelist(byte[] streamArray, string SID);
+        bool IsAuthenticate(string username, string password, bool isAD);
         bool IsLocalMachine(string hostNameOrAddress);
     }
 }

@@ -60,6 +60,17 @@ namespace MailEssentials.ControlLists.Personal
         }
 
         /// <summary>
+        /// Removes the addresses from the user's list; false when one of them was not listed.
+        /// </summary>
+        public bool Delete(string sid, List<string> emails)
+        {
+            bool all = true;
+            foreach (string email in emails)
+                all &= Delete(sid, email);
+            return all;
+        }
+
+        /// <summary>
         /// Empties the user's list; false when it was empty.
         /// </summary>
         public bool Delete(string sid)

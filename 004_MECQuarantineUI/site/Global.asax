@@ -1,0 +1,1 @@
+<%@ Application Inherits="MEC.Quarantine.UI.Global" %>

@@ -1,0 +1,11 @@
+<%@ Page Language="C#" %>
+<!DOCTYPE html>
+<html>
+<head runat="server"><title>Quarantine</title></head>
+<body>
+<form runat="server">
+<me:MEStringsProvider ID="StringsProvider1" runat="server" />
+<p><%= HttpUtility.HtmlEncode(StringsProvider1.GetString("/approve_aspx." + Request.QueryString["show"])) %></p>
+</form>
+</body>
+</html>
