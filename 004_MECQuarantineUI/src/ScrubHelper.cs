@@ -94,7 +94,7 @@ namespace MEC.Quarantine.UI
 		{
 			if(scrubber != null)
 			{
-				while(Marshal.ReleaseComObject(scrubber) > 0) 
+				while(Marshal.IsComObject(scrubber) && Marshal.ReleaseComObject(scrubber) > 0) 
 					;
 				scrubber = null;
 			}
