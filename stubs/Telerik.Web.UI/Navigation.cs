@@ -100,6 +100,7 @@ namespace Telerik.Web.UI
     }
 
     /// <summary>Holds the page views; only the selected one is shown.</summary>
+    [ParseChildren(false), PersistChildren(true)]
     public class RadMultiPage : WebControl
     {
         public RadMultiPage() : base(HtmlTextWriterTag.Div) { }
@@ -111,6 +112,7 @@ namespace Telerik.Web.UI
         public RadPageView FindPageViewByID(string id) => PageViews.FirstOrDefault(v => v.ID == id);
     }
 
+    [ParseChildren(false), PersistChildren(true)]
     public class RadPageView : WebControl
     {
         public RadPageView() : base(HtmlTextWriterTag.Div) { }

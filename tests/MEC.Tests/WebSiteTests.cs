@@ -20,11 +20,11 @@ namespace MEC.Tests
         {
             var helper = (RemotingHelper)new RemotingActivator().GetObject(typeof(RemotingHelper));
             UserManagement users = helper.GetUserManagementObject();
-            users.AddUser(GetSId.GetSID("jsmith"), "BasicUser", false, false);
+            users.AddUser(GetSId.GetSID("jdoe"), "BasicUser", false, false);
             helper.SaveUserManagementObject(users);
 
-            Assert.Equal(HttpStatusCode.Unauthorized, Get("pwlbl.aspx", "jsmith:wrong").StatusCode);
-            using (HttpWebResponse page = Get("pwlbl.aspx", "jsmith:Passw0rd"))
+            Assert.Equal(HttpStatusCode.Unauthorized, Get("pwlbl.aspx", "jdoe:wrong").StatusCode);
+            using (HttpWebResponse page = Get("pwlbl.aspx", "jdoe:Passw0rd"))
             {
                 Assert.Equal(HttpStatusCode.OK, page.StatusCode);
                 Assert.Contains("Allowed list", new System.IO.StreamReader(page.GetResponseStream()).ReadToEnd());
