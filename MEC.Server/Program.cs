@@ -27,10 +27,13 @@ namespace MEC.Server
         {
             string root = Setup.Run(args.Length > 0 ? args[0] : Setup.Root);
 
+            var quarantine = new Quarantine.QuarItemStore(root);
             var helper = new RemotingHelper();
             ConfigurationService rules = ConfigurationService.CreateInstance();
             var components = new Dictionary<string, MarshalByRefObject>
             {
+                { typeof(ContentSecurity.ML.QSS.IQuarantineStore).FullName, new Quarantine.QuarantineStore(quarantine) },
+                { typeof(ContentSecurity.ML.Quar.IQuar).FullName, new Quarantine.Quar(quarantine, root) },
                 { typeof(RemotingHelper).FullName, helper },
                 { typeof(IRemotingHelper).FullName, helper },
                 { typeof(ConfigurationService).FullName, rules },
