@@ -35,7 +35,7 @@ rm -f /etc/nginx/sites-enabled/default
 
 if ! pgrep -f "fastcgi-mono-server4.*$ROOT/build/site" >/dev/null; then
   rm -f /run/mec-quarantine.sock
-  MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$ROOT/build/site" /socket=unix:/run/mec-quarantine.sock \
+  MONO_IOMAP=all MONO_TRACE_LISTENER=Console.Out nohup fastcgi-mono-server4 /applications=/:"$ROOT/build/site" /socket=unix:/run/mec-quarantine.sock \
     >/var/log/mec-quarantine.log 2>&1 </dev/null &
   for i in $(seq 1 30); do [ -S /run/mec-quarantine.sock ] && break; sleep 1; done
   chmod 666 /run/mec-quarantine.sock

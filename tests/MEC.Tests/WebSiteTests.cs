@@ -22,6 +22,9 @@ namespace MEC.Tests
             UserManagement users = helper.GetUserManagementObject();
             users.AddUser(GetSId.GetSID("jdoe"), "BasicUser", false, false);
             helper.SaveUserManagementObject(users);
+            WhitelistObj allow = helper.GetWhiteListInfo();
+            allow.IsPersonalizedWhitelistEnabled = true;
+            helper.SetWhitelistInfo(allow);
 
             Assert.Equal(HttpStatusCode.Unauthorized, Get("pwlbl.aspx", "jdoe:wrong").StatusCode);
             using (HttpWebResponse page = Get("pwlbl.aspx", "jdoe:Passw0rd"))
