@@ -109,7 +109,8 @@ namespace MEC.Tests
         public void ScrubberTakesOutActiveContentAndImagesOnlyInNoImagesMode(ScrubberMode mode, bool keepsImages)
         {
             // ScrubHelper finds the settings under the site's ~/settings.
-            AppDomain.CurrentDomain.SetData(".appPath", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "004_MECQuarantineUI")) + "/");
+            string site = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "004_MECQuarantineUI", "site");
+            AppDomain.CurrentDomain.SetData(".appPath", Path.GetFullPath(site) + "/");
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             HttpContext.Current = new HttpContext(new SimpleWorkerRequest("spamitemcontent.aspx", "", TextWriter.Null));
             byte[] html = Encoding.UTF8.GetBytes("<p onclick=\"steal()\">Caf\u00e9 &euro;<script>steal()</script>" +
