@@ -158,6 +158,8 @@ namespace Telerik.Web.UI
 
         private void AddItem(GridItem item, object dataItem, bool binding)
         {
+            // Fixed ids (the table is ctl00), so that a rebuilt row posts to the same names.
+            item.ID = "ctl" + (table.Rows.Count + 1).ToString("00");
             table.Rows.Add(item);
             item.Build(dataItem, binding);
             if (binding)
