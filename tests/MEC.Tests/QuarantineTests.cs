@@ -83,6 +83,9 @@ namespace MEC.Tests
             object result;
             quar.ExecCommand("quarinfo", null, null, out result);
             int before = ((IQuarInfo)result).GetNumberItems();
+            Stream data = null;
+            quar.GetItemData(id, ref data);
+            Assert.Contains(msgId, new StreamReader(data).ReadToEnd());
 
             Assert.True(quar.ExecCommand("approveuser", id, quar.GetUserId("jsmith@landetro.local"), out result));
             Assert.Equal("jdoe@landetro.local", quar.GetQuarItemProps(id).Recipients);
