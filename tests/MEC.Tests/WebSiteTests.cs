@@ -1,6 +1,4 @@
-using System;
 using System.Net;
-using System.Text;
 using MEC.Configuration;
 using MEC.Configuration.Base;
 using MEC.Sid;
@@ -26,26 +24,12 @@ namespace MEC.Tests
             allow.IsPersonalizedWhitelistEnabled = true;
             helper.SetWhitelistInfo(allow);
 
-            Assert.Equal(HttpStatusCode.Unauthorized, Get("pwlbl.aspx", "jdoe:wrong").StatusCode);
-            using (HttpWebResponse page = Get("pwlbl.aspx", "jdoe:Passw0rd"))
-            {
-                Assert.Equal(HttpStatusCode.OK, page.StatusCode);
-                Assert.Contains("Allowed list", new System.IO.StreamReader(page.GetResponseStream()).ReadToEnd());
-            }
-        }
-
-        private static HttpWebResponse Get(string page, string credentials)
-        {
-            var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:8080/" + page);
-            request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials));
-            try
-            {
-                return (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException ex) when (ex.Response != null)
-            {
-                return (HttpWebResponse)ex.Response;
-            }
+            var wrong = new SiteClient("jdoe", "wrong");
+            wrong.Get("pwlbl.aspx");
+            Assert.Equal(HttpStatusCode.Unauthorized, wrong.Status);
+            var user = new SiteClient("jdoe");
+            Assert.Contains("Allowed list", user.Get("pwlbl.aspx"));
+            Assert.Equal(HttpStatusCode.OK, user.Status);
         }
     }
 }

@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Web;
+
+namespace MEC.Tests
+{
+    /// <summary>
+    /// A signed-in browser session on the quarantine site (http://127.0.0.1:8080/): keeps the
+    /// session cookie, follows redirects, and posts a page back with the hidden fields (view state,
+    /// event validation) of its last response, as a browser does.
+    /// </summary>
+    public sealed class SiteClient
+    {
+        public const string Site = "http://127.0.0.1:8080/";
+        private readonly CookieContainer cookies = new CookieContainer();
+        private readonly string credentials;
+
+        public SiteClient(string user, string password = "Passw0rd")
+        {
+            credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
+        }
+
+        public HttpStatusCode Status { get; private set; }
+        public string Url { get; private set; }
+        public string Html { get; private set; }
+        public WebHeaderCollection Headers { get; private set; }
+
+        /// <summary>Opens a page (path under the site, with its query).</summary>
+        public string Get(string page)
+        {
+            return Send(Site + page, null);
+        }
+
+        /// <summary>
+        /// Posts the last page back: its hidden fields, then the given fields (control name to
+        /// value; a button's name with its text clicks it), with __EVENTTARGET for a postback link.
+        /// </summary>
+        public string PostBack(IDictionary<string, string> fields, string eventTarget = null)
+        {
+            var form = new Dictionary<string, string>();
+            foreach (Match hidden in Regex.Matches(Html, "<input[^>]*type=\"hidden\"[^>]*>", RegexOptions.IgnoreCase))
+            {
+                Match name = Regex.Match(hidden.Value, "name=\"([^\"]*)\"");
+                Match value = Regex.Match(hidden.Value, "value=\"([^\"]*)\"");
+                if (name.Success)
+                    form[name.Groups[1].Value] = HttpUtility.HtmlDecode(value.Groups[1].Value);
+            }
+            if (eventTarget != null)
+                form["__EVENTTARGET"] = eventTarget;
+            foreach (KeyValuePair<string, string> field in fields)
+                form[field.Key] = field.Value;
+            Match action = Regex.Match(Html, "<form[^>]*action=\"([^\"]*)\"", RegexOptions.IgnoreCase);
+            var target = action.Success ? new Uri(new Uri(Url), HttpUtility.HtmlDecode(action.Groups[1].Value)).ToString() : Url;
+            return Send(target, string.Join("&", form.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value))));
+        }
+
+        private string Send(string url, string body)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.CookieContainer = cookies;
+            request.Headers["Authorization"] = "Basic " + credentials;
+            if (body != null)
+            {
+                request.Method = "POST";
+                request.ContentType = "application/x-www-form-urlencoded";
+                byte[] data = Encoding.UTF8.GetBytes(body);
+                using (Stream stream = request.GetRequestStream())
+                    stream.Write(data, 0, data.Length);
+            }
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException ex) when (ex.Response != null)
+            {
+                response = (HttpWebResponse)ex.Response;
+            }
+            using (response)
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                Status = response.StatusCode;
+                Url = response.ResponseUri.ToString();
+                Headers = response.Headers;
+                Html = reader.ReadToEnd();
+            }
+            return Html;
+        }
+    }
+}
