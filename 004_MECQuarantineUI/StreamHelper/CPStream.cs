@@ -43,7 +43,8 @@ namespace StreamHelper
 			int charCount = decoder.GetChars(buffer, offset, count, chars, 0, flush);
 			byte[] bytes = new byte[encoder.GetByteCount(chars, 0, charCount, flush)];
 			int byteCount = encoder.GetBytes(chars, 0, charCount, bytes, 0, flush);
-			destination.Write(bytes, 0, byteCount);
+			if (byteCount > 0)
+				destination.Write(bytes, 0, byteCount);
 		}
 
 		/// <summary>Writes what the converters still hold.</summary>

@@ -63,6 +63,7 @@ namespace MEC.Tests
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.CookieContainer = cookies;
+            request.AllowAutoRedirect = false;
             request.Headers["Authorization"] = "Basic " + credentials;
             if (body != null)
             {
@@ -89,7 +90,9 @@ namespace MEC.Tests
                 Headers = response.Headers;
                 Html = reader.ReadToEnd();
             }
-            return Html;
+            // followed here: a redirect followed by the request itself loses the sign-in header
+            string location = Headers["Location"];
+            return (int)Status / 100 == 3 && location != null ? Send(new Uri(new Uri(Url), location).ToString(), null) : Html;
         }
     }
 }

@@ -144,7 +144,8 @@ namespace MEC.Sid
 
         public void Dispose()
         {
-            try { _conn.Disconnect(); } catch (LdapException) { }
+            // Novell's Disconnect at times meets its reader thread already gone (NullReferenceException)
+            try { _conn.Disconnect(); } catch (Exception ex) when (ex is LdapException || ex is NullReferenceException) { }
         }
     }
 
