@@ -478,6 +478,7 @@ namespace MEC.Quarantine.UI
 						sKey = "<1>";
 						break;
 
+					case GroupedPlugin.WhitelistIntegrationUtility:
 					case GroupedPlugin.WhiteList:
 						sKey = "<2>";
 						break;

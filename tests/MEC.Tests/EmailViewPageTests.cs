@@ -8,6 +8,7 @@ using MailEssentials.ControlLists;
 using MEC.Configuration;
 using MEC.Configuration.Base;
 using MEC.Server.Quarantine;
+using MEC.Sid;
 using Xunit;
 
 namespace MEC.Tests
@@ -110,6 +111,28 @@ namespace MEC.Tests
             Assert.NotNull(Released(msgId));
             Assert.Null(Released(localMsgId));
             Assert.NotNull(quar.GetQuarItemProps(local));
+        }
+
+        [Fact]
+        public void PersonalApproveAndAllowListForTheSignedInRecipientOnly()
+        {
+            var helper = (RemotingHelper)new RemotingActivator().GetObject(typeof(RemotingHelper));
+            UserManagement users = helper.GetUserManagementObject();
+            users.AddUser(GetSId.GetSID("jdoe"), "BasicUser", false, false);
+            helper.SaveUserManagementObject(users);
+            WhitelistObj allow = helper.GetWhiteListInfo();
+            allow.IsPersonalizedWhitelistEnabled = true;
+            helper.SetWhitelistInfo(allow);
+            string id = Add("offers@personal.example", out string msgId);
+            var user = new SiteClient("jdoe");
+
+            Assert.Contains("btnWLApproveUp", user.Get("SpamEmailView.aspx?emailID=" + id));
+            user.PostBack(new Dictionary<string, string> { { "btnWLApproveUp", "x" } });
+            var personal = new CDBFactory().GetPersonalWhitelistDB();
+            personal.Init(Path.Combine(server.Root, "Data"));
+            Assert.True(personal.IsEmailWhitelisted(GetSId.GetSID("jdoe"), "offers@personal.example"));
+            Assert.Contains("X-Sink-To: <jdoe@landetro.local>\r\n", Released(msgId));
+            Assert.Equal("jsmith@landetro.local", quar.GetQuarItemProps(id).Recipients);
         }
 
         [Fact]
