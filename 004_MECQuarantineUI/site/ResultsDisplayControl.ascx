@@ -1,5 +1,6 @@
 <%@ Control Language="C#" AutoEventWireup="true" Inherits="MEC.Quarantine.UI.ResultsDisplayControl" %>
 <%@ Register TagPrefix="quar" TagName="SpamResults" Src="~/SpamResults.ascx" %>
+<%@ Register TagPrefix="quar" TagName="MalwareResults" Src="~/MalwareResults.ascx" %>
 <me:MEStringsProvider ID="StringsProvider1" runat="server" />
 <asp:Label ID="lblMessageLabel" runat="server" />
 <asp:Button ID="btnBackToSearch" runat="server" Text="Back to search" OnClick="btnBackToSearch_Click" />
@@ -11,7 +12,7 @@
   <Tabs><telerik:RadTab Value="Malware and Content" /><telerik:RadTab Value="Spam" /></Tabs>
 </telerik:RadTabStrip>
 <telerik:RadMultiPage ID="RadMultiPageResults" runat="server">
-  <telerik:RadPageView ID="MalwareResults" runat="server" />
+  <telerik:RadPageView ID="MalwareResults" runat="server"><quar:MalwareResults ID="malwareResultsTab" runat="server" /></telerik:RadPageView>
   <telerik:RadPageView ID="SpamResults" runat="server"><quar:SpamResults ID="spamResultsTab" runat="server" /></telerik:RadPageView>
 </telerik:RadMultiPage>
 <asp:Panel ID="pnlSaveQuickSearch" runat="server" style="display:none; background:#fff; border:1px solid #888; padding:1em">

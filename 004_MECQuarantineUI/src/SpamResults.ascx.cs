@@ -870,9 +870,8 @@ namespace MEC.Quarantine.UI
             // that ID exists.
             RadTabStrip tabs = (RadTabStrip)FindControlManually(Page, "RadTabStripResults");
             string oldText = tabs.FindTabByValue("Spam").Text;
-            // This removes the old "(n)" count before appending the new one. IndexOf returns -1
-            // when the tab text has no "(", and Remove throws in that case.
-            tabs.FindTabByValue("Spam").Text = oldText.Remove(oldText.IndexOf('('));
+            // This removes the old "(n)" count, if any, before appending the new one.
+            tabs.FindTabByValue("Spam").Text = oldText.Split('(')[0];
 
             RadTab spamResults = tabs.FindTabByValue("Spam");
             spamResults.Text = spamResults.Text + string.Format("({0})", RadGridSpamResults.VirtualItemCount);

@@ -79,7 +79,7 @@ namespace Telerik.Web.UI
 
         internal string SelectName => UniqueID + "$sel";
 
-        internal string TableClientID { get { EnsureChildControls(); return table.ClientID; } }
+        internal string TableClientID { get { if (table == null) EnsureChildControls(); return table.ClientID; } }
 
         /// <summary>Asks the page for its data (NeedDataSource) and binds it.</summary>
         public void Rebind()

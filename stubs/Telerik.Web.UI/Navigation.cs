@@ -70,6 +70,21 @@ namespace Telerik.Web.UI
         public TabStripAlign Align { get; set; }
         public int SelectedIndex { get => (int?)ViewState["SelectedIndex"] ?? 0; set => ViewState["SelectedIndex"] = value; }
 
+        /// <summary>The tabs' texts and visibility are kept across postbacks.</summary>
+        protected override object SaveViewState() => new Pair(base.SaveViewState(), tabs.Select(t => (object)new Pair(t.Text, t.Visible)).ToArray());
+
+        protected override void LoadViewState(object savedState)
+        {
+            Pair state = (Pair)savedState;
+            base.LoadViewState(state.First);
+            object[] saved = (object[])state.Second;
+            for (int i = 0; i < saved.Length && i < tabs.Count; i++)
+            {
+                tabs[i].Text = (string)((Pair)saved[i]).First;
+                tabs[i].Visible = (bool)((Pair)saved[i]).Second;
+            }
+        }
+
         public void RaisePostBackEvent(string eventArgument)
         {
             SelectedIndex = int.Parse(eventArgument);

@@ -19,10 +19,12 @@ namespace MEC.Tests
         public const string Site = "http://127.0.0.1:8080/";
         private readonly CookieContainer cookies = new CookieContainer();
         private readonly string credentials;
+        private readonly NetworkCredential credential;
 
         public SiteClient(string user, string password = "Passw0rd")
         {
             credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
+            credential = new NetworkCredential(user, password);
         }
 
         public HttpStatusCode Status { get; private set; }
@@ -64,6 +66,8 @@ namespace MEC.Tests
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.CookieContainer = cookies;
             request.Headers["Authorization"] = "Basic " + credentials;
+            // a redirect drops the header: the credentials answer the site's challenge after it
+            request.Credentials = credential;
             if (body != null)
             {
                 request.Method = "POST";

@@ -83,7 +83,7 @@ namespace MEC.Quarantine.UI.Helpers
                     // Paging follows AllowPaging; when it is on, the data source passes startRow
                     // and maxRows to GetData and asks GetVirtualItemCount for the total.
                     ods.EnablePaging = this.AllowPaging;  // ObjectDataSource cannot be combined with manual collecion paging
-                    ods.TypeName = "ContentSecurity.Web.QuarControls.VirtualItemCountTableAdapter";
+                    ods.TypeName = "MEC.Quarantine.UI.Helpers.VirtualItemCountTableAdapter";
                     ods.SelectMethod = "GetData";
                     ods.SelectCountMethod = "GetVirtualItemCount";
                     ods.StartRowIndexParameterName = "startRow";
