@@ -56,10 +56,16 @@ namespace MEC.Tests
             string approve = Guid.NewGuid().ToString("N"), delete = Guid.NewGuid().ToString("N");
             string approved = Add(QuarItem.Spam, 3, approve, "jsmith@landetro.local", "jdoe@landetro.local");
             string deleted = Add(QuarItem.Spam, 3, delete, "jsmith@landetro.local");
+            for (int i = 0; i < 9; i++)
+                Add(QuarItem.Spam, 3, "filler" + i, "jsmith@landetro.local");
             var admin = new SiteClient("Administrator");
 
             admin.Get("QuarResults.aspx?SpamFilterID=allitems&selectIndex=1");
-            Assert.Matches("Spam\\(\\d+\\)", admin.Html);
+            Assert.Matches("Spam\\(1\\d\\)", admin.Html);
+            Assert.DoesNotContain(approve, admin.Html);
+            Assert.DoesNotContain("Licence:", admin.Html);
+            admin.PostBack(new Dictionary<string, string> { ["__EVENTARGUMENT"] = "Page$1" }, Spam + "RadGridSpamResults");
+            Assert.Contains(approve, admin.Html);
             admin.PostBack(new Dictionary<string, string> { ["__EVENTARGUMENT"] = "PageSize$20" }, Spam + "RadGridSpamResults");
             Assert.Contains("spam_quar_page_size=20", admin.Headers["Set-Cookie"]);
             Assert.Contains("<option value=\"20\" selected=\"selected\">", admin.Html);
