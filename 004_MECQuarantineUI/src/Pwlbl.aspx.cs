@@ -426,7 +426,7 @@ namespace MEC.Quarantine.UI
 				// one per line.
 				Response.Clear();
 				Response.AppendHeader("content-disposition", "attachment; filename=AllowedList.txt");
-				Response.ContentType = "text/text/plain";
+				Response.ContentType = "text/plain";
 				Response.Write(sb.ToString());
 				// Response.End aborts the thread with ThreadAbortException; the empty catch below
 				// absorbs this expected exception.
@@ -458,7 +458,7 @@ namespace MEC.Quarantine.UI
 				}
 				Response.Clear();
 				Response.AppendHeader("content-disposition", "attachment; filename=BlockList.txt");
-				Response.ContentType = "text/text/plain";
+				Response.ContentType = "text/plain";
 				Response.Write(sb.ToString());
 				Response.End();
 			}
@@ -684,10 +684,7 @@ namespace MEC.Quarantine.UI
 				{
 					lbErrorBlockList.Text = StringsProvider1.GetString("/Pwlbl_EmailNotDeleted"); 
 				}
-
-				// This clears any delete-failure message set just above, so block list delete
-				// failures that return false are not shown.
-				lbErrorBlockList.Text = "";
+				TxtAddEmailBl.Text = "";
                 this.ViewState["personal_TopCheckBox_Blocklist"] = false;
 				LoadBlocklist();
 			}
