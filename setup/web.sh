@@ -33,6 +33,8 @@ server {
 CONF
 rm -f /etc/nginx/sites-enabled/default
 
+# The newest server bound to the socket gets the requests: this site's own server is started again.
+pkill -f "fastcgi-mono-server4.exe /applications=/:$ROOT/build/site " && sleep 1
 if ! pgrep -f "fastcgi-mono-server4.*$ROOT/build/site" >/dev/null; then
   rm -f /run/mec-quarantine.sock
   MONO_IOMAP=all MONO_TRACE_LISTENER=Console.Out nohup fastcgi-mono-server4 /applications=/:"$ROOT/build/site" /socket=unix:/run/mec-quarantine.sock \

@@ -38,9 +38,10 @@ namespace MEC.Tests
 
         /// <summary>
         /// Posts the last page back: its hidden fields, then the given fields (control name to
-        /// value; a button's name with its text clicks it), with __EVENTTARGET for a postback link.
+        /// value; a button's name with its text clicks it), with __EVENTTARGET for a postback link;
+        /// with a file (input name, file name, content), as multipart form data.
         /// </summary>
-        public string PostBack(IDictionary<string, string> fields, string eventTarget = null)
+        public string PostBack(IDictionary<string, string> fields, string eventTarget = null, string[] file = null)
         {
             var form = new Dictionary<string, string>();
             foreach (Match hidden in Regex.Matches(Html, "<input[^>]*type=\"hidden\"[^>]*>", RegexOptions.IgnoreCase))
@@ -56,18 +57,26 @@ namespace MEC.Tests
                 form[field.Key] = field.Value;
             Match action = Regex.Match(Html, "<form[^>]*action=\"([^\"]*)\"", RegexOptions.IgnoreCase);
             var target = action.Success ? new Uri(new Uri(Url), HttpUtility.HtmlDecode(action.Groups[1].Value)).ToString() : Url;
-            return Send(target, string.Join("&", form.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value))));
+            if (file == null)
+                return Send(target, string.Join("&", form.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value))));
+            string boundary = Guid.NewGuid().ToString("N");
+            var body = new StringBuilder();
+            foreach (KeyValuePair<string, string> field in form)
+                body.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + field.Key + "\"\r\n\r\n" + field.Value + "\r\n");
+            body.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + file[0] + "\"; filename=\"" + file[1] + "\"\r\nContent-Type: text/plain\r\n\r\n" + file[2] + "\r\n--" + boundary + "--\r\n");
+            return Send(target, body.ToString(), "multipart/form-data; boundary=" + boundary);
         }
 
-        private string Send(string url, string body)
+        private string Send(string url, string body, string contentType = "application/x-www-form-urlencoded")
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.CookieContainer = cookies;
+            request.AllowAutoRedirect = false;
             request.Headers["Authorization"] = "Basic " + credentials;
             if (body != null)
             {
                 request.Method = "POST";
-                request.ContentType = "application/x-www-form-urlencoded";
+                request.ContentType = contentType;
                 byte[] data = Encoding.UTF8.GetBytes(body);
                 using (Stream stream = request.GetRequestStream())
                     stream.Write(data, 0, data.Length);
@@ -89,7 +98,9 @@ namespace MEC.Tests
                 Headers = response.Headers;
                 Html = reader.ReadToEnd();
             }
-            return Html;
+            // followed here: a redirect followed by the request itself loses the sign-in header
+            string location = Headers["Location"];
+            return (int)Status / 100 == 3 && location != null ? Send(new Uri(new Uri(Url), location).ToString(), null) : Html;
         }
     }
 }
