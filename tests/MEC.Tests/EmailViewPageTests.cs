@@ -116,13 +116,7 @@ namespace MEC.Tests
         [Fact]
         public void PersonalApproveAndAllowListForTheSignedInRecipientOnly()
         {
-            var helper = (RemotingHelper)new RemotingActivator().GetObject(typeof(RemotingHelper));
-            UserManagement users = helper.GetUserManagementObject();
-            users.AddUser(GetSId.GetSID("jdoe"), "BasicUser", false, false);
-            helper.SaveUserManagementObject(users);
-            WhitelistObj allow = helper.GetWhiteListInfo();
-            allow.IsPersonalizedWhitelistEnabled = true;
-            helper.SetWhitelistInfo(allow);
+            SiteClient.AddBasicUser("jdoe");
             string id = Add("offers@personal.example", out string msgId);
             var user = new SiteClient("jdoe");
 

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using MEC.Configuration;
-using MEC.Configuration.Base;
-using MEC.Sid;
 using Xunit;
 
 namespace MEC.Tests
@@ -20,16 +17,7 @@ namespace MEC.Tests
 
         public PersonalListFixture()
         {
-            var helper = (RemotingHelper)new RemotingActivator().GetObject(typeof(RemotingHelper));
-            UserManagement users = helper.GetUserManagementObject();
-            users.AddUser(GetSId.GetSID("jdoe"), "BasicUser", false, false);
-            helper.SaveUserManagementObject(users);
-            WhitelistObj allow = helper.GetWhiteListInfo();
-            allow.IsPersonalizedWhitelistEnabled = true;
-            helper.SetWhitelistInfo(allow);
-            BlocklistObj block = helper.GetBlocklistInfo();
-            block.IsPersonalizedBlocklistEnabled = true;
-            helper.SetBlocklistInfo(block);
+            SiteClient.AddBasicUser("jdoe", true);
         }
 
         public void Dispose()

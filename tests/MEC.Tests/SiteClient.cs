@@ -6,6 +6,9 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
+using MEC.Configuration;
+using MEC.Configuration.Base;
+using MEC.Sid;
 
 namespace MEC.Tests
 {
@@ -31,6 +34,26 @@ namespace MEC.Tests
         public string Url { get; private set; }
         public string Html { get; private set; }
         public WebHeaderCollection Headers { get; private set; }
+
+        /// <summary>
+        /// Makes an account a basic user of the site through the server, with the personal
+        /// allowed list (and, if asked, the personal blocked list) switched on.
+        /// </summary>
+        public static void AddBasicUser(string account, bool blockList = false)
+        {
+            var helper = (RemotingHelper)new RemotingActivator().GetObject(typeof(RemotingHelper));
+            UserManagement users = helper.GetUserManagementObject();
+            users.AddUser(GetSId.GetSID(account), "BasicUser", false, false);
+            helper.SaveUserManagementObject(users);
+            WhitelistObj allow = helper.GetWhiteListInfo();
+            allow.IsPersonalizedWhitelistEnabled = true;
+            helper.SetWhitelistInfo(allow);
+            if (!blockList)
+                return;
+            BlocklistObj block = helper.GetBlocklistInfo();
+            block.IsPersonalizedBlocklistEnabled = true;
+            helper.SetBlocklistInfo(block);
+        }
 
         /// <summary>Opens a page (path under the site, with its query).</summary>
         public string Get(string page)

@@ -1,7 +1,4 @@
 using System.Net;
-using MEC.Configuration;
-using MEC.Configuration.Base;
-using MEC.Sid;
 using Xunit;
 
 namespace MEC.Tests
@@ -16,13 +13,7 @@ namespace MEC.Tests
         [Fact]
         public void PersonalListsServedToBasicUserSignedInThroughServer()
         {
-            var helper = (RemotingHelper)new RemotingActivator().GetObject(typeof(RemotingHelper));
-            UserManagement users = helper.GetUserManagementObject();
-            users.AddUser(GetSId.GetSID("jdoe"), "BasicUser", false, false);
-            helper.SaveUserManagementObject(users);
-            WhitelistObj allow = helper.GetWhiteListInfo();
-            allow.IsPersonalizedWhitelistEnabled = true;
-            helper.SetWhitelistInfo(allow);
+            SiteClient.AddBasicUser("jdoe");
 
             var wrong = new SiteClient("jdoe", "wrong");
             wrong.Get("pwlbl.aspx");
