@@ -91,7 +91,7 @@
 <asp:RequiredFieldValidator ID="reqValCustomDays" runat="server" ControlToValidate="txtCustomDays" Enabled="false" Display="None" EnableClientScript="false" />
 <asp:RequiredFieldValidator ID="reqValToDate" runat="server" ControlToValidate="radDTTo" Enabled="false" Display="None" EnableClientScript="false" />
 <asp:RequiredFieldValidator ID="reqValFromDate" runat="server" ControlToValidate="radDTFrom" Enabled="false" Display="None" EnableClientScript="false" />
-<asp:RequiredFieldValidator ID="reqValSeachFolderName" runat="server" ControlToValidate="txtSearchFolderName" Display="None" EnableClientScript="false" />
+<asp:RequiredFieldValidator ID="reqValSeachFolderName" runat="server" ControlToValidate="txtSearchFolderName" Display="None" />
 <asp:Button ID="btnCreateSearchFolder" runat="server" Text="Create search folder" OnClick="btnCreateSearchFolder_Click" />
 <asp:Button ID="btnQuickSearch" runat="server" Text="Search" OnClick="btnQuickSearch_Click" />
 <asp:Button ID="btnUpdate" runat="server" Text="Update" OnClick="btnUpdate_Click" />

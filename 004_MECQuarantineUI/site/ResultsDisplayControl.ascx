@@ -19,7 +19,7 @@
   <div id="SearchFolderDivModal" runat="server">
     <asp:Label ID="lblSearchFolderName" runat="server" Text="Search folder name" />
     <asp:TextBox ID="txtSearchFolderName" runat="server" />
-    <asp:RequiredFieldValidator ID="RequiredFieldValidatorSearchFolderName" runat="server" ControlToValidate="txtSearchFolderName" ValidationGroup="SaveSearch" EnableClientScript="false" Text="*" />
+    <asp:RequiredFieldValidator ID="RequiredFieldValidatorSearchFolderName" runat="server" ControlToValidate="txtSearchFolderName" ValidationGroup="SaveSearch" Text="*" />
   </div>
   <asp:Button ID="btnSaveSearchFolder" runat="server" Text="Save" ValidationGroup="SaveSearch" OnClick="btnSaveSearchFolder_Click" />
   <asp:Button ID="btnCancel" runat="server" Text="Cancel" />
