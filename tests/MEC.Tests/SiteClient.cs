@@ -31,6 +31,8 @@ namespace MEC.Tests
         public string Url { get; private set; }
         public string Html { get; private set; }
         public WebHeaderCollection Headers { get; private set; }
+        /// <summary>The browser's User-Agent header (none if null): pages render their client-side checks for a known browser.</summary>
+        public string UserAgent { get; set; }
 
         /// <summary>Opens a page (path under the site, with its query).</summary>
         public string Get(string page)
@@ -74,6 +76,7 @@ namespace MEC.Tests
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.CookieContainer = cookies;
             request.AllowAutoRedirect = false;
+            request.UserAgent = UserAgent;
             request.Headers["Authorization"] = "Basic " + credentials;
             // a redirect drops the header: the credentials answer the site's challenge after it
             request.Credentials = credential;
