@@ -20,10 +20,16 @@ namespace MEC.Tests
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
+        private static DateTime lastStop = DateTime.MinValue;
         private readonly Process server;
 
         public ServerFixture()
         {
+            // Clients (the tests, the web site) keep their connections to a server for 15 s (Mono's
+            // remoting connection pool): a new server starts once those to the one before are gone.
+            TimeSpan wait = lastStop.AddSeconds(16) - DateTime.Now;
+            if (wait > TimeSpan.Zero)
+                Thread.Sleep(wait);
             Root = Path.Combine(Path.GetTempPath(), "mec-server-" + Guid.NewGuid().ToString("N"));
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MEC.Server.exe") + "\" \"" + Root + "\"")
             {
@@ -47,6 +53,7 @@ namespace MEC.Tests
         {
             server.StandardInput.Close();
             server.WaitForExit(30000);
+            lastStop = DateTime.Now;
             Directory.Delete(Root, true);
         }
     }
