@@ -26,7 +26,8 @@ namespace SmtpSink
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
-                new Thread(() => Serve(client, args[1])) { IsBackground = true }.Start();
+                // A client that drops its connection ends its own session only.
+                new Thread(() => { try { Serve(client, args[1]); } catch (IOException) { } }) { IsBackground = true }.Start();
             }
         }
 
