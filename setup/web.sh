@@ -35,12 +35,10 @@ rm -f /etc/nginx/sites-enabled/default
 
 # The newest server bound to the socket gets the requests: this site's own server is started again.
 pkill -f "fastcgi-mono-server4.exe /applications=/:$ROOT/build/site " && sleep 1
-if ! pgrep -f "fastcgi-mono-server4.*$ROOT/build/site" >/dev/null; then
-  rm -f /run/mec-quarantine.sock
-  MONO_IOMAP=all MONO_TRACE_LISTENER=Console.Out nohup fastcgi-mono-server4 /applications=/:"$ROOT/build/site" /socket=unix:/run/mec-quarantine.sock \
-    >/var/log/mec-quarantine.log 2>&1 </dev/null &
-  for i in $(seq 1 30); do [ -S /run/mec-quarantine.sock ] && break; sleep 1; done
-  chmod 666 /run/mec-quarantine.sock
-fi
+rm -f /run/mec-quarantine.sock
+MONO_IOMAP=all MONO_TRACE_LISTENER=Console.Out nohup fastcgi-mono-server4 /applications=/:"$ROOT/build/site" /socket=unix:/run/mec-quarantine.sock \
+  >/var/log/mec-quarantine.log 2>&1 </dev/null &
+for i in $(seq 1 30); do [ -S /run/mec-quarantine.sock ] && break; sleep 1; done
+chmod 666 /run/mec-quarantine.sock
 if pgrep -x nginx >/dev/null; then nginx -s reload; else nginx; fi
 echo "web: http://127.0.0.1:8080/ (build/site)"

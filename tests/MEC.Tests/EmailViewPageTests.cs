@@ -20,7 +20,6 @@ namespace MEC.Tests
     [Collection("Registry")]
     public class EmailViewPageTests : IClassFixture<ServerFixture>
     {
-        private const string Sink = "/var/spool/mec-smtpsink";
         private readonly ServerFixture server;
         private readonly IQuar quar = (IQuar)new RemotingActivator().GetObject(typeof(IQuar));
         private readonly SiteClient admin = new SiteClient("Administrator");
@@ -39,11 +38,6 @@ namespace MEC.Tests
                 + "--b\r\nContent-Type: application/octet-stream\r\nContent-Disposition: attachment; filename=\"x.exe\"\r\n\r\nMZ\r\n--b--\r\n";
             var item = new QuarItem { Module = QuarItem.Spam, PlugInId = 3, Reason = "Keyword checking: watches", ServerName = "mail1" };
             return new QuarItemStore(server.Root).Add(Encoding.ASCII.GetBytes(eml), item, null);
-        }
-
-        private static string Released(string msgId)
-        {
-            return Directory.GetFiles(Sink, "*.eml").Select(File.ReadAllText).FirstOrDefault(m => m.Contains(msgId));
         }
 
         /// <summary>Opens the item's view page and clicks one of its buttons.</summary>
@@ -75,7 +69,7 @@ namespace MEC.Tests
 
             Click(id, "btnApproveUp");
             Assert.Contains("approved and sent", admin.Html);
-            Assert.Contains("X-Sink-To: <jsmith@landetro.local>, <jdoe@landetro.local>", Released(msgId));
+            Assert.Contains("X-Sink-To: <jsmith@landetro.local>, <jdoe@landetro.local>", QuarantineTests.Released(msgId));
             Assert.Null(quar.GetQuarItemProps(id));
         }
 
@@ -87,7 +81,7 @@ namespace MEC.Tests
             Click(id, "btnDeleteDown");
             Assert.Contains("The email was deleted.", admin.Html);
             Assert.Null(quar.GetQuarItemProps(id));
-            Assert.Null(Released(msgId));
+            Assert.Null(QuarantineTests.Released(msgId));
         }
 
         [Fact]
@@ -108,8 +102,8 @@ namespace MEC.Tests
             allowList.Init(Path.Combine(server.Root, "Data"));
             Assert.Contains(allowList.GetAllGlobalWhitelist(), e => e.Email == "deals@allow.example");
             Assert.DoesNotContain(allowList.GetAllGlobalWhitelist(), e => e.Email == "boss@landetro.local");
-            Assert.NotNull(Released(msgId));
-            Assert.Null(Released(localMsgId));
+            Assert.NotNull(QuarantineTests.Released(msgId));
+            Assert.Null(QuarantineTests.Released(localMsgId));
             Assert.NotNull(quar.GetQuarItemProps(local));
         }
 
@@ -125,7 +119,7 @@ namespace MEC.Tests
             var personal = new CDBFactory().GetPersonalWhitelistDB();
             personal.Init(Path.Combine(server.Root, "Data"));
             Assert.True(personal.IsEmailWhitelisted(GetSId.GetSID("jdoe"), "offers@personal.example"));
-            Assert.Contains("X-Sink-To: <jdoe@landetro.local>\r\n", Released(msgId));
+            Assert.Contains("X-Sink-To: <jdoe@landetro.local>\r\n", QuarantineTests.Released(msgId));
             Assert.Equal("jsmith@landetro.local", quar.GetQuarItemProps(id).Recipients);
         }
 
@@ -153,7 +147,7 @@ namespace MEC.Tests
 
             Assert.Contains(message, admin.Get("notificationAgent.aspx?longID=" + id + "&action=" + action));
             Assert.Null(quar.GetQuarItemProps(id));
-            Assert.Equal(released, Released(msgId) != null);
+            Assert.Equal(released, QuarantineTests.Released(msgId) != null);
             Assert.Contains("may have been processed already", admin.Get("notificationAgent.aspx?longID=" + id + "&action=" + action));
             Assert.Contains(message, admin.Get("notificationAgent.aspx?longID=" + id + "&action=" + done));
         }

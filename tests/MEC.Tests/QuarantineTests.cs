@@ -45,9 +45,10 @@ namespace MEC.Tests
             return new QuarItemStore(this.server.Root).Add(Encoding.ASCII.GetBytes(eml), item, null);
         }
 
-        private static string Released(string msgId)
+        /// <summary>The message the SMTP sink received that holds this text, or null.</summary>
+        internal static string Released(string text)
         {
-            return Directory.GetFiles(Sink, "*.eml").Select(File.ReadAllText).FirstOrDefault(m => m.Contains(msgId));
+            return Directory.GetFiles(Sink, "*.eml").Select(File.ReadAllText).FirstOrDefault(m => m.Contains(text));
         }
 
         private QuarItemProps[] Select(QuarComplexFilter itemFilter, FilterDefinitionXML spamFilter)

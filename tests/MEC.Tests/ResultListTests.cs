@@ -40,7 +40,7 @@ namespace MEC.Tests
 
         private static string Released(string subject)
         {
-            return Directory.GetFiles("/var/spool/mec-smtpsink", "*.eml").Select(File.ReadAllText).FirstOrDefault(m => m.Contains("<" + subject + "@test>"));
+            return QuarantineTests.Released("<" + subject + "@test>");
         }
 
         /// <summary>Selects the spam row with this subject and clicks the button (btnApproveUp, btnDeleteUp).</summary>

@@ -145,7 +145,7 @@ namespace MEC.Tests
 
             string message = null;
             for (int i = 0; i < 50 && message == null; i++, Thread.Sleep(100))
-                message = Directory.GetFiles("/var/spool/mec-smtpsink", "*.eml").Select(File.ReadAllText).FirstOrDefault(m => m.Contains(recipient));
+                message = QuarantineTests.Released(recipient);
             Assert.Contains("Subject: Multi-node: configuration host unreachable", message);
         }
 
