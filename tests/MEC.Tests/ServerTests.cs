@@ -25,9 +25,10 @@ namespace MEC.Tests
 
         public ServerFixture()
         {
-            // Clients (the tests, the web site) keep their connections to a server for 15 s (Mono's
-            // remoting connection pool): a new server starts once those to the one before are gone.
-            TimeSpan wait = lastStop.AddSeconds(16) - DateTime.Now;
+            // Clients (the tests, the web site) keep an idle connection to a server until a sweep every
+            // 3 s finds it idle for 15 s (Mono's remoting connection pool): a new server starts once
+            // those to the one before are gone.
+            TimeSpan wait = lastStop.AddSeconds(20) - DateTime.Now;
             if (wait > TimeSpan.Zero)
                 Thread.Sleep(wait);
             Root = Path.Combine(Path.GetTempPath(), "mec-server-" + Guid.NewGuid().ToString("N"));

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using Novell.Directory.Ldap;
 
 namespace MEC.Sid
@@ -144,6 +146,15 @@ namespace MEC.Sid
 
         public void Dispose()
         {
+            // Mono's Novell library closes the stream before it stops its reader thread: a reader that
+            // reads the closed stream throws ObjectDisposedException on its own thread, which ends the
+            // process. The reader is stopped first.
+            var conn = typeof(LdapConnection).GetField("conn", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_conn);
+            if (conn?.GetType().GetField("reader", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(conn) is Thread reader && reader != Thread.CurrentThread)
+            {
+                reader.Abort();
+                reader.Join(5000);
+            }
             // Novell's Disconnect at times meets its reader thread already gone (NullReferenceException)
             try { _conn.Disconnect(); } catch (Exception ex) when (ex is LdapException || ex is NullReferenceException) { }
         }
