@@ -440,6 +440,8 @@ namespace MEC.Configuration
         {
             try
             {
+                // read and saved under the lock of SaveUserManagementObject, which truncates the file first
+                System.Threading.Monitor.Enter(rolesCacheSyncObject);
                 Trace.WriteLine("GetUserManagementObject: ", logCategory);
                 WriteToLogFile("Install Type: " + GetInstallType());
                 bool isAdCache = GetInstallType() == "GFIADCACHE";
@@ -687,6 +689,10 @@ namespace MEC.Configuration
             {
                 Trace.WriteLine("Error: GetUserManagementObject: " + ex, logCategory);
                 return null;
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(rolesCacheSyncObject);
             }
         }
         /// <summary>
