@@ -6,6 +6,7 @@ using System.Linq;
 using ContentSecurity.ML.Quar;
 using ContentSecurity.ML.Quar.Base;
 using ContentSecurity.ML.QSS;
+using MEC.Configuration.Base;
 using MimeKit;
 
 namespace MEC.Server.Quarantine
@@ -80,7 +81,8 @@ namespace MEC.Server.Quarantine
                 .OrderByDescending(i => i.Delivered)
                 .Select(i => i.ToProps())
                 .ToArray();
-            return new QuarSnapshot(items, pageSize);
+            // the served spam quarantine, as its clients reach it, tells the snapshot which items are processed
+            return new QuarSnapshot(items, pageSize, (IQuar)new RemotingActivator().GetObject(typeof(IQuar)));
         }
 
         /// <summary>

@@ -72,6 +72,8 @@ namespace MEC.Tests
             Click(admin, approve, "btnApproveUp");
             Click(admin, delete, "btnDeleteUp");
 
+            Assert.Contains("line-through;'>" + approve + "</span>", admin.Html);
+            Assert.Contains("line-through;'>" + delete + "</span>", admin.Html);
             Assert.Contains("X-Sink-To: <jsmith@landetro.local>, <jdoe@landetro.local>\r\n", Released(approve));
             Assert.Null(Released(delete));
             Assert.Null(quar.GetQuarItemProps(approved));

@@ -54,6 +54,7 @@ namespace ContentSecurity.ML.Quar
         /// <summary>Recipients separated by ';'.</summary>
         public string Recipients => itemrecipients;
         public DateTime Received => dtrec;
-        public string ReceivedSTR => dtrec.ToString();
+        /// <summary>Empty with no date, as for a processed item.</summary>
+        public string ReceivedSTR => dtrec == default(DateTime) ? string.Empty : dtrec.ToString();
     }
 }

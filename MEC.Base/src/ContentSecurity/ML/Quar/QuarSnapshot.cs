@@ -5,17 +5,20 @@ namespace ContentSecurity.ML.Quar
 {
     /// <summary>
     /// The items a search selected, newest first, handed out in pages (kept in Session, so it
-    /// travels by value).
+    /// travels by value). An item that has since left the quarantine, for all its recipients or
+    /// some, comes back as processed: props with no ID.
     /// </summary>
     [Serializable]
     public class QuarSnapshot : IQuarSnapshot, IQuarSnapShotFromFilter
     {
         private readonly QuarItemProps[] items;
+        private readonly IQuar quar;
 
-        public QuarSnapshot(QuarItemProps[] items, int itemsPerPage)
+        public QuarSnapshot(QuarItemProps[] items, int itemsPerPage, IQuar quar)
         {
             this.items = items;
             ItemsPerPage = itemsPerPage;
+            this.quar = quar;
         }
 
         public int TotalItems => items.Length;
@@ -33,6 +36,12 @@ namespace ContentSecurity.ML.Quar
             int start = (page - 1) * size;
             var result = new QuarItemProps[Math.Min(size, items.Length - start)];
             Array.Copy(items, start, result, 0, result.Length);
+            for (int i = 0; i < result.Length; i++)
+            {
+                QuarItemProps now = quar.GetQuarItemProps(result[i].ID);
+                if (now == null || now.Recipients != result[i].Recipients)
+                    result[i] = new QuarItemProps();
+            }
             return result;
         }
 
