@@ -428,6 +428,9 @@ namespace MEC.Quarantine.UI
 				Response.AppendHeader("content-disposition", "attachment; filename=AllowedList.txt");
 				Response.ContentType = "text/plain";
 				Response.Write(sb.ToString());
+				// Mono's Response.End at times lets the page render after the list: sent, then suppressed
+				Response.Flush();
+				Response.SuppressContent = true;
 				// Response.End aborts the thread with ThreadAbortException; the empty catch below
 				// absorbs this expected exception.
 				Response.End();
@@ -460,6 +463,8 @@ namespace MEC.Quarantine.UI
 				Response.AppendHeader("content-disposition", "attachment; filename=BlockList.txt");
 				Response.ContentType = "text/plain";
 				Response.Write(sb.ToString());
+				Response.Flush();
+				Response.SuppressContent = true;
 				Response.End();
 			}
 			catch(System.Threading.ThreadAbortException)

@@ -135,6 +135,7 @@ namespace MEC.Tests
             Assert.StartsWith("text/plain", page.Headers["Content-Type"]);
             Assert.Equal("attachment; filename=" + list["exportFile"], page.Headers["content-disposition"]);
             Assert.Contains("kept@export.example", text.Split('\n').Select(l => l.Trim()));
+            Assert.DoesNotContain("<html", text);
         }
 
         private static string Label(SiteClient page, Dictionary<string, string> list)
