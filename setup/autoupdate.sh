@@ -1,6 +1,6 @@
 #!/bin/bash
 # Auto-update: the update-server stand-in (stubs/updateserver) on https://update.example (127.0.0.1:443) with a
-# certificate from a local CA that the system and Mono trust, and the merge-tool stand-in (stubs/updvipre). Idempotent; run as root.
+# certificate from a local CA that the system and Mono trust. Idempotent; run as root.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all DEBIAN_FRONTEND=noninteractive
@@ -28,7 +28,6 @@ if ! cmp -s "$state/ca.crt" /usr/local/share/ca-certificates/mec-update-standin.
 fi
 
 dotnet build -v q stubs/updateserver/updateserver.csproj >/dev/null
-dotnet build -v q stubs/updvipre/updvipre.csproj >/dev/null
 
 # Answers when a server on 127.0.0.1:443 shows a valid certificate for update.example from this CA.
 up() { openssl s_client -connect 127.0.0.1:443 -servername update.example -verify_hostname update.example \

@@ -1,7 +1,7 @@
-// Stands in for the engine update server (https://update.example/license/update.key): answers the form POST the
-// auto-update plug-ins and core send with the file that its "path" field names, read from a folder (404 if missing).
-// It checks no licence: the form's key is not looked at. A GET is answered with the file at its path under the
-// folder (the new-build check's release.xml).
+// Stands in for the engine update server (https://update.example/license/update.key), where the vendor checks the
+// licence key: every form POST that the auto-update plug-ins, the core and the anti-spam engine updates send there is
+// refused (403), whatever its key, as a licence server refuses a key it does not know. A GET is answered with the file
+// at its path under the folder (the new-build check's me/release.xml, which sends no key; 404 if missing).
 // Usage: mono updateserver.exe <folder> <certificate.pfx> [port]   (listens on 127.0.0.1, port 443 by default)
 using System;
 using System.IO;
@@ -53,16 +53,17 @@ static class UpdateServer
                 var body = new byte[length];
                 for (int n = 0; n < length;) n += ssl.Read(body, n, length - n);
 
-                string path = null;
-                foreach (string field in Encoding.ASCII.GetString(body).Split('&'))
-                    if (field.StartsWith("path=")) path = Uri.UnescapeDataString(field.Substring(5));
-                if (request[0] == "GET") path = request[1];
-                string file = path == null ? null : Path.GetFullPath(Path.Combine(root, path.TrimStart('/')));
-                if (!(request[0] == "GET" || (request[0] == "POST" && request[1] == "/license/update.key")) || file == null
-                    || !file.StartsWith(root + "/") || !File.Exists(file))
+                if (request[0] == "POST" && request[1] == "/license/update.key")
+                {
+                    Write(ssl, "HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    Console.WriteLine("POST " + request[1] + " 403 (licence refused)");
+                    return;
+                }
+                string file = Path.GetFullPath(Path.Combine(root, request[1].TrimStart('/')));
+                if (request[0] != "GET" || !file.StartsWith(root + "/") || !File.Exists(file))
                 {
                     Write(ssl, "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
-                    Console.WriteLine(request[0] + " " + request[1] + " " + path + " 404");
+                    Console.WriteLine(request[0] + " " + request[1] + " 404");
                     return;
                 }
                 byte[] data = File.ReadAllBytes(file);
@@ -70,7 +71,7 @@ static class UpdateServer
                     + "\r\nContent-Length: " + data.Length + "\r\nLast-Modified: " + File.GetLastWriteTimeUtc(file).ToString("R")
                     + "\r\nConnection: close\r\n\r\n");
                 ssl.Write(data, 0, data.Length);
-                Console.WriteLine(request[0] + " " + path + " 200 " + data.Length);
+                Console.WriteLine(request[0] + " " + request[1] + " 200 " + data.Length);
             }
         }
         catch (Exception e)

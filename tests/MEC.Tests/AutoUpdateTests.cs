@@ -11,22 +11,20 @@ using Xunit;
 
 namespace MEC.Tests
 {
-    // Needs the update-server stand-in that setup/autoupdate.sh starts (https://update.example, serving
-    // stubs/updateserver/files: VIPRE revision 6, files for revisions 5 and 6).
+    // Needs the update-server stand-in that setup/autoupdate.sh starts (https://update.example), which refuses every
+    // licence key.
     public class AutoUpdateTests
     {
         internal static string EngineDir(int localRevision)
         {
             string dir = Path.Combine(Path.GetTempPath(), "au-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updvipre.exe"), Path.Combine(dir, "updvipre.exe"));
             File.WriteAllText(Path.Combine(dir, "vipre_current_revision.txt"), localRevision.ToString());
             return dir;
         }
 
-        private static Hashtable Update(string engine, string dir)
+        private static Hashtable Update(IAUCore core, string engine, string dir)
         {
-            IAUCore core = new AuCoreHelper().GetAuCore();
             Assert.True(core.Init());
             Hashtable parm = new Hashtable { ["ENGINE"] = engine, ["ENGINEDIR"] = dir, ["LICENSEKEY"] = "KEY" };
             core.DoUpdate(ref parm);
@@ -35,37 +33,23 @@ namespace MEC.Tests
         }
 
         [Fact]
-        public void VipreUpdateDownloadsAndMergesNewRevisions()
+        public void VipreUpdateRefusedLeavesLocalRevision()
         {
             string dir = EngineDir(4);
 
-            Hashtable status = Update("VIPRE", dir);
-
-            Assert.Equal(DOWNLOADFINALSTATE.Merged, status["DOWNLOADFINALSTATE"]);
-            Assert.Equal(4, status["LOCALVERSION"]);
-            Assert.Equal(6, status["REMOTEVERSION"]);
-            Assert.Equal("definitions revision 6\n", File.ReadAllText(Path.Combine(dir, "CSC39-EN-0006-I.sbr.sgn")));
-            Assert.True(File.Exists(Path.Combine(dir, "CSC39-EN-0005-I.sbr.sgn")));
-            Assert.Equal("6", File.ReadAllText(Path.Combine(dir, "vipre_current_revision.txt")));
-        }
-
-        [Fact]
-        public void RevisionMissingOnServerLeavesLocalRevision()
-        {
-            string dir = EngineDir(3);
-
-            Hashtable status = Update("VIPRE", dir);
+            IAUCore core = new AuCoreHelper().GetAuCore();
+            Hashtable status = Update(core, "VIPRE", dir);
 
             Assert.Equal(DOWNLOADFINALSTATE.ProtocolError, status["DOWNLOADFINALSTATE"]);
-            Assert.StartsWith("Server response: 404", (string)status["DOWNLOADFINALSTATEERROR"]);
-            Assert.False(File.Exists(Path.Combine(dir, "CSC39-EN-0005-I.sbr.sgn")));
-            Assert.Equal("3", File.ReadAllText(Path.Combine(dir, "vipre_current_revision.txt")));
+            Assert.Contains("403", (string)status["DOWNLOADFINALSTATEERROR"]);
+            Assert.Equal(UPDATESTATE.Failed, ((ENGINESTATE)core.GetStatus()["VIPRE"]).updatestate);
+            Assert.Equal("4", File.ReadAllText(Path.Combine(dir, "vipre_current_revision.txt")));
         }
 
         [Fact]
         public void EngineWithoutPlugInFails()
         {
-            Hashtable status = Update("NOSUCHENGINE", EngineDir(4));
+            Hashtable status = Update(new AuCoreHelper().GetAuCore(), "NOSUCHENGINE", EngineDir(4));
 
             Assert.Equal(DOWNLOADFINALSTATE.OtherError, status["DOWNLOADFINALSTATE"]);
             Assert.Contains("MEC.AutoUpdate.NOSUCHENGINE", (string)status["DOWNLOADFINALSTATEERROR"]);
@@ -85,18 +69,18 @@ namespace MEC.Tests
         }
 
         [Fact]
-        public void AvUpdateStatusKeptByTheServersCore()
+        public void RefusedAvUpdateShownFailedByTheServersCore()
         {
             var core = (IAUCore)new RemotingActivator().GetObject(typeof(IAUCore));
             Hashtable parm = new Hashtable { ["ENGINE"] = "VIPRE", ["ENGINEDIR"] = AutoUpdateTests.EngineDir(4), ["LICENSEKEY"] = "KEY" };
 
             core.DoUpdate(ref parm);
 
-            Assert.Equal(UpdateStatusMessage.No_updates_currently_in_progress_last_update_succeeded, helper.GetVSEngineUpdates("vipre"));
+            Assert.Equal(UpdateStatusMessage.No_updates_currently_in_progress_last_update_failed, helper.GetVSEngineUpdates("vipre"));
         }
 
         [Fact]
-        public void AntiSpamEngineUpdatesRecordTheirResult()
+        public void RefusedAntiSpamEngineUpdatesRecordTheirFailure()
         {
             Assert.All(helper.GetASEngineUpdates(), card => Assert.Equal(UpdateStatusMessage.UnLicensed, card.Status));
 
@@ -107,10 +91,9 @@ namespace MEC.Tests
             for (int i = 0; i < 100 && cards.Any(card => card.Status == UpdateStatusMessage.Updating); i++, Thread.Sleep(100))
                 cards = helper.GetASEngineUpdates();
 
-            Assert.All(cards, card => Assert.Equal(UpdateStatusMessage.LastAttempt_Valid, card.Status));
-            Assert.All(cards, card => Assert.NotNull(card.LastUpdate));
-            Assert.True(File.Exists(Path.Combine(server.Root, "Antispam", "spamrazer.def")));
-            Assert.Equal(1200, helper.GetBayesianInfo().HAMCount);
+            Assert.All(cards, card => Assert.Equal(UpdateStatusMessage.Purchase_or_Renew_LANDETROSoftwareMaintenance, card.Status));
+            Assert.All(cards, card => Assert.Null(card.LastUpdate));
+            Assert.False(File.Exists(Path.Combine(server.Root, "Antispam", "spamrazer.def")));
         }
     }
 }

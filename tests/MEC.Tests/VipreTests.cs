@@ -31,15 +31,14 @@ namespace MEC.Tests
         }
 
         [Fact]
-        public void FailedDownloadStopsBeforeMerge()
+        public void RefusedDownloadStopsBeforeMerge()
         {
             string dir = Path.Combine(Path.GetTempPath(), "vipre-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            // A merge tool that would succeed, so only the failed download can keep the update from Merged.
+            // A merge tool that would succeed, so only the refused download can keep the update from Merged.
             File.WriteAllText(Path.Combine(dir, "updvipre.exe"), "#!/bin/sh\ntouch \"$1/merged\"\n");
             System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(dir, "updvipre.exe")).WaitForExit();
             var ctx = NewContext(dir, 4, 5);
-            ctx.remotepath = "/no/such/path";
 
             new Vipre().DoWork(ref ctx);
 
