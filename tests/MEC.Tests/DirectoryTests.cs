@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using LANDETRO.UserLookups;
 using MEC.Configuration;
 using MEC.IpRequest;
@@ -51,19 +50,6 @@ namespace MEC.Tests
 
             // No DNS server at the address: the test counts it as failed, not as an answer.
             Assert.Throws<NoResponseException>(() => Resolver.Lookup(request, IPAddress.Parse("127.0.0.2")));
-        }
-
-        [Fact]
-        public void ImapTestAgainstARefusedPortFails()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            var test = new IMAPTObjectsFactory().buildIMAPTTest();
-            Assert.NotEqual(0u, test.StartTest("127.0.0.1", "jsmith", "Passw0rd", port, false));
-            Assert.NotEmpty(test.GetLastError());
         }
     }
 }

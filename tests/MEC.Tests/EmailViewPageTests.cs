@@ -144,10 +144,14 @@ namespace MEC.Tests
         public void NotificationLinkActsThenTellsTheDoneAction(string action, string done, string message, bool released)
         {
             string id = Add("offers@spam.example", out string msgId);
+            Func<int> deletedNotices = () => Directory.GetFiles(QuarantineTests.Sink).Count(f => File.ReadAllText(f).Contains("Quarantined message deleted"));
+            int notices = deletedNotices();
 
             Assert.Contains(message, admin.Get("notificationAgent.aspx?longID=" + id + "&action=" + action));
             Assert.Null(quar.GetQuarItemProps(id));
             Assert.Equal(released, QuarantineTests.Released(msgId) != null);
+            Assert.Equal(released && action != "stripapprove", released && QuarantineTests.Released(msgId).Contains("x.exe"));
+            Assert.Equal(action == "deletenotify" ? notices + 1 : notices, deletedNotices());
             Assert.Contains("may have been processed already", admin.Get("notificationAgent.aspx?longID=" + id + "&action=" + action));
             Assert.Contains(message, admin.Get("notificationAgent.aspx?longID=" + id + "&action=" + done));
         }

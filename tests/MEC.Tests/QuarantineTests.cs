@@ -24,7 +24,7 @@ namespace MEC.Tests
     [Collection("Registry")]
     public class QuarantineTests : IClassFixture<ServerFixture>
     {
-        private const string Sink = "/var/spool/mec-smtpsink";
+        internal const string Sink = "/var/spool/mec-smtpsink";
         private readonly ServerFixture server;
         private readonly IQuar quar = (IQuar)new RemotingActivator().GetObject(typeof(IQuar));
         private readonly IQuarantineStore store = (IQuarantineStore)new RemotingActivator().GetObject(typeof(IQuarantineStore));
@@ -126,29 +126,6 @@ namespace MEC.Tests
             Assert.Contains(allowList.GetAllGlobalWhitelist(), e => e.Email == "sender@spam.example");
             Assert.NotNull(Released(msgId));
             Assert.Null(quar.GetQuarItemProps(id));
-        }
-
-        [Theory]
-        [InlineData("approve", true, true)]
-        [InlineData("stripapprove", true, false)]
-        [InlineData("resubmit", true, true)]
-        [InlineData("delete", false, false)]
-        [InlineData("deletenotify", false, false)]
-        public void NotificationLinkActions(string action, bool released, bool withAttachment)
-        {
-            string id = Add(QuarItem.Malware, "link", out string msgId);
-            IQuarManageItem manager = store.getQuarManageItem();
-            int deletedNotices = Directory.GetFiles(Sink).Count(f => File.ReadAllText(f).Contains("Quarantined message deleted"));
-
-            QSSRESULT status = action == "approve" ? manager.approveItem(id) : action == "delete" ? manager.discardItem(id)
-                : action == "resubmit" ? manager.resubmitItem(id) : manager.approveItem(id, new Hashtable { { "action", action } });
-
-            Assert.Equal(QSSRESULT.OOK, status);
-            Assert.Null(quar.GetQuarItemProps(id));
-            Assert.Equal(released, Released(msgId) != null);
-            Assert.Equal(withAttachment, released && Released(msgId).Contains("x.exe"));
-            Assert.Equal(action == "deletenotify" ? deletedNotices + 1 : deletedNotices, Directory.GetFiles(Sink).Count(f => File.ReadAllText(f).Contains("Quarantined message deleted")));
-            Assert.Equal(QSSRESULT.OINVALIDVALUE, manager.approveItem(id));
         }
 
         [Fact]

@@ -121,8 +121,9 @@ namespace MEC.Tests
         private void ExchangeMode(int mode)
         {
             using (var conn = new SqliteConnection("Data Source=" + Path.Combine(fixture.Server.Root, "Antispam", "config.mdb")))
-            using (var cmd = new SqliteCommand("UPDATE tb_exchenv SET modexch = " + mode, conn))
+            using (var cmd = new SqliteCommand("UPDATE tb_exchenv SET modexch = @mode", conn))
             {
+                cmd.Parameters.AddWithValue("@mode", mode);
                 conn.Open();
                 cmd.ExecuteNonQuery();
             }
