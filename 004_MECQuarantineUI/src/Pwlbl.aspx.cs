@@ -1026,9 +1026,7 @@ namespace MEC.Quarantine.UI
                     if (total > 0 && data.Count == 0)
                     {
                         grdRulesPersonalWhitelist.CurrentPageIndex--;
-                        // This recursive call returns at once, because isLoadingWhitelist is still
-                        // true until the finally block runs; the page index is lowered, but the
-                        // grid is not rebound in this request.
+                        isLoadingWhitelist = false;
                         LoadWhitelist();
                         return;
                     }
@@ -1078,12 +1076,11 @@ namespace MEC.Quarantine.UI
 						data.Add(dbInstance);
 					}
 
-                    // Same step-back-one-page rule as the allowed list. The recursive call returns
-                    // early while isLoadingBlocklist is set, so only the page index changes in
-                    // this pass.
+                    // Same step-back-one-page rule as the allowed list.
                     if (total > 0 && data.Count == 0)
                     {
                         grdRulesPersonalBlocklist.CurrentPageIndex--;
+                        isLoadingBlocklist = false;
                         LoadBlocklist();
                         return;
                     }

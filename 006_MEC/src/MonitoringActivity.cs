@@ -43,6 +43,7 @@ namespace MEC
 		public bool Start()
 		{
 			MonitoringActivityThread thread;
+			_evStop.Reset();
 			try
 			{
 				RemotingHelper helper = (RemotingHelper)new RemotingActivator().GetObject(typeof(RemotingHelper));

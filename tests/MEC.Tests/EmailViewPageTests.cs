@@ -119,6 +119,20 @@ namespace MEC.Tests
             var personal = new CDBFactory().GetPersonalWhitelistDB();
             personal.Init(Path.Combine(server.Root, "Data"));
             Assert.True(personal.IsEmailWhitelisted(GetSId.GetSID("jdoe"), "offers@personal.example"));
+            Assert.Contains("<td>offers@personal.example</td>", user.Get("pwlbl.aspx"));
+            Assert.Contains("X-Sink-To: <jdoe@landetro.local>\r\n", QuarantineTests.Released(msgId));
+            Assert.Equal("jsmith@landetro.local", quar.GetQuarItemProps(id).Recipients);
+        }
+
+        [Fact]
+        public void ApproveFromTheDigestReportApprovesForItsUser()
+        {
+            SiteClient.AddBasicUser("jdoe");
+            string id = Add("offers@digest.example", out string msgId);
+            var user = new SiteClient("jdoe");
+
+            user.Get("SpamEmailView.aspx?id=" + id + "&uid=" + quar.GetUserId("jdoe@landetro.local"));
+            Assert.Contains("The email was approved and sent to its recipients.", user.PostBack(new Dictionary<string, string> { { "btnApproveUp", "x" } }));
             Assert.Contains("X-Sink-To: <jdoe@landetro.local>\r\n", QuarantineTests.Released(msgId));
             Assert.Equal("jsmith@landetro.local", quar.GetQuarItemProps(id).Recipients);
         }

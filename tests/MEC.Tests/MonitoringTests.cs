@@ -63,6 +63,24 @@ namespace MEC.Tests
             Assert.True(queue.Peek().Retried);
         }
 
+        [Fact]
+        public void RestartedPlugInLogsTheMessagesQueuedWhileStopped()
+        {
+            var queue = new FolderQueue(ServicesTests.NewFolder("queue"));
+            var plugin = new MonitoringActivity(this, queue);
+            Assert.True(plugin.Start());
+            plugin.Stop();
+            string id = Guid.NewGuid().ToString();
+            queue.Send(Message(id, SCANRESULT.CLEAN));
+
+            Assert.True(plugin.Start());
+            for (int i = 0; i < 50 && Log(id) == null; i++)
+                Thread.Sleep(100);
+            plugin.Stop();
+
+            Assert.NotNull(Log(id));
+        }
+
         [Theory]
         [InlineData("13:2,4:1,11:2", "4|2|2")]
         [InlineData("11:2,13:1", "11|1|3")]

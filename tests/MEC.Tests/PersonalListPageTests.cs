@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using MEC.Sid;
 using Xunit;
 
 namespace MEC.Tests
@@ -74,12 +75,31 @@ namespace MEC.Tests
             // Delete all runs in the background; the page's status timer reports its end.
             page.PostBack(new Dictionary<string, string> { [list["deleteAll"]] = "Delete all" });
             Assert.Equal("Deleting all entries...", Label(page, list));
+            Assert.Contains("{\"enabled\":true,\"interval\":2000,\"uniqueID\":\"" + AllowList["timer"] + "\"}", page.Html);
             for (int i = 0; i < 20 && Label(page, list) != ""; i++)
             {
                 Thread.Sleep(500);
                 page.PostBack(new Dictionary<string, string>(), AllowList["timer"]);
             }
             Assert.Empty(Listed(page, list));
+        }
+
+        [Fact]
+        public void DeletingTheLastPagesRowsShowsThePageBefore()
+        {
+            var page = new SiteClient("jdoe");
+            page.Get("pwlbl.aspx");
+            page.PostBack(new Dictionary<string, string> { [AllowList["deleteAll"]] = "Delete all" });
+            for (int i = 0; i < 20 && Label(page, AllowList) != ""; i++, Thread.Sleep(500))
+                page.PostBack(new Dictionary<string, string>(), AllowList["timer"]);
+            for (int i = 0; i < 12; i++)
+                page.PostBack(new Dictionary<string, string> { [AllowList["text"]] = "p" + i + "@page.example", [AllowList["add"]] = "Add" });
+            page.PostBack(new Dictionary<string, string> { ["__EVENTARGUMENT"] = "Page$1" }, AllowList["grid"]);
+            Assert.Equal(2, Listed(page, AllowList).Count);
+
+            page.PostBack(new Dictionary<string, string> { [AllowList["delete"]] = "Delete checked",
+                [Row(page, AllowList, Listed(page, AllowList)[0]).Groups[1].Value] = "on", [Row(page, AllowList, Listed(page, AllowList)[1]).Groups[1].Value] = "on" });
+            Assert.Equal(10, Listed(page, AllowList).Count);
         }
 
         [Theory]
@@ -111,6 +131,7 @@ namespace MEC.Tests
             page.Get("pwlbl.aspx");
             page.PostBack(new Dictionary<string, string> { [list["import"]] = "Import" }, null,
                 new[] { list["file"], "senders.txt", "one@import.example\r\nnot an address\r\ntwo@import.example\r\n" });
+            Assert.Contains("{\"enabled\":true,\"interval\":2000,\"uniqueID\":\"" + list["timer"] + "\"}", page.Html);
             for (int i = 0; i < 20 && !page.Url.Contains("Import="); i++)
             {
                 Thread.Sleep(500);
@@ -147,7 +168,7 @@ namespace MEC.Tests
         private static List<string> Listed(SiteClient page, Dictionary<string, string> list)
         {
             string grid = Regex.Match(page.Html, "<div id=\"" + list["grid"] + "\">.*?</table>", RegexOptions.Singleline).Value;
-            return Regex.Matches(grid, "<td>jdoe</td><td>([^<]*)</td>").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+            return Regex.Matches(grid, "<td>" + GetSId.GetSID("jdoe") + "</td><td>([^<]*)</td>").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
         }
 
         /// <summary>An address's row: the name of its checkbox (1) and its selection value (2).</summary>

@@ -100,32 +100,13 @@ namespace MEC.Sid
         }
 
         /// <summary>
-        /// True when the account ("DOMAIN\name", "name@domain" or a SID text) belongs to the local
-        /// domain.
+        /// True when the account ("MACHINE\name") is one of this machine's own accounts, which are
+        /// known by their name; an account of the directory's domain (a name, "DOMAIN\name", an
+        /// address or a SID text) is not.
         /// </summary>
         public static bool IsUserPartOfLocalDomain(string account)
         {
-            if (string.IsNullOrEmpty(account))
-                return false;
-            using (var dc = DirectoryConnection.Open(null))
-            {
-                var baseDn = dc.DefaultNamingContext;
-                if (account.StartsWith("S-1-", StringComparison.OrdinalIgnoreCase))
-                {
-                    var sid = new SecurityIdentifier(account);
-                    var bytes = new byte[sid.BinaryLength];
-                    sid.GetBinaryForm(bytes, 0);
-                    return dc.Search(baseDn, $"(objectSid={DirectoryConnection.EscapeBytes(bytes)})", new[] { "cn" }, 1).Count > 0;
-                }
-                var domain = DirectoryConnection.DnsName(baseDn);
-                if (account.Contains("\\"))
-                {
-                    var netbios = account.Substring(0, account.IndexOf('\\'));
-                    if (!string.Equals(netbios, domain.Split('.')[0], StringComparison.OrdinalIgnoreCase) && !string.Equals(netbios, domain, StringComparison.OrdinalIgnoreCase))
-                        return false;
-                }
-                return dc.Search(baseDn, DirectoryConnection.AccountFilter(account), new[] { "cn" }, 1).Count > 0;
-            }
+            return account != null && account.StartsWith(Environment.MachineName + "\\", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
