@@ -9,7 +9,7 @@
             return show;
         object result;
         if (!MEC.Quarantine.UI.Common.GetQuarInstance().ExecCommand("approveuser", id, uid, out result))
-            System.Diagnostics.Trace.WriteLine(string.Format("Item <{0}> failed to be approved: {1}", id, result), "Quarantine");
+            System.Diagnostics.Trace.WriteLine(string.Format("Item <{0}> failed to be approved: {1}", id, result), "QuarWeb");
         return "ApproveFormat";
     }
 </script>
