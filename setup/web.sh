@@ -17,6 +17,8 @@ dotnet build -v q 004_MECQuarantineUI/MEC.Quarantine.UI.csproj
 cat > /etc/nginx/conf.d/mec-quarantine.conf <<CONF
 server {
     listen 127.0.0.1:8080;
+    # the site's own request limit (ASP.NET's default maxRequestLength, 4 MB)
+    client_max_body_size 4m;
     root $ROOT/build/site;
     rewrite (?i)^/(quarantine/)?quarresults\.aspx\$ /QuarResults.aspx last;
     rewrite (?i)^/(quarantine/)?newsearch\.aspx\$ /NewSearch.aspx last;

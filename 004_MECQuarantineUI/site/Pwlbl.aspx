@@ -81,8 +81,8 @@
 <asp:Literal ID="BlocklistSuffixContainer" runat="server" />
 </telerik:RadPageView>
 </telerik:RadMultiPage>
-<asp:Timer ID="TmrWhitelistUploadStatus" runat="server" Interval="2000" OnTick="TmrWhitelistUploadStatus_Tick" />
-<asp:Timer ID="TmrBlocklistUploadStatus" runat="server" Interval="2000" OnTick="TmrBlocklistUploadStatus_Tick" />
+<asp:Timer ID="TmrWhitelistUploadStatus" runat="server" Interval="2000" Enabled="false" OnTick="TmrWhitelistUploadStatus_Tick" />
+<asp:Timer ID="TmrBlocklistUploadStatus" runat="server" Interval="2000" Enabled="false" OnTick="TmrBlocklistUploadStatus_Tick" />
 </form>
 </body>
 </html>

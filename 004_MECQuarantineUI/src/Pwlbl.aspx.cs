@@ -353,6 +353,7 @@ namespace MEC.Quarantine.UI
                             // The import runs in the service behind the remoting helper; progress
                             // is polled later by GetImportStatus.
                             Common.GetRemotingHelperInstance().ImportPersonalWhitelist(ms.ToArray(), this.SID);
+                            TmrWhitelistUploadStatus.Enabled = true;
                         }
                     }
                 }
@@ -393,6 +394,7 @@ namespace MEC.Quarantine.UI
                             ms.Position = 0;
 
                             Common.GetRemotingHelperInstance().ImportPersonalBlocklist(ms.ToArray(), SID);
+                            TmrBlocklistUploadStatus.Enabled = true;
                         }
                     }
                 }
@@ -713,6 +715,7 @@ namespace MEC.Quarantine.UI
             // ignored by the check above.
             DeleteAllWhitelistResult = 0;
             btnWhiteListDeleteAll.Enabled = false;
+            TmrWhitelistUploadStatus.Enabled = true;
 
             // The delete runs on a separate thread so the request returns at once; the
             // upload-status timer tick later reads DeleteAllWhitelistResult from the session to
@@ -769,6 +772,8 @@ namespace MEC.Quarantine.UI
             this.lbErrorBlockList.Text = StringsProvider1.GetString("/Pwlbl_aspx.DeleteProgress");
             DeleteAllBlocklistResult = 0;
             btnBlockListDeleteAll.Enabled = false;
+            // The allowed-list timer's tick reports both lists' delete-all.
+            TmrWhitelistUploadStatus.Enabled = true;
             new Thread(DeleteAllBlocklist).Start();
         }
 
@@ -1197,6 +1202,7 @@ namespace MEC.Quarantine.UI
                     this.lbWhiteListError.Text = StringsProvider1.GetString("ImportFileNotFound");
                     break;
             }
+            TmrWhitelistUploadStatus.Enabled = curStatus == MEC.Configuration.Base.ImportStatus.Working || this.DeleteAllWhitelistResult == 0 || this.DeleteAllBlocklistResult == 0;
         }
 
         protected void TmrBlocklistUploadStatus_Tick(object sender, EventArgs e)
@@ -1239,6 +1245,7 @@ namespace MEC.Quarantine.UI
                     this.lbErrorBlockList.Text = StringsProvider1.GetString("ImportFileNotFound");
                     break;
             }
+            TmrBlocklistUploadStatus.Enabled = status.CurrentStatus == MEC.Configuration.Base.ImportStatus.Working;
         }
 	}
 }

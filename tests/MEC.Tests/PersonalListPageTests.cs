@@ -57,6 +57,7 @@ namespace MEC.Tests
             var list = block ? BlockList : AllowList;
             var page = new SiteClient("jdoe");
             page.Get("pwlbl.aspx");
+            Assert.Empty(TimersOn(page));
             page.PostBack(new Dictionary<string, string> { [list["text"]] = "a@partner.example", [list["add"]] = "Add" });
             page.PostBack(new Dictionary<string, string> { [list["text"]] = "b@partner.example", [list["add"]] = "Add" });
             page.PostBack(new Dictionary<string, string> { [list["text"]] = "not an address", [list["add"]] = "Add" });
@@ -75,13 +76,14 @@ namespace MEC.Tests
             // Delete all runs in the background; the page's status timer reports its end.
             page.PostBack(new Dictionary<string, string> { [list["deleteAll"]] = "Delete all" });
             Assert.Equal("Deleting all entries...", Label(page, list));
-            Assert.Contains("{\"enabled\":true,\"interval\":2000,\"uniqueID\":\"" + AllowList["timer"] + "\"}", page.Html);
+            Assert.Equal(new[] { AllowList["timer"] }, TimersOn(page));
             for (int i = 0; i < 20 && Label(page, list) != ""; i++)
             {
                 Thread.Sleep(500);
                 page.PostBack(new Dictionary<string, string>(), AllowList["timer"]);
             }
             Assert.Empty(Listed(page, list));
+            Assert.Empty(TimersOn(page));
         }
 
         [Fact]
@@ -131,7 +133,7 @@ namespace MEC.Tests
             page.Get("pwlbl.aspx");
             page.PostBack(new Dictionary<string, string> { [list["import"]] = "Import" }, null,
                 new[] { list["file"], "senders.txt", "one@import.example\r\nnot an address\r\ntwo@import.example\r\n" });
-            Assert.Contains("{\"enabled\":true,\"interval\":2000,\"uniqueID\":\"" + list["timer"] + "\"}", page.Html);
+            Assert.Equal(new[] { list["timer"] }, TimersOn(page));
             for (int i = 0; i < 20 && !page.Url.Contains("Import="); i++)
             {
                 Thread.Sleep(500);
@@ -141,6 +143,7 @@ namespace MEC.Tests
             Assert.Contains("one@import.example", Listed(page, list));
             Assert.Contains("two@import.example", Listed(page, list));
             Assert.DoesNotContain("not an address", Listed(page, list));
+            Assert.Empty(TimersOn(page));
         }
 
         [Theory]
@@ -162,6 +165,12 @@ namespace MEC.Tests
         private static string Label(SiteClient page, Dictionary<string, string> list)
         {
             return Regex.Match(page.Html, "id=\"" + list["label"] + "\">([^<]*)<").Groups[1].Value;
+        }
+
+        /// <summary>The upload-status timers the page switches on.</summary>
+        private static List<string> TimersOn(SiteClient page)
+        {
+            return Regex.Matches(page.Html, "\\{\"enabled\":true,\"interval\":2000,\"uniqueID\":\"(\\w+)\"\\}").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
         }
 
         /// <summary>The addresses the list's grid shows.</summary>
