@@ -278,6 +278,13 @@ namespace MEC.AutoUpdate.VIPRE
                             break; // done
                         }
 
+                        // did user ask to stop?
+                        if (context.stopevent.WaitOne(0, false) == true)
+                        {
+                            result = false;
+                            break; // done
+                        }
+
                         // we got some data on last Range request
                         // but we didn't get complete content yet -->
                         // that means this was a incomplete partial download and we'll have to request more...
@@ -885,6 +892,11 @@ namespace MEC.AutoUpdate.VIPRE
                     if (Math.Abs(span.Hours) > 5)
                     {
                         System.Diagnostics.Trace.WriteLine("time difference too large (" + Math.Abs(span.Hours) + " hours)", CATEGORY);
+                        return false;
+                    }
+                    if (response.StatusCode != HttpStatusCode.PartialContent)
+                    {
+                        System.Diagnostics.Trace.WriteLine("warning: range request not honoured, StatusCode: " + response.StatusCode, CATEGORY);
                         return false;
                     }
                 } // if(context.internal_use_http_resume && !context.download_first_part)
