@@ -247,7 +247,7 @@ namespace MEC.Quarantine.UI.Managers
                         //Check winsid 
                         if (!String.IsNullOrEmpty(userId))
                         {
-                            lUIDs.Add(itemId);
+                            lUIDs.Add(userId);
                         }
 
                         //Get and check default email addresses
@@ -327,7 +327,7 @@ namespace MEC.Quarantine.UI.Managers
                             //Check winsid 
                             if (!String.IsNullOrEmpty(quarUserId))
                             {
-                                lUIDs.Add(itemId);
+                                lUIDs.Add(quarUserId);
                             }
 
                             //Get and check default email addresses
