@@ -261,7 +261,7 @@ namespace MEC.Quarantine.UI
                         }
                     }
                 }
-                else if (Convert.ToBoolean(Request.Params["Edit"]) == true)
+                else if (Convert.ToBoolean(Request.Params["Edit"]) == true && (Context.User.IsInRole("QuarAdmin") || Context.User.IsInRole("FullConfigAdmin")))
                 {
                     btnQuickSearch.Visible = false;
                     btnCreateSearchFolder.Visible = false;
@@ -1236,6 +1236,11 @@ namespace MEC.Quarantine.UI
 
         protected void btnUpdate_Click(object sender, EventArgs e)
         {
+            if (!(Context.User.IsInRole("QuarAdmin") || Context.User.IsInRole("FullConfigAdmin")))
+            {
+                Response.Redirect("../../AccessDenied.aspx");
+                return;
+            }
             QuarComplexFilter mainFilter = null;
             string spamString = string.Empty;
 
