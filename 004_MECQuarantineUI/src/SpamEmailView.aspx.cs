@@ -562,6 +562,7 @@ namespace MEC.Quarantine.UI
             catch (Exception exc)
             {
                 LoggingHelper.ErrorLog("P12", exc, CATEGORY);
+                return;
             }
 
             if (Request.QueryString["pfrom"] != null && Request.QueryString["pfrom"] == "dashboard") {
