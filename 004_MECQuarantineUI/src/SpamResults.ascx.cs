@@ -999,15 +999,15 @@ namespace MEC.Quarantine.UI
                         List<string> list = new List<string>();
                         string userID;
 
-                        // In this branch the item key is added to the list only when the user's
-                        // SID resolves to a quarantine user id. The ids for each of the user's
+                        // In this branch the quarantine user id is added to the list only when the
+                        // user's SID resolves to one. The ids for each of the user's
                         // addresses are added after it.
                         if (!string.IsNullOrEmpty(TempSId))
                         {
                             userID = m_quar.GetUserId(TempSId);
                             if (!string.IsNullOrEmpty(userID))
                             {
-                                list.Add(keyvalue);
+                                list.Add(userID);
                             }
                         }
 
@@ -1104,11 +1104,11 @@ namespace MEC.Quarantine.UI
                         string userID = m_quar.GetUserId(TempSId);
                         List<string> list = new List<string>();
 
-                        // The item key goes at the front of the list only when the SID gives a
-                        // user id. Address-based ids follow.
+                        // The SID-based user id goes at the front of the list only when the SID
+                        // gives one. Address-based ids follow.
                         if (!string.IsNullOrEmpty(userID))
                         {
-                            list.Add(keyvalue);
+                            list.Add(userID);
                         }
 
 
