@@ -25,7 +25,7 @@ namespace MEC.Quarantine.UI
             //Content Type
             m_sContentType = sTypeCharsetArray[0];
             //Charset
-            m_sCharset   = sTypeCharsetArray[1];
+            m_sCharset   = sTypeCharsetArray.Length > 1 ? sTypeCharsetArray[1] : "";
 
             if (Session["Body_Stream"] != null)
             {
@@ -116,7 +116,7 @@ namespace MEC.Quarantine.UI
                         Response.ContentEncoding =
                             System.Text.Encoding.GetEncoding(destCodePage);
                     }
-                    catch (NotSupportedException nex)
+                    catch (Exception nex)
                     {
                         FileLog("Warning: encoding not supported " + nex.Message);
                         Response.ContentEncoding =
@@ -130,7 +130,7 @@ namespace MEC.Quarantine.UI
                     {
                         sr = new StreamReader(ss, System.Text.Encoding.GetEncoding(sourceCodePage), true);
                     }
-                    catch(NotSupportedException nex)
+                    catch(Exception nex)
                     {
                         FileLog("Warning: encoding not supported " + nex.Message);
                         sr = new StreamReader(ss, System.Text.Encoding.Default, true);
@@ -180,7 +180,16 @@ namespace MEC.Quarantine.UI
                 FileLog("Destination encoding: " + destCodePage);
 
 			    Response.ContentType = "text/html";					
-                Response.ContentEncoding = System.Text.Encoding.GetEncoding(destCodePage);
+                try
+                {
+                    Response.ContentEncoding = System.Text.Encoding.GetEncoding(destCodePage);
+                }
+                catch (Exception nex)
+                {
+                    FileLog("Warning: encoding not supported " + nex.Message);
+                    Response.ContentEncoding = System.Text.Encoding.Default;
+                    sourceCodePage = destCodePage = Response.ContentEncoding.WebName;
+                }
 
                 try
                 {

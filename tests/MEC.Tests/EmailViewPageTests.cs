@@ -30,11 +30,11 @@ namespace MEC.Tests
         }
 
         /// <summary>Quarantines a spam message (an HTML body and an attachment) from the sender; returns its id.</summary>
-        private string Add(string sender, out string msgId)
+        private string Add(string sender, out string msgId, string bodyType = "text/html")
         {
             msgId = Guid.NewGuid().ToString("N") + "@test";
             string eml = "From: Offers <" + sender + ">\r\nTo: <jsmith@landetro.local>, <jdoe@landetro.local>\r\nSubject: Cheap watches\r\nMessage-ID: <" + msgId + ">\r\n"
-                + "MIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=b\r\n\r\n--b\r\nContent-Type: text/html\r\n\r\n<p>Buy <b>now</b><script>alert(1)</script></p>\r\n"
+                + "MIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=b\r\n\r\n--b\r\nContent-Type: " + bodyType + "\r\n\r\n<p>Buy <b>now</b><script>alert(1)</script></p>\r\n"
                 + "--b\r\nContent-Type: application/octet-stream\r\nContent-Disposition: attachment; filename=\"x.exe\"\r\n\r\nMZ\r\n--b--\r\n";
             var item = new QuarItem { Module = QuarItem.Spam, PlugInId = 3, Reason = "Keyword checking: watches", ServerName = "mail1" };
             return new QuarItemStore(server.Root).Add(Encoding.ASCII.GetBytes(eml), item, null);
@@ -60,6 +60,15 @@ namespace MEC.Tests
             string body = admin.Get("spamitemcontent.aspx");
             Assert.Contains("<b>now</b>", body);
             Assert.DoesNotContain("script", body);
+        }
+
+        [Theory]
+        [InlineData("text/html; charset=x-no-such-charset")]
+        [InlineData("text/plain; charset=x-no-such-charset")]
+        public void BodyInAnUnknownCharsetShownInTheDefaultOne(string bodyType)
+        {
+            admin.Get("SpamEmailView.aspx?emailID=" + Add("offers@spam.example", out _, bodyType));
+            Assert.Contains("now", admin.Get("spamitemcontent.aspx"));
         }
 
         [Fact]
