@@ -252,8 +252,9 @@ namespace MEC.Configuration
             webRequest.ServicePoint.Expect100Continue = false;
 
             // The response is only fetched, so a non-success HTTP status surfaces as a
-            // WebException. The response is neither read nor closed.
+            // WebException. The response is not read; it is closed at once.
             WebResponse webResponse = webRequest.GetResponse();
+            webResponse.Close();
         }
     }
 }
