@@ -54,11 +54,13 @@ namespace MEC.Configuration
                     // A version mismatch returns false without going through the catch, so
                     // configAttempts is neither reset nor incremented. isSentMismatchNotification
                     // is set once and never cleared here, so the mismatch mail goes out only once
-                    // per object lifetime. Later mismatches fall through and the test continues as
-                    // if versions matched.
-                    if (masterVersion != protocolVersion && !isSentMismatchNotification)
+                    // per object lifetime. Later mismatches return false without sending
+                    // another mail.
+                    if (masterVersion != protocolVersion)
                     {
                         Trace.WriteLine("Warning: MultiNode protocol versions don't match", centralizationLog);
+                        if (isSentMismatchNotification)
+                            return false;
                         var notifications = (INotificationServices)_activator.GetObject(typeof(INotificationServices));
                         NotificationSubsystem notifSys = notifications.GetNotifications();
                         int notificationID = notifSys.CreateNotification(LocalizationProvider.GetLocalizedTemplateName("MEComplete") + "MultiInstallVersionMismatch");
