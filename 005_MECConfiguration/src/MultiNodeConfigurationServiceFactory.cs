@@ -186,10 +186,8 @@ namespace MEC.Configuration
                 TLS1_2Protocol;
 
             // Always accept the server cert, we depend on WIF.
-            ServicePointManager.ServerCertificateValidationCallback += (sender, certificate, chain, errors) =>
-                {
-                    return true;
-                };
+            ServicePointManager.ServerCertificateValidationCallback -= AcceptServerCertificate;
+            ServicePointManager.ServerCertificateValidationCallback += AcceptServerCertificate;
             
             // Get the certificate and load it up.
             var myReq = WebRequest.Create(svcAddress);
@@ -219,12 +217,15 @@ namespace MEC.Configuration
         public IMultiNodeConfigurationService CreateInstance()
         {
             // hack to avoid webproxy connection failure
-            ServicePointManager.ServerCertificateValidationCallback += (sender, certificate, chain, errors) =>
-            {
-                return true;
-            };
+            ServicePointManager.ServerCertificateValidationCallback -= AcceptServerCertificate;
+            ServicePointManager.ServerCertificateValidationCallback += AcceptServerCertificate;
 
             return _channelFactory.CreateChannel();
+        }
+
+        private static bool AcceptServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
+        {
+            return true;
         }
     }
 }
