@@ -28,8 +28,7 @@ namespace MEC.Configuration
             // Persists one mail-monitoring profile and its rules, sender exceptions and recipient
             // exceptions over a single connection. For an existing profile only the differences
             // from the stored copy are written: removed rows are deleted and new rows inserted.
-            // Any exception is traced and swallowed, so the caller always gets an Id back, and
-            // that Id is the one passed in if the insert never completed.
+            // Any exception is traced and then passed on to the caller.
             using (OleDbConnection connection = new OleDbConnection(GetMEConfigConnString()))
             {
                 // The connection is opened before the try block, so a failure to open escapes to
@@ -348,6 +347,7 @@ namespace MEC.Configuration
                     // used. A failure partway through can therefore leave a profile row without
                     // some of its rules or exceptions, and also skips the configuration refresh.
                     Trace.WriteLine("Error: SetMailMonitoringInfo - " + ex, logCategory);
+                    throw;
                 }
                 finally
                 {
