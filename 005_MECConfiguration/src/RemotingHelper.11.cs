@@ -108,7 +108,7 @@ namespace MEC.Configuration
             using (OleDb.OleDbConnection conn = new OleDb.OleDbConnection(this.GetMEConfigConnString()))
             {
                 // This connection is opened outside the try, so an open failure reaches the
-                // caller. WriteRefresh below still runs after any failure caught inside.
+                // caller. WriteRefresh below runs only when the save succeeds.
                 conn.Open();
 
                 try
@@ -210,6 +210,7 @@ namespace MEC.Configuration
                 catch (Exception e)
                 {
                     Trace.WriteLine(@"Error: SetDisclaimerList - " + e, RemotingHelper.logCategory);
+                    throw;
                 }
                 finally
                 {
@@ -219,7 +220,7 @@ namespace MEC.Configuration
             }
 
 
-            // The refresh runs even when the save failed and was only logged.
+            // The refresh runs only when the save succeeded.
             this._antispamConfiguration.WriteRefresh();
         }
 
@@ -673,13 +674,13 @@ namespace MEC.Configuration
                         }
                     }
 
-                    // The refresh only runs on success here, unlike SetDisclaimerList and
-                    // DeleteDisclaimerInfo.
+                    // The refresh only runs on success here, unlike DeleteDisclaimerInfo.
                     this._antispamConfiguration.WriteRefresh();
                 }
                 catch (Exception e)
                 {
                     Trace.WriteLine(@"Error: SetDisclaimerInfo - " + e, RemotingHelper.logCategory);
+                    throw;
                 }
                 finally
                 {
