@@ -817,6 +817,7 @@ namespace MEC.Configuration
                         num2 += Operand10;
                     }
 
+                    string originalWord = conditionArray[j];
                     if (conditionArray[j].StartsWith("\"") && conditionArray[j].EndsWith("\""))
                     {
                         conditionArray[j] = conditionArray[j].Remove(0, 1).Remove(conditionArray[j].Length - 2, 1);
@@ -834,7 +835,7 @@ namespace MEC.Configuration
                     // marker is at position 0 for the next pass. IndexOf finds the first
                     // occurrence, so it relies on that occurrence being this word and not an
                     // earlier match.
-                    conditionString = conditionString.Remove(0, conditionString.IndexOf(conditionArray[j]) + conditionArray[j].Length);
+                    conditionString = conditionString.Remove(0, conditionString.IndexOf(originalWord) + originalWord.Length);
                 }
 
             }

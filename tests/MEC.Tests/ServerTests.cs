@@ -163,6 +163,17 @@ namespace MEC.Tests
         }
 
         [Fact]
+        public void KeywordConditionOfEncodedQuotedWordsKeepsItsOperators()
+        {
+            SpamContentCheckingObj settings = helper.GetSpamContentCheckingInfo();
+            settings.SubjectItems = new List<SpamContentCheckingConditionObj> { new SpamContentCheckingConditionObj(true, "&quot;cheap&quot; AND &quot;watches&quot; AND NOT &quot;news&quot;") };
+
+            helper.SetSpamContentCheckingInfo(settings);
+
+            Assert.Equal("cheap AND watches AND NOT news", helper.GetSpamContentCheckingInfo().SubjectItems.Single().Condition);
+        }
+
+        [Fact]
         public void MailMonitoringProfilesListedResavedAndDeleted()
         {
             var profile = new MailMonitoringObj { Name = "Audit", User = new MailMonitoringUserObj { Object = "audit@landetro.local" } };
