@@ -74,8 +74,7 @@ namespace MEC.Configuration
         public void SetBlocklistInfo(BlocklistObj blocklist)
         {
             string connString = GetMEConfigConnString();
-            // If GetBlocklistInfo fails it returns null, and the comparison below would then throw
-            // outside the try block.
+            // If GetBlocklistInfo fails it returns null, and every switch below is then written.
             BlocklistObj blocklistObj = GetBlocklistInfo();
             using (var connection = new OleDbConnection(connString))
             {
@@ -84,7 +83,7 @@ namespace MEC.Configuration
                 {
                     // Each store is written only when its switch has changed. The actions are
                     // always saved.
-                    if (blocklistObj.IsEnabled != blocklist.IsEnabled)
+                    if (blocklistObj == null || blocklistObj.IsEnabled != blocklist.IsEnabled)
                     {
                         Trace.WriteLine("Change detected in Global Blocklist, saving changes", logCategory);
 
@@ -93,7 +92,7 @@ namespace MEC.Configuration
                         gbl.Update(blocklist.IsEnabled);
                     }
 
-                    if (blocklistObj.IsPersonalizedBlocklistEnabled != blocklist.IsPersonalizedBlocklistEnabled)
+                    if (blocklistObj == null || blocklistObj.IsPersonalizedBlocklistEnabled != blocklist.IsPersonalizedBlocklistEnabled)
                     {
                         Trace.WriteLine("Change detected in Personal Blocklist, saving changes", logCategory);
 
@@ -387,15 +386,17 @@ namespace MEC.Configuration
                     // passed in is inserted again. An entry left out of whitelist.IPWhiteList is
                     // therefore removed. The Id values read earlier are not reused, because the
                     // insert names no [id] column.
+                    OleDbTransaction ipTransaction = connection.BeginTransaction();
                     using (OleDbCommand cmd = connection.CreateCommand())
                     {
+                        cmd.Transaction = ipTransaction;
                         cmd.CommandText = "DELETE FROM [ipwhitelist];";
                         cmd.ExecuteNonQuery();
                     }
 
 
-                    // This loop runs outside any transaction. If an insert fails, the error is
-                    // only traced, and the table keeps just the rows written before the failure.
+                    // The delete and this loop run in one transaction. If an insert fails, the error
+                    // is only traced, and closing the connection rolls back to the earlier rows.
                     foreach (IPWhitelistObj ipEntry in whitelist.IPWhiteList)
                     {
                         using (OleDbCommand cmd = connection.CreateCommand())
@@ -419,6 +420,7 @@ namespace MEC.Configuration
                             //  Add command Paramters
                             cmd.CommandText = "INSERT INTO [ipwhitelist] ([ip], [mask], [description])";
                             cmd.CommandText += "VALUES(?, ?, ?);";
+                            cmd.Transaction = ipTransaction;
                             cmd.Parameters.Add(p1);
                             cmd.Parameters.Add(p2);
                             cmd.Parameters.Add(p3);
@@ -426,6 +428,8 @@ namespace MEC.Configuration
                             cmd.ExecuteNonQuery();
                         }
                     }
+
+                    ipTransaction.Commit();
 
                     #region Enable/Disable IP Whitelist Exceptions
 
