@@ -18,8 +18,9 @@ namespace MEC.Configuration
 
         /// <summary>
         /// Saves the sender policy settings and reconciles both exception lists against what is
-        /// stored now. Any step that throws is only traced. Steps already run stay written, because
-        /// no transaction is used. The refresh signal is then skipped.
+        /// stored now. Any step that throws is traced and passed on to the caller. The settings and
+        /// list changes run in one transaction and are rolled back on error; actions are saved after
+        /// it commits. The refresh signal is then skipped.
         /// </summary>
         public void SetSenderPolicyInfo(SenderPolicyFrameworkObj senderPolicy)
         {
@@ -28,8 +29,11 @@ namespace MEC.Configuration
             using (OleDbConnection conn = new OleDbConnection(connString))
             {
                 conn.Open();
+                OleDbTransaction tx = null;
                 try
                 {
+                    SenderPolicyFrameworkObj _sPolicyObj = GetSenderPolicyInfo();
+                    tx = conn.BeginTransaction();
                     // rejection level value
                     int rejVal = 0;
                     // Maps the block level to the stored rejlevel code: Fail is 1, Neutral is 2
@@ -53,6 +57,7 @@ namespace MEC.Configuration
                     // update the general options for spf
                     using (OleDbCommand cmd = conn.CreateCommand())
                     {
+                        cmd.Transaction = tx;
                         // rejection level
                         OleDbParameter prmRejLevel = cmd.CreateParameter();
                         prmRejLevel.DbType = DbType.Int32;
@@ -84,7 +89,6 @@ namespace MEC.Configuration
                     }
 
                     // update exceptions
-                    SenderPolicyFrameworkObj _sPolicyObj = GetSenderPolicyInfo();
                     // delete existing ip exceptions
                     foreach (SenderPolicyExceptionObj existingExcp in _sPolicyObj.IPExceptions)
                     {
@@ -108,7 +112,7 @@ namespace MEC.Configuration
                         if (deleteExcp)
                         {
                             // Each delete is its own command on the shared connection. A failure
-                            // partway leaves earlier deletes committed.
+                            // partway rolls back earlier deletes.
                             using (OleDbCommand cmd = conn.CreateCommand())
                             {
                                 // set up the command parameters
@@ -119,6 +123,7 @@ namespace MEC.Configuration
 
                                 // set the sql statement
                                 cmd.CommandText = "DELETE FROM [spfipwlist] WHERE [id] = ?";
+                                cmd.Transaction = tx;
                                 // insert the command parameters
                                 cmd.Parameters.Add(prmId);
                                 // execute the sql delete statement
@@ -149,6 +154,7 @@ namespace MEC.Configuration
 
                                 // set the sql statement
                                 cmd.CommandText = "INSERT INTO [spfipwlist] ([entry], [description]) VALUES (?, ?) ";
+                                cmd.Transaction = tx;
                                 // insert the command parameters
                                 cmd.Parameters.Add(prmIP);
                                 // Positional binding: the entry value must be added before the
@@ -188,6 +194,7 @@ namespace MEC.Configuration
 
                                 // set the sql statement
                                 cmd.CommandText = "DELETE FROM [spfrecwlist] WHERE [id] = ?";
+                                cmd.Transaction = tx;
                                 // insert the command parameters
                                 cmd.Parameters.Add(prmId);
                                 // execute the sql delete statement
@@ -217,6 +224,7 @@ namespace MEC.Configuration
 
                                 // set the sql statement
                                 cmd.CommandText = "INSERT INTO [spfrecwlist] ([entry], [description]) VALUES (?, ?) ";
+                                cmd.Transaction = tx;
                                 // insert the command parameters
                                 cmd.Parameters.Add(prmIP);
                                 // Positional binding: entry first, then description.
@@ -227,6 +235,8 @@ namespace MEC.Configuration
                         }
                     }
 
+                    tx.Commit();
+                    tx = null;
                     // actions
                     SaveActions(senderPolicy.Actions, "spf", conn);
                     // write refresh
@@ -234,9 +244,12 @@ namespace MEC.Configuration
                 }
                 catch (Exception ex)
                 {
-                    // The error is swallowed. The caller gets no sign the save failed, and
-                    // WriteRefresh above is not reached.
+                    // The error is traced, uncommitted changes are rolled back and the error is
+                    // passed on to the caller. WriteRefresh above is not reached.
                     Trace.WriteLine("Error: SetSenderPolicyInfo - " + ex, logCategory);
+                    if (tx != null)
+                        tx.Rollback();
+                    throw;
                 }
                 finally
                 {
