@@ -377,14 +377,15 @@ namespace MEC.Configuration
                     #endregion
 
                     // Signals the filtering engine to reload; it is skipped when any earlier step
-                    // throws, because the exception is caught and only traced.
+                    // throws.
                     _antispamConfiguration.WriteRefresh();
                 }
                 catch (Exception ex)
                 {
-                    // Errors are only traced; the caller is not told, and statements already
+                    // Errors are traced and passed on to the caller; statements already
                     // executed stay in place since no transaction is used.
                     Trace.WriteLine("Error: SetHeaderCheckingInfo - " + ex, logCategory);
+                    throw;
                 }
                 finally
                 {
@@ -506,6 +507,7 @@ namespace MEC.Configuration
                 catch (Exception ex)
                 {
                     Trace.WriteLine("Error: SetNewSendersInfo - " + ex, logCategory);
+                    throw;
                 }
                 finally
                 {
