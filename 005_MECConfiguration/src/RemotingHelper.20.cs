@@ -333,7 +333,7 @@ namespace MEC.Configuration
                         string snapshotValue = snapshotConfig.ContainsKey(key) ? snapshotConfig[key] : null;
 
                         // Check if it would be a change
-                        bool wouldChange = currentValue != snapshotValue;
+                        bool wouldChange = snapshotConfig.ContainsKey(key) && currentValue != snapshotValue;
                         if (wouldChange)
                         {
                             // Absent values are shown as "(none)". Every listed item carries the
