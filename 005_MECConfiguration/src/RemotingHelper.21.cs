@@ -224,7 +224,7 @@ namespace MEC.Configuration
             try
             {
                 {
-                    System.Threading.Monitor.TryEnter(ImportLock);
+                    System.Threading.Monitor.Enter(ImportLock);
                     if (_itemsInProgress == null)
                     {
                         _itemsInProgress = new Dictionary<ItemInProgress, ImportStatusObj>();
