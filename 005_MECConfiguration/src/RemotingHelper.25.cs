@@ -1065,23 +1065,26 @@ namespace MEC.Configuration
             // The key is the item type name concatenated with the rule id, so body and subject
             // imports for the same rule are tracked separately.
             string uniquekey = type.ToString() + ruleid;
-            if (this._contentFilteringItemsInProgress != null && _contentFilteringItemsInProgress.ContainsKey(uniquekey))
+            lock (this.ImportLock)
             {
-                ImportStatusObj found = this._contentFilteringItemsInProgress[uniquekey];
-                // A Finished entry is returned once and then removed. A later poll gets a fresh
-                // default ImportStatusObj.
-                if (found.CurrentStatus == ImportStatus.Finished)
+                if (this._contentFilteringItemsInProgress != null && _contentFilteringItemsInProgress.ContainsKey(uniquekey))
                 {
-                    this.WriteToLogFile("Getting Progress Done");
-                    this._contentFilteringItemsInProgress.Remove(uniquekey);
+                    ImportStatusObj found = this._contentFilteringItemsInProgress[uniquekey];
+                    // A Finished entry is returned once and then removed. A later poll gets a fresh
+                    // default ImportStatusObj.
+                    if (found.CurrentStatus == ImportStatus.Finished)
+                    {
+                        this.WriteToLogFile("Getting Progress Done");
+                        this._contentFilteringItemsInProgress.Remove(uniquekey);
+                    }
+                    return found;
                 }
-                return found;
-            }
-            else
-            {
-                // An unknown key returns a new default object, never null, so callers can always
-                // read the status fields.
-                return new ImportStatusObj();
+                else
+                {
+                    // An unknown key returns a new default object, never null, so callers can always
+                    // read the status fields.
+                    return new ImportStatusObj();
+                }
             }
         }
 
@@ -1101,41 +1104,41 @@ namespace MEC.Configuration
 
             try
             {
-                Monitor.TryEnter(this.ImportLock);
-
-                if (this._contentFilteringItemsInProgress == null)
+                lock (this.ImportLock)
                 {
-                    // The dictionary is created on first use, because the first import may run
-                    // before anything else initialises it.
-                    this._contentFilteringItemsInProgress = new Dictionary<string, ImportStatusObj>();
-                }
-
-                if (this._contentFilteringItemsInProgress.ContainsKey(uniquekey))
-                {
-                    ImportStatusObj found = this._contentFilteringItemsInProgress[uniquekey];
-                    found.ProcessedItems = itemsAdded;
-                    found.CurrentStatus = status;
-                    // When the total reported is smaller than the processed count, the line count
-                    // is set two above the processed count. Example: 10 processed with total 0
-                    // reports 12 lines, so the shown total never falls below progress.
-                    if (totalItems < itemsAdded)
+                    if (this._contentFilteringItemsInProgress == null)
                     {
-                        found.NumberOflines = itemsAdded + 2;
+                        // The dictionary is created on first use, because the first import may run
+                        // before anything else initialises it.
+                        this._contentFilteringItemsInProgress = new Dictionary<string, ImportStatusObj>();
+                    }
+
+                    if (this._contentFilteringItemsInProgress.ContainsKey(uniquekey))
+                    {
+                        ImportStatusObj found = this._contentFilteringItemsInProgress[uniquekey];
+                        found.ProcessedItems = itemsAdded;
+                        found.CurrentStatus = status;
+                        // When the total reported is smaller than the processed count, the line count
+                        // is set two above the processed count. Example: 10 processed with total 0
+                        // reports 12 lines, so the shown total never falls below progress.
+                        if (totalItems < itemsAdded)
+                        {
+                            found.NumberOflines = itemsAdded + 2;
+                        }
+                        else
+                        {
+                            found.NumberOflines = totalItems;
+                        }
+                        this._contentFilteringItemsInProgress[uniquekey] = found;
+
                     }
                     else
                     {
-                        found.NumberOflines = totalItems;
+                        // A new key is added with the values passed in, including a total of 0 on the
+                        // first InProgress call.
+                        this._contentFilteringItemsInProgress.Add(uniquekey, new ImportStatusObj(status, itemsAdded, totalItems));
                     }
-                    this._contentFilteringItemsInProgress[uniquekey] = found;
-
                 }
-                else
-                {
-                    // A new key is added with the values passed in, including a total of 0 on the
-                    // first InProgress call.
-                    this._contentFilteringItemsInProgress.Add(uniquekey, new ImportStatusObj(status, itemsAdded, totalItems));
-                }
-                Monitor.Exit(this.ImportLock);
             }
             catch (Exception ex)
             {
