@@ -698,12 +698,16 @@ namespace MEC.Configuration
         /// <summary>
         /// Switching source clears every user and then saves. Leaving the directory also turns off
         /// personalized block and white lists, since those are set per directory user.
-        /// GetUserManagementObject may return null, and umo is used without a check.
+        /// GetUserManagementObject may return null, in which case an empty object is used.
         /// </summary>
         public void ChangeUserListSource(bool useAD)
         {
             IsUserListSourceChanged = true;
             MEC.Configuration.Base.UserManagement umo = GetUserManagementObject();
+            if (umo == null)
+            {
+                umo = new MEC.Configuration.Base.UserManagement(GetInstallType() == "GFIADCACHE");
+            }
             umo.UsingActiveDirectory = useAD;
             umo.UserList.Clear();
 
