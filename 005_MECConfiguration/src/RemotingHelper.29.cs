@@ -99,7 +99,7 @@ namespace MEC.Configuration
 
 										using (DirectorySearcher searcher2 = new DirectorySearcher(entry2, string.Format("((memberOf={0}))", EscapeLdapFilterValue(dn)), new[] { "objectSid", "objectClass" }))
 										{
-											SearchResultCollection results = searcher2.FindAll();
+											using (SearchResultCollection results = searcher2.FindAll())
 
 											if (results != null)
 											{
