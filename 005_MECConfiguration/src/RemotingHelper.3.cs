@@ -200,6 +200,7 @@ namespace MEC.Configuration
                                 {
                                     Trace.WriteLine("Quarantine Settings updated in master. Syncing locally...", centralizationLog);
                                     localCentralizationSettings.QuarantineSettings.RemotePort = masterCentralizationSettings.QuarantineSettings.RemotePort;
+                                    localCentralizationSettings.QuarantineSettings.RemoteServer = masterCentralizationSettings.QuarantineSettings.RemoteServer;
                                     localCentralizationSettings.QuarantineSettings.HostURL = masterCentralizationSettings.QuarantineSettings.HostURL;
                                     valuedSettingsUpdated = true;
                                 }
@@ -211,6 +212,7 @@ namespace MEC.Configuration
                                 {
                                     Trace.WriteLine("Reporting Settings updated in master. Syncing locally...", centralizationLog);
                                     localCentralizationSettings.ReportingSettings.RemotePort = masterCentralizationSettings.ReportingSettings.RemotePort;
+                                    localCentralizationSettings.ReportingSettings.RemoteServer = masterCentralizationSettings.ReportingSettings.RemoteServer;
                                     localCentralizationSettings.ReportingSettings.HostURL = masterCentralizationSettings.ReportingSettings.HostURL;
                                     valuedSettingsUpdated = true;
                                 }
@@ -375,6 +377,7 @@ namespace MEC.Configuration
             TcpConnectionInformation[] tcpConnInfoArray = ipGlobalProperties.GetActiveTcpConnections();
 
             isAvailable = tcpConnInfoArray.Where(tcpi => tcpi.LocalEndPoint.Port == port).Count() == 0; // Port not used if no points found!
+            isAvailable = isAvailable && ipGlobalProperties.GetActiveTcpListeners().All(ep => ep.Port != port);
 
             return isAvailable;
         }
