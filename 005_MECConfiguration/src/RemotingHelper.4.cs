@@ -68,7 +68,7 @@ namespace MEC.Configuration
 					StoreLocation.LocalMachine, StoreName.My, X509FindType.FindBySubjectName, certName);
 			}
 
-			channelFactory.Credentials.ServiceCertificate.Authentication.CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.None;
+			channelFactory.Credentials.ServiceCertificate.Authentication.CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.PeerOrChainTrust;
 			// this will allow the use of a CA certificate that has no online certificate database to check RegVoke list
 			channelFactory.Credentials.ServiceCertificate.Authentication.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
 
@@ -113,7 +113,9 @@ namespace MEC.Configuration
 					StoreLocation.LocalMachine, StoreName.My, X509FindType.FindBySubjectName, certName);
 			}
 
-			channelFactory.Credentials.ServiceCertificate.Authentication.CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.None;
+			channelFactory.Credentials.ServiceCertificate.Authentication.CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.PeerOrChainTrust;
+			// this will allow the use of a CA certificate that has no online certificate database to check RegVoke list
+			channelFactory.Credentials.ServiceCertificate.Authentication.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
 
 			return channelFactory;
 		}
@@ -136,7 +138,7 @@ namespace MEC.Configuration
 			channelFactory.Endpoint.Address = endpointAddress;
 			channelFactory.Credentials.ClientCertificate.SetCertificate(
 				StoreLocation.LocalMachine, StoreName.My, X509FindType.FindBySubjectName, certName);
-			channelFactory.Credentials.ServiceCertificate.Authentication.CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.None;
+			channelFactory.Credentials.ServiceCertificate.Authentication.CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.PeerOrChainTrust;
 			// this will allow the use of a CA certificate that has no online certificate database to check RegVoke list
 			channelFactory.Credentials.ServiceCertificate.Authentication.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
 			return channelFactory;
@@ -160,7 +162,9 @@ namespace MEC.Configuration
 			channelFactory.Endpoint.Address = endpointAddress;
 			channelFactory.Credentials.ClientCertificate.SetCertificate(
 				StoreLocation.LocalMachine, StoreName.My, X509FindType.FindBySubjectName, certName);
-			channelFactory.Credentials.ServiceCertificate.Authentication.CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.None;
+			channelFactory.Credentials.ServiceCertificate.Authentication.CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.PeerOrChainTrust;
+			// this will allow the use of a CA certificate that has no online certificate database to check RegVoke list
+			channelFactory.Credentials.ServiceCertificate.Authentication.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
 
 			return channelFactory;
 		}
