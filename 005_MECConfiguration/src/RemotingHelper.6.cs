@@ -74,7 +74,7 @@ namespace MEC.Configuration
                                     rObj.SQLServer = reader.GetString(2);
                                     rObj.Database = reader.GetString(3);
                                     rObj.SQLUser = reader.GetString(4);
-                                    rObj.SQLPassword = reader.GetString(5);
+                                    rObj.SQLPassword = SimpleDecrypt(reader.GetString(5));
                                 }
                             }
                         }
@@ -204,9 +204,9 @@ namespace MEC.Configuration
                     rObj.SQLServer = reader.GetString(2);
                     rObj.Database = reader.GetString(3);
                     rObj.SQLUser = reader.GetString(4);
-                    // The stored dbpass is passed through SimpleDecrypt here, while
-                    // GetReportingSettings returns the raw column value, so the two readers give
-                    // callers different SQLPassword values for the same row.
+                    // The stored dbpass is passed through SimpleDecrypt here, as in
+                    // GetReportingSettings, so the two readers give callers the same
+                    // SQLPassword value for the same row.
                     rObj.SQLPassword = SimpleDecrypt(reader.GetString(5));
 
                 }

@@ -157,9 +157,15 @@ namespace MEC.Tests
             folders.PublicFolderIMAP.Password = "imap secret";
             helper.SetPublicFolderScanningInfo(folders);
             helper.SetPublicFolderScanningInfo(helper.GetPublicFolderScanningInfo());
+            ReportingConfigurationObj reporting = helper.GetReportingSettings();
+            reporting.ReportingDatabaseType = ReportingDatabaseType.SQLServer;
+            reporting.SQLPassword = "sql secret";
+            helper.SetReportingSettings(reporting);
+            helper.SetReportingSettings(helper.GetReportingSettings());
 
             Assert.Equal("ldap secret", helper.GetDirectoryHarvestingInfo().Password);
             Assert.Equal("imap secret", helper.GetPublicFolderScanningInfo().PublicFolderIMAP.Password);
+            Assert.Equal("sql secret", helper.GetReportingSettings().SQLPassword);
         }
 
         [Fact]
