@@ -624,10 +624,9 @@ namespace MEC.Configuration
                             // Encryption applies only to the copy written into ls_settings.
                             using (SqlConnection connListServer = new SqlConnection(GetCustomSQLServerConnString(listServerInfo.DBSetting.Server, listServerInfo.DBSetting.Database, listServerInfo.DBSetting.User, listServerInfo.DBSetting.Password)))
                             {
-                                // Errors in the SQL Server branch are only traced here and do not
-                                // reach the outer catch. The method then continues to WriteRefresh
-                                // and returns the Id as if it had succeeded. Access errors
-                                // propagate and make the method return an empty string.
+                                // Errors in the SQL Server branch are traced here and then passed
+                                // on to the outer catch, so the method returns an empty string, as
+                                // it does for Access errors.
                                 try
                                 {
                                     connListServer.Open();
@@ -753,6 +752,7 @@ namespace MEC.Configuration
                                 catch (Exception ex)
                                 {
                                     Trace.WriteLine("Error: SetListServerInfo() - " + ex, logCategory);
+                                    throw;
                                 }
                                 finally
                                 {
@@ -764,9 +764,8 @@ namespace MEC.Configuration
                         }
                     }
 
-                    // WriteRefresh runs only after every write above has completed or, for SQL
-                    // Server, been swallowed. It does not run when an exception reaches the outer
-                    // catch.
+                    // WriteRefresh runs only after every write above has completed. It does not
+                    // run when an exception reaches the outer catch.
                     _antispamConfiguration.WriteRefresh();
                 }
                 catch (Exception ex)
