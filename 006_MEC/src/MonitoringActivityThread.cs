@@ -242,9 +242,9 @@ namespace MEC
 						Trace.WriteLine("ProcessMessage: aborting MSMQ transaction...", _plugname);
 						// rollback item from queue if there is any error ...
 						context.bSuccess = false;
-						// A null item throws here; the inner catch traces the failure and the
-						// exception count still goes up.
-						context.AbortTrans(item.Properties);
+						// A null item passes no properties; any failure here is traced by the
+						// inner catch and the exception count still goes up.
+						context.AbortTrans(item != null ? item.Properties : null);
 						Trace.WriteLine("ProcessMessage: aborting MSMQ transaction...ok", _plugname);
 					}
 					catch (Exception ex2)

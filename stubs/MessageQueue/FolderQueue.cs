@@ -54,9 +54,12 @@ namespace MessageQueue
             File.Delete(message.Path + TransExtension);
         }
 
-        /// <summary>Ends the transaction: the message, with the properties given, goes back to the end of the queue.</summary>
+        /// <summary>Ends the transaction: the message, with the properties given (else its own), goes back to the end of the queue.</summary>
         public void Abort(QueuedMessage message, IDictionary properties)
         {
+            if (properties == null)
+                using (FileStream stream = File.OpenRead(message.Path + TransExtension))
+                    properties = (Hashtable)new BinaryFormatter().Deserialize(stream);
             Write(properties, RetryExtension);
             File.Delete(message.Path + TransExtension);
         }
