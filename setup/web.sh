@@ -10,7 +10,7 @@ if ! command -v nginx >/dev/null || ! command -v fastcgi-mono-server4 >/dev/null
   apt-get install -y -q nginx mono-fastcgi-server4
 fi
 
-dotnet build -v q 004_MECQuarantineUI/MEC.Quarantine.UI.csproj
+dotnet build -v q MEC.Quarantine.UI/MEC.Quarantine.UI.csproj
 
 # nginx on 127.0.0.1:8080 hands every request to the Mono FastCGI server; the page names the
 # code redirects to in another case are rewritten to the pages' files.

@@ -109,7 +109,7 @@ namespace MEC.Tests
         public void ScrubberTakesOutActiveContentAndImagesOnlyInNoImagesMode(ScrubberMode mode, bool keepsImages)
         {
             // ScrubHelper finds the settings under the site's ~/settings.
-            string site = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "004_MECQuarantineUI", "site");
+            string site = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "MEC.Quarantine.UI", "site");
             AppDomain.CurrentDomain.SetData(".appPath", Path.GetFullPath(site) + "/");
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             HttpContext.Current = new HttpContext(new SimpleWorkerRequest("spamitemcontent.aspx", "", TextWriter.Null));
