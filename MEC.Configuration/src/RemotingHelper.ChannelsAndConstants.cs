@@ -181,7 +181,7 @@ namespace MEC.Configuration
 			_auCoreHelper = new AuCoreHelper();
 			_dataProtectorFactory = new DataProtectorFactory();
 			_cryptoWrapper = new LANDETROCryptoWrapper();
-			_bayesianWrapper = new BasianWrapper();
+			_bayesianWrapper = new BayesianWrapper();
 			_imaptObjFactories = new IMAPTObjectsFactory();
 			this.CentralizedConstantsInst = new MEC.Configuration.CentralizedConstants.CentralizedConstants();
 
@@ -232,7 +232,7 @@ namespace MEC.Configuration
 	        _activator = activatorInstance;
 			_dataProtectorFactory = dataProtectorFactory ?? new DataProtectorFactory();
 			_cryptoWrapper = cryptoWrapper ?? new LANDETROCryptoWrapper();
-			_bayesianWrapper = bayesianWrapper ?? new BasianWrapper();
+			_bayesianWrapper = bayesianWrapper ?? new BayesianWrapper();
 			_imaptObjFactories = imaptObjFactories ?? new IMAPTObjectsFactory();
 		}
 		

@@ -1,6 +1,6 @@
 namespace MEC.Configuration
 {
-    public class BasianWrapper : IBayesianWrapper
+    public class BayesianWrapper : IBayesianWrapper
     {
         /// <summary>
         /// The native call takes addresses, so locals receive the values and are then copied out.
