@@ -123,7 +123,6 @@ namespace MEC.Quarantine.UI
                 }
             }
 
-            //added  for bug 5232
             PrefixContainer.Text = Common.getTopContainerHeader(this.Page,
                                                 StringsProvider1.GetString("/SpamResults_ascx.PrefixTitle"),
                                                 "~/Img/quarantined_email.gif");

@@ -215,7 +215,6 @@ namespace MEC.Quarantine.UI.Managers
                 bool success = false;
                 if (!IsSaveInPersonal)
                 {
-                    //#LQREQ29#
                     success = quar.DeleteQuarItem(itemId, null);
                 }
                 else
@@ -224,7 +223,6 @@ namespace MEC.Quarantine.UI.Managers
                     string sids = string.Empty;
                     string userId = string.Empty;
 
-                    //#LQREQ33#
                     //build version 1989
                     if (!String.IsNullOrEmpty(WebHelper.GetQueryString(UIdQueryStringKey)))
                     {
@@ -301,7 +299,6 @@ namespace MEC.Quarantine.UI.Managers
                     bool success = false;
                     if (!IsSaveInPersonal)
                     {
-                        //#REQ22#
                         success = quar.ExecCommand("approveall", itemId, null, out pRes);
                     }
                     else
@@ -309,7 +306,6 @@ namespace MEC.Quarantine.UI.Managers
                         string sids = string.Empty;
                         string quarUserId = string.Empty;
 
-                        //#LQREQ33#
                         //build version 1989
                         if (!String.IsNullOrEmpty(WebHelper.GetQueryString(UIdQueryStringKey)))
                         {
@@ -321,7 +317,6 @@ namespace MEC.Quarantine.UI.Managers
                             GetSId.GetSID(WebHelper.GetContextUser().Identity.Name, out sids);
                             quarUserId = quar.GetUserId(sids);
 
-                            //#LQREQ33#
                             List<string> lUIDs = new List<string>();
 
                             //Check winsid 
