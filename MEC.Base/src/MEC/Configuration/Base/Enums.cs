@@ -220,7 +220,7 @@ namespace MEC.Configuration.Base
         SubscriptionPardonDaysLeft, IsNFR, InstallDateTime, PurchasedDate, ProductId, ProductKey, ProductEdition
     }
 
-    // Dashboard log of one scanned message (006 -> RemotingHelper.InsertLogItem).
+    // Dashboard log of one scanned message (the monitoring plug-in -> RemotingHelper.InsertLogItem).
     public enum SCANRESULT { CLEAN = 0, SPAM = 1, VIRUS_FOUND = 2, ANALYSIS_FAIL = 3, BUD_USER_QUARANTINE = 4, BUD_RECIPIENTS_REMOVED = 5 }
     public enum SCANDIRECTION { OUTGOING = 2 }
     [Flags]
