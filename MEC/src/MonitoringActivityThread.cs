@@ -386,8 +386,8 @@ namespace MEC
 							int.Parse(strScanDateTime.Substring(17, 2))
 						);
 						dtScanDateTime = dtTemp;
-                        //Adding the possibly updated value to the item property so that we have the same value for both absolute values and trends as per JIRA:411 and as the value will be used by the API
-                        //to update latest StatusDateTime in the git #120 fix
+                        //Adding the possibly updated value to the item property so that we have the same value for both absolute values and trends and as the value will be used by the API
+                        //to update latest StatusDateTime
                         item.Properties[ItemSchema.PROPID_ItemScanDateTime] = dtScanDateTime;
 					}
 					catch
