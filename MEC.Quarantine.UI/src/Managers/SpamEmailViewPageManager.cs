@@ -453,7 +453,7 @@ namespace MEC.Quarantine.UI.Managers
                 ManagedIStream r = new ManagedIStream(_downloadStream);
                 IntPtr tempPtr;
 
-                //#201#Resource leaks - In order to avoid resource leaks, the Library::Init() and Library::Uninit() methods must be called in pairs, on exactly the same threads. As a result of this, it may be necessary to call Init() on every request (passing the same temporary file path in each call), and to call Uninit() right before the request ends.
+                //Resource leaks - In order to avoid resource leaks, the Library::Init() and Library::Uninit() methods must be called in pairs, on exactly the same threads. As a result of this, it may be necessary to call Init() on every request (passing the same temporary file path in each call), and to call Uninit() right before the request ends.
                 Library.InitW(MimeTempPath, out tempPtr);
 
                 IMimeMessage message = Library.CreateMimeMessage(tempPtr);
@@ -474,7 +474,7 @@ namespace MEC.Quarantine.UI.Managers
                     DisplayAttachmentList();
                 }
 
-                //#201#Resource leaks-Call Uninit() at the end of view email.
+                //Resource leaks-Call Uninit() at the end of view email.
                 Library.Uninit(tempPtr);
 
                 return true;
@@ -555,7 +555,6 @@ namespace MEC.Quarantine.UI.Managers
             }
         }
 
-        //#164#
         private static string GetMIMEHeader(LANDETRO.MimeCOM.IMimeEntity mimeEntity, string header)
         {
             if (mimeEntity != null)
@@ -574,13 +573,13 @@ namespace MEC.Quarantine.UI.Managers
         } 
         #endregion
 
-        //#245#Only super admin users and super viewers should be allowed to delete items from other users
+        //Only super admin users and super viewers should be allowed to delete items from other users
         private bool IsSaveInPersonal
         {
             get
             {
                 //Check if request comes from personal quarantine
-                //#245#Only super admin users and super viewers should be allowed to delete items from other users
+                //Only super admin users and super viewers should be allowed to delete items from other users
                 //build version 2116
                 if (WebHelper.GetQueryString(PersonalQueryStringKey) == null && (WebHelper.IsUserInRole("QuarAdmin") || WebHelper.IsUserInRole("FullConfigAdmin") || String.IsNullOrWhiteSpace(WebHelper.GetContextUser().Identity.Name)))
                 {
