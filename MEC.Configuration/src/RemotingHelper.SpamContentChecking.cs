@@ -349,46 +349,46 @@ namespace MEC.Configuration
         /// adds it as one condition. Words outside any group are added alone with no operator. For
         /// example, codes Operand20, Operand1, Operand11 with words a, b, c give "a AND b AND c".
         /// </summary>
-        private void ParseOperandsWords(IList<uint> subjectOperandList, IList<string> subjectList, IList<SpamContentCheckingConditionObj> conditions)
+        private void ParseOperandsWords(IList<uint> operandList, IList<string> wordList, IList<SpamContentCheckingConditionObj> conditions)
         {
-            bool isInNotOperand = false;
+            bool isInGroup = false;
             string conditionString = string.Empty;
 
-            for (int i = 0; i < subjectOperandList.Count; i++)
+            for (int i = 0; i < operandList.Count; i++)
             {
-                string v = subjectList[i];
-                uint o = (uint)subjectOperandList[i];
+                string v = wordList[i];
+                uint o = operandList[i];
 
                 if (o < Operand40 && o >= Operand20)
-                    isInNotOperand = true;
+                    isInGroup = true;
                 else
                 {
                     // The lower ranges apply only inside an open group. A word with a lone index
                     // outside a group matches none of them and stays bare.
-                    if (o >= Operand1 && o < Operand2 && isInNotOperand)
+                    if (o >= Operand1 && o < Operand2 && isInGroup)
                         v = " AND " + v;
-                    if (o >= 0 && o < Operand1 && isInNotOperand)
+                    if (o >= 0 && o < Operand1 && isInGroup)
                         v = " OR " + v;
-                    if (o >= Operand40 && o < Operand41 && isInNotOperand)
+                    if (o >= Operand40 && o < Operand41 && isInGroup)
                         v = " OR NOT " + v;
-                    if (o >= Operand41 && o < Operand50 && isInNotOperand)
+                    if (o >= Operand41 && o < Operand50 && isInGroup)
                         v = " AND NOT " + v;
 
                     if (o >= Operand11 && o < Operand12)
                     {
-                        v = " AND " + v; isInNotOperand = false;
+                        v = " AND " + v; isInGroup = false;
                     }
                     if (o >= Operand10 && o < Operand11)
                     {
-                        v = " OR " + v; isInNotOperand = false;
+                        v = " OR " + v; isInGroup = false;
                     }
                     if (o >= Operand50 && o < Operand51)
                     {
-                        v = " OR NOT " + v; isInNotOperand = false;
+                        v = " OR NOT " + v; isInGroup = false;
                     }
                     if (o >= Operand51)
                     {
-                        v = " AND NOT " + v; isInNotOperand = false;
+                        v = " AND NOT " + v; isInGroup = false;
                     }
                 }
 
@@ -397,7 +397,7 @@ namespace MEC.Configuration
                 conditionString += v;
 
                 // If the lists end while a group is still open, the partial text is never added.
-                if (!isInNotOperand)
+                if (!isInGroup)
                 {
                     // End of operand, add the collected condition
                     conditions.Add(new SpamContentCheckingConditionObj(false, conditionString));
@@ -777,10 +777,10 @@ namespace MEC.Configuration
                 // reads these ranges back.
                 for (int j = 0; j < conditionArray.Length; j++)
                 {
-                    uint num2 = 0;
+                    uint operatorCode = 0;
                     if (j == 0)
                     {
-                        num2 = Operand20;
+                        operatorCode = Operand20;
                     }
                     else
                     {
@@ -791,7 +791,7 @@ namespace MEC.Configuration
                         switch (conditionString.Substring(0, 1))
                         {
                             case "\x02":
-                                num2 = Operand1;
+                                operatorCode = Operand1;
                                 break;
 
                             // " OR " adds nothing, so an OR word keeps only the index, plus
@@ -800,11 +800,11 @@ namespace MEC.Configuration
                                 break;
 
                             case "\x04":
-                                num2 = Operand41;
+                                operatorCode = Operand41;
                                 break;
 
                             case "\x05":
-                                num2 = Operand40;
+                                operatorCode = Operand40;
                                 break;
 
                             default:
@@ -814,7 +814,7 @@ namespace MEC.Configuration
 
                     if (j == (conditionArray.Length - 1))
                     {
-                        num2 += Operand10;
+                        operatorCode += Operand10;
                     }
 
                     string originalWord = conditionArray[j];
@@ -829,7 +829,7 @@ namespace MEC.Configuration
                     }
 
                     words.Add(conditionArray[j]);
-                    operands.Add((num2 + op));
+                    operands.Add(operatorCode + op);
                     op += 1;
                     // This removes everything up to the end of the current word, so the next
                     // marker is at position 0 for the next pass. IndexOf finds the first
