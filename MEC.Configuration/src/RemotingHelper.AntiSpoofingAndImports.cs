@@ -223,8 +223,8 @@ namespace MEC.Configuration
         {
             try
             {
+                lock (ImportLock)
                 {
-                    System.Threading.Monitor.Enter(ImportLock);
                     if (_itemsInProgress == null)
                     {
                         _itemsInProgress = new Dictionary<ItemInProgress, ImportStatusObj>();
@@ -249,7 +249,6 @@ namespace MEC.Configuration
                     {
                         _itemsInProgress.Add(item, new ImportStatusObj(status, itemsAdded, totalItems));
                     }
-                    System.Threading.Monitor.Exit(ImportLock);
                 }
             }
             catch (Exception ex)
