@@ -57,10 +57,7 @@ namespace MessageQueue
         /// <summary>Ends the transaction: the message, with the properties given (else its own), goes back to the end of the queue.</summary>
         public void Abort(QueuedMessage message, IDictionary properties)
         {
-            if (properties == null)
-                using (FileStream stream = File.OpenRead(message.Path + TransExtension))
-                    properties = (Hashtable)new BinaryFormatter().Deserialize(stream);
-            Write(properties, RetryExtension);
+            Write(properties ?? message.Bag, RetryExtension);
             File.Delete(message.Path + TransExtension);
         }
 
@@ -82,10 +79,14 @@ namespace MessageQueue
         internal QueuedMessage(string path, Hashtable properties)
         {
             Path = path;
+            Bag = properties;
             this.properties = properties.GetEnumerator();
         }
 
         public string Path { get; }
+
+        /// <summary>The property bag as it was queued.</summary>
+        internal Hashtable Bag { get; }
 
         /// <summary>True when the message went back to the queue after a failed try.</summary>
         public bool Retried
