@@ -154,6 +154,25 @@ namespace MEC.Quarantine.UI
 		}
 
 		#endregion
+
+		/// <summary>
+		/// Whether the signed-in user may act on the quarantined items of the user with this id
+		/// (the uid of a digest report's link): an administrator for every user, anyone else only
+		/// for an id of his own, his SID's or one of his addresses'.
+		/// </summary>
+		public static bool MayActForUser(IQuar quar, string userId)
+		{
+			System.Security.Principal.IPrincipal user = HttpContext.Current.User;
+			if (user.IsInRole("QuarAdmin") || user.IsInRole("FullConfigAdmin"))
+			{
+				return true;
+			}
+			if (quar.GetUserId(GetSId.GetSID(user.Identity.Name)) == userId)
+			{
+				return true;
+			}
+			return GetUserEmailAddresses(user.Identity.Name).Exists(address => quar.GetUserId(address) == userId);
+		}
 		
 		/// <summary>
 		/// Opens a DIV, an outer table, a row and a cell and leaves them open.

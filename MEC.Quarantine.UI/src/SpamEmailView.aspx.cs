@@ -492,7 +492,7 @@ namespace MEC.Quarantine.UI
 
                     // retrieving uader emailid based on whether request is made by quarantine admin or a normal user
                     // if it is made by normal user, user email id is taken from logged in-user.
-                    if (!string.IsNullOrEmpty(Request.QueryString["uid"]))
+                    if (!string.IsNullOrEmpty(Request.QueryString["uid"]) && Common.MayActForUser(m_quar, Request.QueryString["uid"]))
                     {
                         bIsSetUid = true;
                         userAddresses = null;

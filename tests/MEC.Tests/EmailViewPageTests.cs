@@ -116,14 +116,16 @@ namespace MEC.Tests
             Assert.NotNull(quar.GetQuarItemProps(local));
         }
 
-        [Fact]
-        public void PersonalApproveAndAllowListForTheSignedInRecipientOnly()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("jsmith@landetro.local")]
+        public void PersonalApproveAndAllowListForTheSignedInRecipientOnly(string uidOf)
         {
             SiteClient.AddBasicUser("jdoe");
             string id = Add("offers@personal.example", out string msgId);
             var user = new SiteClient("jdoe");
 
-            Assert.Contains("btnWLApproveUp", user.Get("SpamEmailView.aspx?emailID=" + id));
+            Assert.Contains("btnWLApproveUp", user.Get("SpamEmailView.aspx?emailID=" + id + (uidOf == null ? "" : "&uid=" + quar.GetUserId(uidOf))));
             user.PostBack(new Dictionary<string, string> { { "btnWLApproveUp", "x" } });
             var personal = new CDBFactory().GetPersonalWhitelistDB();
             personal.Init(Path.Combine(server.Root, "Data"));
@@ -133,16 +135,35 @@ namespace MEC.Tests
             Assert.Equal("jsmith@landetro.local", quar.GetQuarItemProps(id).Recipients);
         }
 
-        [Fact]
-        public void ApproveFromTheDigestReportApprovesForItsUser()
+        /// <summary>
+        /// The digest report's link (id, approved by approve.aspx) and the site's (emailID), with a
+        /// user id of the signed-in user's or another's: never released to the other user.
+        /// </summary>
+        [Theory]
+        [InlineData("id", "jdoe@landetro.local", true)]
+        [InlineData("id", "jsmith@landetro.local", false)]
+        [InlineData("emailID", "jsmith@landetro.local", true)]
+        public void ApproveWithAUserIdApprovesForTheSignedInUserOnly(string idKey, string uidOf, bool released)
         {
             SiteClient.AddBasicUser("jdoe");
             string id = Add("offers@digest.example", out string msgId);
             var user = new SiteClient("jdoe");
 
-            user.Get("SpamEmailView.aspx?id=" + id + "&uid=" + quar.GetUserId("jdoe@landetro.local"));
+            user.Get("SpamEmailView.aspx?" + idKey + "=" + id + "&uid=" + quar.GetUserId(uidOf));
             Assert.Contains("The email was approved and sent to its recipients.", user.PostBack(new Dictionary<string, string> { { "btnApproveUp", "x" } }));
-            Assert.Contains("X-Sink-To: <jdoe@landetro.local>\r\n", QuarantineTests.Released(msgId));
+            Assert.Equal(released, QuarantineTests.Released(msgId)?.Contains("X-Sink-To: <jdoe@landetro.local>\r\n") == true);
+            Assert.StartsWith("jsmith@landetro.local", quar.GetQuarItemProps(id).Recipients);
+        }
+
+        [Fact]
+        public void DeleteWithAnotherUsersIdDeletesTheSignedInUsersCopyOnly()
+        {
+            SiteClient.AddBasicUser("jdoe");
+            string id = Add("offers@digest.example", out _);
+            var user = new SiteClient("jdoe");
+
+            user.Get("SpamEmailView.aspx?emailID=" + id + "&uid=" + quar.GetUserId("jsmith@landetro.local"));
+            Assert.Contains("The email was deleted.", user.PostBack(new Dictionary<string, string> { { "btnDeleteDown", "x" } }));
             Assert.Equal("jsmith@landetro.local", quar.GetQuarItemProps(id).Recipients);
         }
 

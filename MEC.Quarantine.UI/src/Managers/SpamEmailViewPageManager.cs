@@ -224,7 +224,7 @@ namespace MEC.Quarantine.UI.Managers
                     string userId = string.Empty;
 
                     //build version 1989
-                    if (!String.IsNullOrEmpty(WebHelper.GetQueryString(UIdQueryStringKey)))
+                    if (!String.IsNullOrEmpty(WebHelper.GetQueryString(UIdQueryStringKey)) && Common.MayActForUser(quar, WebHelper.GetQueryString(UIdQueryStringKey)))
                     {
                         userId = WebHelper.GetQueryString(UIdQueryStringKey);
                         success = quar.ExecCommand("deleteforall", itemId, userId, out pRes);
@@ -307,7 +307,7 @@ namespace MEC.Quarantine.UI.Managers
                         string quarUserId = string.Empty;
 
                         //build version 1989
-                        if (!String.IsNullOrEmpty(WebHelper.GetQueryString(UIdQueryStringKey)))
+                        if (!String.IsNullOrEmpty(WebHelper.GetQueryString(UIdQueryStringKey)) && Common.MayActForUser(quar, WebHelper.GetQueryString(UIdQueryStringKey)))
                         {
                             quarUserId = WebHelper.GetQueryString(UIdQueryStringKey);
                             success = quar.ExecCommand("approveuser", itemId, quarUserId, out pRes);
