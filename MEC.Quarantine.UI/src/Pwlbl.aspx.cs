@@ -717,11 +717,12 @@ namespace MEC.Quarantine.UI
             btnWhiteListDeleteAll.Enabled = false;
             TmrWhitelistUploadStatus.Enabled = true;
 
-            // The delete runs on a separate thread so the request returns at once; the
-            // upload-status timer tick later reads DeleteAllWhitelistResult from the session to
-            // refresh the grid and show the outcome.
+            // The delete runs on a separate thread, which the request waits for, so that its
+            // reload of the grid comes before the page renders; the upload-status timer tick
+            // later reads DeleteAllWhitelistResult from the session to show the outcome.
             Thread delAll = new Thread(DeleteAllWhitelist);
             delAll.Start();
+            delAll.Join();
         }
 
         /// <summary>
@@ -742,8 +743,8 @@ namespace MEC.Quarantine.UI
         }
 
         /// <summary>
-        /// Runs outside the request thread. Its writes to page controls happen after that page has
-        /// rendered, so only the session result reaches the user, through the timer tick.
+        /// Runs outside the request thread, which waits for it: its writes to page controls are
+        /// rendered with the page, and the session result reaches the user through the timer tick.
         /// </summary>
         private void DeleteAllWhitelist()
         {
