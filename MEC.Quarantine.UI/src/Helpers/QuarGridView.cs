@@ -53,7 +53,7 @@ namespace MEC.Quarantine.UI.Helpers
     public class QuarGridView : GridView
     {
 
-        private ArrayList m_al;
+        private ICollection m_al;
         private int m_virtualItemCount;
 
         private string m_sDisplayString;
@@ -75,7 +75,7 @@ namespace MEC.Quarantine.UI.Helpers
                 if (value is ICollection)
                 {
                     // save collection locally
-                    m_al = value as ArrayList;
+                    m_al = (ICollection)value;
 
                     // create an ObjectDataSource
                     ObjectDataSource ods = new ObjectDataSource();
