@@ -49,7 +49,7 @@ namespace MEC.Configuration
                 return null;
             }
 
-            return new CustomBinaryServerFormatterSink(sink);
+            return new CustomBinaryServerFormatterSink(sink, TypeFilterLevel);
 
         }
         public void GetChannelData(IChannelDataStore channelData)
@@ -67,12 +67,12 @@ namespace MEC.Configuration
         private readonly IServerChannelSink _next;
         private readonly BinaryFormatter _formatter;
 
-        public CustomBinaryServerFormatterSink(IServerChannelSink nextSink)
+        public CustomBinaryServerFormatterSink(IServerChannelSink nextSink, TypeFilterLevel filterLevel)
         {
             _next = nextSink;
             _formatter = new BinaryFormatter
             {
-                FilterLevel = TypeFilterLevel.Full,
+                FilterLevel = filterLevel,
                 Binder = new AllowListSerializationBinder()
             };
         }
