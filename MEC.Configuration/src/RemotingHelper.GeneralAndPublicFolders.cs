@@ -712,6 +712,7 @@ namespace MEC.Configuration
                 catch (Exception ex)
                 {
                     Trace.WriteLine("Error: SetRemoteCommandsInfo - " + ex, logCategory);
+                    throw;
                 }
                 finally
                 {

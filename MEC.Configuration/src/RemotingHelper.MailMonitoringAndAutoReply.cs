@@ -786,8 +786,7 @@ namespace MEC.Configuration
                         {
                             cmd.CommandText = "SELECT @@Identity";
                             // The same unboxed-Int32 requirement applies as for profiles. If this
-                            // throws, the refresh below is skipped and the Id returned is the one
-                            // passed in.
+                            // throws, the refresh below is skipped and the caller gets the error.
                             autoReplyInfo.Id = (int)cmd.ExecuteScalar();
                         }
                     }
@@ -799,6 +798,7 @@ namespace MEC.Configuration
                 catch (Exception ex)
                 {
                     Trace.WriteLine("Error: SetAutoReplyInfo - " + ex, logCategory);
+                    throw;
                 }
                 finally
                 {
