@@ -162,16 +162,16 @@ namespace MEC.Quarantine.UI
 		/// </summary>
 		public static bool MayActForUser(IQuar quar, string userId)
 		{
-			System.Security.Principal.IPrincipal user = HttpContext.Current.User;
-			if (user.IsInRole("QuarAdmin") || user.IsInRole("FullConfigAdmin"))
+			if (Helpers.WebHelper.IsUserInRole("QuarAdmin") || Helpers.WebHelper.IsUserInRole("FullConfigAdmin"))
 			{
 				return true;
 			}
-			if (quar.GetUserId(GetSId.GetSID(user.Identity.Name)) == userId)
+			string name = Helpers.WebHelper.GetContextUser().Identity.Name;
+			if (quar.GetUserId(GetSId.GetSID(name)) == userId)
 			{
 				return true;
 			}
-			return GetUserEmailAddresses(user.Identity.Name).Exists(address => quar.GetUserId(address) == userId);
+			return GetUserEmailAddresses(name).Exists(address => quar.GetUserId(address) == userId);
 		}
 		
 		/// <summary>
